@@ -201,4 +201,22 @@ namespace CynoVik.Client
 
         private static int Clamp(int value, int min, int max) { return value < min ? min : (value > max ? max : value); }
     }
+
+    internal sealed class ObsWebSocketSetupOptions
+    {
+        public string WebSocketUrl = "";
+        public string Password = "";
+        public string BrowserUrl = "";
+        public string SourceName = "";
+        public int Width;
+        public int Height;
+    }
+
+    internal sealed class ObsWebSocketPasswordRequiredException : InvalidOperationException
+    {
+        public ObsWebSocketPasswordRequiredException()
+            : base("OBS WebSocket requires a password.")
+        {
+        }
+    }
 }
