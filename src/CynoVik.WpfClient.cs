@@ -51,7 +51,7 @@ namespace CynoVik.Client
             CrashLog.Info("Control join retry scheduled. Guild=" + guildId + " Endpoint=" + normalized + " Attempt=" + attempt + " Reason=" + reason);
             // The retry runs on a background thread so it never blocks the UI and never keeps the
             // process alive on exit.
-            new Thread(delegate() { RunControlJoinRetry(guildId, normalized, attempt); }) { IsBackground = true, Name = "CynoVik WPF Control Join Retry" }.Start();
+            new Thread(new ControlJoinRetryContext { window = this, guildId = guildId }.WaitAndReconnect) { IsBackground = true, Name = "CynoVik WPF Control Join Retry" }.Start();
             return true;
         }
         private int RecordShardRetryAttempt(string guildId, string endpoint)
@@ -75,7 +75,7 @@ namespace CynoVik.Client
         {
             string normalized = NormalizeBackendUrl(endpoint, false);
             CrashLog.Info("Shard route retry scheduled. Guild=" + guildId + " Endpoint=" + normalized + " Attempt=" + attempt + " Reason=" + reason);
-            new Thread(delegate() { RunShardRouteRetry(guildId, normalized, attempt); }) { IsBackground = true, Name = "CynoVik WPF Shard Route Retry" }.Start();
+            new Thread(new dh { xt = this, guildId = guildId, normalized = normalized, attempt = attempt }.WaitAndContinue) { IsBackground = true, Name = "CynoVik WPF Shard Route Retry" }.Start();
         }
         private void RefreshRouteAfterControlClose(string guildId, string failedEndpoint, string reason)
         {
@@ -95,7 +95,7 @@ namespace CynoVik.Client
             // current at close time, even if config changes while it runs.
             string centralUrl = config.BackendUrl;
             string sessionToken = config.SessionToken;
-            new Thread(delegate() { RunRouteRefreshAfterControlClose(guildId, failedEndpoint, centralUrl, sessionToken); }) { IsBackground = true, Name = "CynoVik WPF Control Route Refresh" }.Start();
+            new Thread(delegate() { RefreshRouteAfterControlClose(centralUrl, sessionToken, guildId, failedEndpoint, reason); }) { IsBackground = true, Name = "CynoVik WPF Control Route Refresh" }.Start();
         }
         private void RefreshRouteAfterShardFailure(string guildId, string failedEndpoint, string reason)
         {

@@ -18,20 +18,6 @@ namespace CynoVik.Client
 {
     internal sealed partial class CynoVikWpfWindow : Window
     {
-        private sealed partial class bl
-        {
-            public void DisposeResources()
-            {
-                // Each resource is disposed in its own try block, so one failure is logged without
-                // stopping disposal of the rest.
-                try { if (mixer != null) mixer.Dispose(); } catch (Exception ex) { CrashLog.Write(ex); }
-                try { if (input != null) input.Dispose(); } catch (Exception ex) { CrashLog.Write(ex); }
-                try { if (player != null) player.Dispose(); } catch (Exception ex) { CrashLog.Write(ex); }
-                try { if (voice != null) voice.Dispose(); } catch (Exception ex) { CrashLog.Write(ex); }
-                try { if (udpVoice != null) udpVoice.Dispose(); } catch (Exception ex) { CrashLog.Write(ex); }
-            }
-        }
-
         private sealed class UdpVoiceDisposer
         {
             public UdpVoiceTransport udpVoice;
@@ -840,7 +826,7 @@ namespace CynoVik.Client
             }
         }
 
-        private sealed partial class dh
+        private sealed class dh
         {
             public string normalized;
             public CynoVikWpfWindow xt;
@@ -851,6 +837,11 @@ namespace CynoVik.Client
             {
                 Thread.Sleep(1000);
                 xt.PostToUi(xv);
+            }
+
+            private void xv()
+            {
+                xt.RetryDedicatedShardRoute(guildId, normalized, attempt);
             }
         }
     }

@@ -208,26 +208,7 @@ namespace CynoVik.Client {
             SetLoginStatus("Preparing Discord authorization...", warn);
             string backendUrl = config.BackendUrl;
             string sessionToken = config.SessionToken;
-            Thread worker = new Thread(delegate() {
-                try {
-                    string created = PostJson(backendUrl + "/api/v1/link/start", "{}", sessionToken);
-                    Dictionary<string, object> start = JsonUtil.Object(created);
-                    string authorizeUrl = JsonUtil.GetString(start, "authorizeUrl");
-                    UiInvoke(delegate() {
-                        linkId = JsonUtil.GetString(start, "linkId");
-                        SetLoginStatus("Finish authorization in your browser. Waiting...", warn);
-                        Process.Start(new ProcessStartInfo(authorizeUrl) { UseShellExecute = true });
-                        linkTimer.Start();
-                    });
-                    // Buttons are enabled again once the browser has opened, so the user can
-                    // restart linking while polling continues.
-                    SetButtonsEnabled(true, linkButton, demoButton, loginCheckUpdatesButton);
-                    PollDiscordLink();
-                } catch (Exception error) {
-                    SetLoginStatus(error.Message, danger);
-                    SetButtonsEnabled(true, linkButton, demoButton, loginCheckUpdatesButton);
-                }
-            }) { IsBackground = true, Name = "CynoVik WPF Discord Link" };
+            Thread worker = new Thread(new DesktopLinkRequest { backendUrl = backendUrl, sessionToken = sessionToken, window = this }.Run) { IsBackground = true, Name = "CynoVik WPF Discord Link" };
             worker.Start();
         }
 
@@ -238,166 +219,28 @@ namespace CynoVik.Client {
             SetLoginStatus("Preparing demonstration account...", warn);
             string backendUrl = config.BackendUrl;
             string sessionToken = config.SessionToken;
-            Thread worker = new Thread(delegate() {
-                try {
-                    string result = PostJson(backendUrl + "/api/v1/demo/session", "{}", sessionToken);
-                    Dictionary<string, object> response = JsonUtil.Object(result);
-                    string discordTag = JsonUtil.GetString(response, "discordTag", "Demonstration@CynoVik");
-                    GuildInfo[] guilds = ReadGuilds(response);
-                    OrgThemeInfo[] themes = ReadThemes(response);
-                    UiInvoke(delegate() {
-                        clientTags.Clear(); gameNames.Clear(); sharedProfiles.Clear();
-                        currentUserKey = ""; latestTaggedMembers.Clear(); latestAdminMembers.Clear();
-                        CaptureProfile("demo", "cynovik", "Demonstration@CynoVik");
-                        UpdateOwnDisplayIdentity();
-                        loginDiscordName.Text = discordTag;
-                        allGuilds = guilds;
-                        availableOrgThemes = themes;
-                        guildCombo.ItemsSource = allGuilds;
-                        SelectFavoriteGuildOrFirst();
-                        RenderOrgFlairChoices();
-                        ShowServerSelect();
-                        SetServerStatus(allGuilds.Length == 0 ? "No networks were returned." : "Demonstration account loaded.", allGuilds.Length == 0 ? warn : accent);
-                        SetLoginStatus("Demonstration account active.", accent);
-                    });
-                } catch (Exception error) {
-                    SetLoginStatus(error.Message, danger);
-                    SetButtonsEnabled(true, linkButton, demoButton, loginCheckUpdatesButton);
-                }
-            }) { IsBackground = true, Name = "CynoVik WPF Demo Session" };
+            Thread worker = new Thread(new DemoSessionRequest { backendUrl = backendUrl, sessionToken = sessionToken, window = this }.Run) { IsBackground = true, Name = "CynoVik WPF Demo Session" };
             worker.Start();
         }
 
         void PollDiscordLink() {
             if (string.IsNullOrEmpty(linkId)) return;
-            // Interlocked guard so the 2-second linkTimer and the direct call from
-            // StartDiscordLink never run two polls at once; the flag is cleared in the finally
-            // block whatever the outcome.
+            // Interlocked guard so the 2-second linkTimer never runs two polls at once; the poll
+            // clears the flag when its answer reaches the UI thread.
             if (Interlocked.Exchange(ref linkPollActive, 1) == 1) return;
             // Captured before the thread starts so a later change to linkId does not change which
             // link this poll asks about.
             string pollLinkId = linkId;
             string backendUrl = config.BackendUrl;
             string sessionToken = config.SessionToken;
-            Thread worker = new Thread(delegate() {
-                try {
-                    string result = PostJson(backendUrl + "/api/v1/link/poll", "{\"linkId\":\"" + EscapeJson(pollLinkId) + "\"}", sessionToken);
-                    Dictionary<string, object> response = JsonUtil.Object(result);
-                    // A missing status counts as "pending", so the timer keeps polling rather than
-                    // stopping.
-                    string status = JsonUtil.GetString(response, "status", "pending");
-                    UiInvoke(delegate() {
-                        if (status == "pending") {
-                            SetLoginStatus("Waiting for Discord authorization...", warn);
-                        } else if (status == "linked") {
-                            linkTimer.Stop();
-                            config.SessionToken = JsonUtil.GetString(response, "sessionToken");
-                            config.LastDiscordUserKey = JsonUtil.GetString(response, "discordUserKey");
-                            config.LastDiscordTag = JsonUtil.GetString(response, "discordTag");
-                            SaveConfig();
-                            // Runs before TryLoadAccount so shard data cached for the previous
-                            // account is gone before the new account's guilds load.
-                            ClearDeletedShardCache("sign in as another Discord account");
-                            SetAdminTabVisible(false);
-                            SetShardControlsTabVisible(false);
-                            TryLoadAccount(false);
-                        } else if (status == "expired") {
-                            linkTimer.Stop();
-                            SetLoginStatus("Discord authorization expired. Start again.", warn);
-                            SetButtonsEnabled(true, linkButton, demoButton, loginCheckUpdatesButton);
-                        } else {
-                            linkTimer.Stop();
-                            SetLoginStatus("Discord authorization was denied.", danger);
-                            SetButtonsEnabled(true, linkButton, demoButton, loginCheckUpdatesButton);
-                        }
-                    });
-                } catch (Exception error) {
-                    UiInvoke(delegate() { SetLoginStatus(error.Message, danger); });
-                    SetButtonsEnabled(true, linkButton, demoButton, loginCheckUpdatesButton);
-                } finally {
-                    Interlocked.Exchange(ref linkPollActive, 0);
-                }
-            }) { IsBackground = true, Name = "CynoVik WPF Discord Link Poll" };
+            Thread worker = new Thread(new DesktopLinkPoll { pollLinkId = pollLinkId, backendUrl = backendUrl, sessionToken = sessionToken, window = this }.Run) { IsBackground = true, Name = "CynoVik WPF Discord Link Poll" };
             worker.Start();
         }
 
         void TryLoadAccount(bool fromSavedSession) {
-            // Each call takes a new generation number; a response whose generation no longer
-            // matches is dropped on the UI thread, so only the most recent account load updates
-            // the window.
-            int generation = accountLoadGeneration = accountLoadGeneration + 1;
-            string backendUrl = config.BackendUrl;
-            string sessionToken = config.SessionToken;
             SetLoginStatus(fromSavedSession ? "Restoring Discord session..." : "Checking Discord account...", warn);
             SetButtonsEnabled(false, linkButton, demoButton);
-            Thread worker = new Thread(delegate() {
-                try {
-                    string result = GetJson(backendUrl + "/api/v1/me", sessionToken);
-                    Dictionary<string, object> response = JsonUtil.Object(result);
-                    string discordTag = JsonUtil.GetString(response, "discordTag", "Linked Discord account");
-                    GuildInfo[] guilds = ReadGuilds(response);
-                    OrgThemeInfo[] themes = ReadThemes(response);
-                    bool mirroredPttKeys = false;
-                    UiInvoke(delegate() {
-                        try {
-                            // A newer TryLoadAccount call has started since this worker began;
-                            // this response is stale and must not overwrite guild lists or profile
-                            // state.
-                            if (generation != accountLoadGeneration) return;
-                            // The flag stays true only while the /me response is being applied and
-                            // is reset in the finally block even if capture throws.
-                            captureOwnProfileFromMe = true;
-                            try {
-                                clientTags.Clear(); gameNames.Clear(); sharedProfiles.Clear(); currentUserKey = ""; latestTaggedMembers.Clear(); latestAdminMembers.Clear();
-                                CaptureProfile("discord", JsonUtil.GetString(response, "discordUserKey"), JsonUtil.GetString(response, "discordTag"));
-                                mirroredPttKeys = CaptureRemotePttKeybinds(response);
-                                ApplyRemoteVoiceProfile(response, false);
-                                UpdateOwnDisplayIdentity();
-                            } finally { captureOwnProfileFromMe = false; }
-                            loginDiscordName.Text = discordTag;
-                            allGuilds = guilds;
-                            availableOrgThemes = themes;
-                            guildCombo.ItemsSource = allGuilds;
-                            RenderOrgFlairChoices();
-                            ShowServerSelect();
-                            ProcessPendingLaunchIntent();
-                            if (allGuilds.Length == 0) {
-                                SetServerStatus("No mutual active CynoVik Discord automation found.", warn);
-                            } else {
-                                if (pendingLaunchIntent == null) SelectFavoriteGuildOrFirst();
-                                SetServerStatus(allGuilds.Length + " networks found.", accent);
-                            }
-                            SetLoginStatus("Logged in.", accent);
-                            SaveConfig();
-                            if (mirroredPttKeys) { SaveConfig(); ApplyConfig(); }
-                        } catch (Exception applyError) {
-                            SetLoginStatus(applyError.Message, danger);
-                        }
-                    });
-                    // Runs on the worker thread after UiInvoke returns; mirroredPttKeys is only
-                    // set inside the UI delegate, so this save depends on that delegate having run
-                    // before this line.
-                    if (mirroredPttKeys) SaveConfig();
-                } catch (Exception error) {
-                    // Only a restore from a saved session treats 401/403 or session-expiry text as
-                    // a reason to wipe the session; a fresh sign-in shows the raw error instead.
-                    bool authFailure = fromSavedSession && IsSavedSessionAuthFailure(error);
-                    string loginMessage = authFailure ? "Saved Discord session expired. Join with Discord again." : error.Message;
-                    UiInvoke(delegate() { SetLoginStatus(loginMessage, danger); });
-                    if (authFailure) {
-                        ClearSavedSessionState(true, false);
-                        UiInvoke(delegate() {
-                            pendingLaunchIntent = null;
-                            pendingDiscordLaunchUri = "";
-                            SetShardControlsTabVisible(false);
-                            SetAdminTabVisible(false);
-                            ShowLogin();
-                        });
-                    }
-                    SetButtonsEnabled(true, linkButton, demoButton);
-                }
-            }) { IsBackground = true, Name = "CynoVik WPF Account Load" };
-            worker.Start();
+            LoadAccount(config.BackendUrl, config.SessionToken, fromSavedSession);
         }
 
         /// <summary>
@@ -424,16 +267,15 @@ namespace CynoVik.Client {
             string sessionToken = config.SessionToken;
             Thread worker = new Thread(delegate() {
                 try {
-                    string result = GetJson(backendUrl + "/api/v1/guilds", sessionToken);
-                    Dictionary<string, object> response = JsonUtil.Object(result);
-                    GuildInfo[] guilds = ReadGuilds(response);
-                    OrgThemeInfo[] themes = ReadThemes(response);
+                    GuildListResult directory = new CynoVikApi(backendUrl, sessionToken).GetGuildDirectory();
+                    GuildInfo[] guilds = directory.Guilds.ToArray();
+                    OrgThemeInfo[] themes = directory.AvailableThemes.ToArray();
                     UiInvoke(delegate() {
                         if (generation != guildLoadGeneration) return;
                         allGuilds = guilds;
                         availableOrgThemes = themes;
                         guildCombo.ItemsSource = allGuilds;
-                        RenderOrgFlairChoices();
+                        RefreshOrgFlairOptions();
                         ProcessPendingLaunchIntent();
                         if (allGuilds.Length == 0) {
                             SetServerStatus("No mutual active CynoVik Discord automation found.", warn);
@@ -447,15 +289,14 @@ namespace CynoVik.Client {
                     });
                 } catch (Exception error) {
                     bool authFailure = IsSavedSessionAuthFailure(error);
-                    SetServerStatus(authFailure ? "Saved Discord session expired. Join with Discord again." : error.Message, danger);
+                    UiInvoke(delegate() { SetServerStatus(authFailure ? "Saved Discord session expired. Join with Discord again." : error.Message, danger); });
                     if (authFailure) {
-                        ClearSavedSessionState(true, false);
                         UiInvoke(delegate() {
                             pendingLaunchIntent = null;
                             pendingDiscordLaunchUri = "";
                             SetShardControlsTabVisible(false);
                             SetAdminTabVisible(false);
-                            ShowLogin();
+                            ClearSessionAndShowLogin("Saved Discord session expired. Join with Discord again.");
                         });
                     }
                     UiInvoke(delegate() {
@@ -487,9 +328,15 @@ namespace CynoVik.Client {
                     UiInvoke(delegate() {
                         pendingLaunchIntent = intent;
                         SetServerStatus("Launch link received: " + DescribeLaunchTarget(intent) + ".", accent);
+                        // Without a saved token the intent stays pending and runs from LoadGuilds
+                        // after login.
+                        if (string.IsNullOrEmpty(config.SessionToken)) {
+                            ShowLogin();
+                            SetLoginStatus("Link Discord to continue this CynoVik launch link.", warn);
+                        }
                         // With no guild list loaded yet, the intent stays in pendingLaunchIntent
                         // and LoadGuilds applies it once guilds arrive.
-                        if (allGuilds != null && allGuilds.Length > 0) ProcessPendingLaunchIntent();
+                        else if (allGuilds != null && allGuilds.Length > 0) ProcessPendingLaunchIntent();
                         else LoadGuilds();
                     });
                 } catch (Exception error) {
@@ -701,31 +548,13 @@ namespace CynoVik.Client {
             GuildInfo guild = guildCombo == null ? null : guildCombo.SelectedItem as GuildInfo;
             // The generation is bumped even for the default theme, so a slower custom-theme load
             // still in flight is discarded and cannot replace it.
-            int generation = themeLoadGeneration = themeLoadGeneration + 1;
+            themeLoadGeneration++;
             if (theme == null || theme.IsDefault || String.IsNullOrEmpty(theme.Id)) {
                 ApplyOrgFlairAndTrack(guild, theme, ClientTheme.Default(), true);
                 return;
             }
             SetServerStatus("Loading " + theme.Name + " flair...", warn);
-            Thread worker = new Thread(delegate() {
-                try {
-                    ClientTheme clientTheme = LoadOrgTheme(guild, theme);
-                    UiInvoke(delegate() {
-                        if (generation != themeLoadGeneration) return;
-                        ApplyOrgFlairAndTrack(guild, theme, clientTheme, false);
-                        SetServerStatus(theme.Name + " flair applied.", accent);
-                    });
-                } catch (Exception error) {
-                    UiInvoke(delegate() {
-                        if (generation != themeLoadGeneration) return;
-                        // A failed load still falls back to the default look, but saveConfig is
-                        // false so the stored selection is not overwritten.
-                        ApplyOrgFlairAndTrack(guild, theme, ClientTheme.Default(), false);
-                        SetServerStatus(error.Message, warn);
-                    });
-                }
-            }) { IsBackground = true, Name = "CynoVik WPF Org Flair" };
-            worker.Start();
+            LoadOrgFlair(guild, theme);
         }
 
         void ApplyOrgFlairAndTrack(GuildInfo guild, OrgThemeInfo theme, ClientTheme clientTheme, bool saveConfig) {
@@ -859,7 +688,8 @@ namespace CynoVik.Client {
                     if (!ReadNetworkFrames()) { ClearControlJoinRetryState("stale control exit"); }
                     else ClearControlJoinRetryState("control read ended");
                 } catch (Exception error) {
-                    CrashLog.Error("ConnectNetworkSocket error", error);
+                    CrashLog.Info("ConnectNetworkSocket error: " + error.Message);
+                    CrashLog.Write(error);
                     if (generation != networkConnectGeneration) return;
                     // On a manual connect, this error type leads to a join retry before the socket
                     // is closed or any status is shown.
@@ -879,7 +709,7 @@ namespace CynoVik.Client {
                     // Automatic reconnects go back to backend reconnect backoff. Manual connects
                     // use the join-retry path, labelled by whether the message looks like a
                     // shard-route failure.
-                    if (automaticReconnect) { ClearControlJoinRetryState("automatic reconnect error"); ScheduleBackendReconnect(message, automaticReconnect); }
+                    if (automaticReconnect) { ClearControlJoinRetryState("automatic reconnect error"); ScheduleBackendReconnect(message); }
                     else ScheduleControlJoinRetry(clearShard ? "cached shard route error" : "manual connect error", guildId, error);
                 }
             }) { IsBackground = true, Name = "CynoVik WPF Control Connect" };

@@ -30,8 +30,8 @@ namespace CynoVik.Client
             // close on this new transport is treated as unexpected.
             intentionalOrgLinkVoiceSocketClose = false;
             UdpVoiceTransport udpTransport = new UdpVoiceTransport();
-            udpTransport.BinaryReceived += delegate(byte[] packet) { OnOrgLinkVoiceBinaryMessage(guildId, packet); };
-            udpTransport.Closed += delegate(string udpReason) { OnOrgLinkVoiceClosed(guildId, udpReason); };
+            udpTransport.BinaryReceived += delegate(byte[] packet) { OnSocketBinaryForGuild(guildId, packet, null); };
+            udpTransport.Closed += delegate(string udpReason) { OnOrgLinkUdpVoiceTransportClosed(udpTransport, udpReason); };
             try
             {
                 udpTransport.Connect(endpoint, config.SessionToken, guildId, currentUserId, displayName, AssignedNetIdsForOrgLinkUdpJoin(), true);
@@ -337,30 +337,6 @@ namespace CynoVik.Client
             });
             recoveryThread.IsBackground = true;
             recoveryThread.Name = "CynoVik WPF Audio Recovery";
-            recoveryThread.Start();
-        }
-
-        private void QueueCaptureRecovery(string reason)
-        {
-            if (closing) return;
-            // This uses a separate pending flag from audio recovery, so capture and audio recovery
-            // can each be queued once independently.
-            if (Interlocked.Exchange(ref captureRecoveryPending, 1) != 0) return;
-            CrashLog.Info("Capture recovery queued. Reason=" + reason);
-            Thread recoveryThread = new Thread(delegate()
-            {
-                Thread.Sleep(ShardRecoveryStableProbeDelayMs);
-                PostToUi(delegate()
-                {
-                    Interlocked.Exchange(ref captureRecoveryPending, 0);
-                    if (closing || socket == null || !socket.IsOpen || currentView == null || !currentView.OperationOpen) return;
-                    SetNetworkStatusL("StatusMicUdpRecovering", warn);
-                    StopAudio(true, false);
-                    EnsureAudioReady();
-                });
-            });
-            recoveryThread.IsBackground = true;
-            recoveryThread.Name = "CynoVik WPF Capture Recovery";
             recoveryThread.Start();
         }
 

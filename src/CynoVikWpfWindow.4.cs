@@ -35,6 +35,7 @@ namespace CynoVik.Client
             // branch below ever runs on a half-parsed message.
             try { message = JsonUtil.Object(textMessage); type = JsonUtil.GetString(message, "type"); }
             catch (Exception ex) { PostToUi(new Action(() => CynoVik.Client.ExceptionUi.ShowControlParseFailed(ex))); return; }
+            ControlMessageContext context = new ControlMessageContext { ui = this, type = type, message = message };
 
             // Both "joined" and "config" carry a full view. Only "joined" also carries the user
             // record, so currentUserId changes only on join.
@@ -52,52 +53,52 @@ namespace CynoVik.Client
                     // An empty id keeps the previous user id instead of clearing it.
                     if (uid.Length > 0) currentUserId = uid;
                 }
-                PostToUi(new Action(() => ApplyNetworkViewFromServer(nextView, type)));
+                PostToUi(new ControlViewContext { context = context, nextView = nextView }.ApplyView);
             }
             else if (type == "admin.state")
             {
                 Dictionary<string, object> state = JsonUtil.AsObject(JsonUtil.GetValue(message, "state"));
-                PostToUi(() => ApplyAdminState(state));
+                PostToUi(() => QueueAdminStateRender(state));
             }
             else if (type == "admin.apiKeys")
             {
                 Dictionary<string, object> keyMessage = message;
-                PostToUi(() => ApplyAdminApiKeys(keyMessage));
+                PostToUi(() => RenderApiKeyList(keyMessage));
             }
             else if (type == "admin.apiKeyCreated")
             {
                 Dictionary<string, object> createdMessage = message;
-                PostToUi(() => ApplyAdminApiKeyCreated(createdMessage));
+                PostToUi(() => RenderApiKeyCreated(createdMessage));
             }
             else if (type == "admin.serviceKeys")
             {
                 Dictionary<string, object> keyMessage = message;
-                PostToUi(() => ApplyAdminServiceKeys(keyMessage));
+                PostToUi(() => RenderServiceKeyList(keyMessage));
             }
             else if (type == "admin.serviceKeyCreated")
             {
                 Dictionary<string, object> createdMessage = message;
-                PostToUi(() => ApplyAdminServiceKeyCreated(createdMessage));
+                PostToUi(() => RenderServiceKeyCreated(createdMessage));
             }
             else if (type == "admin.uriLinks")
             {
                 Dictionary<string, object> uriMessage = message;
-                PostToUi(() => ApplyAdminUriLinks(uriMessage));
+                PostToUi(() => RenderUriLinkList(uriMessage));
             }
             else if (type == "admin.uriLinkCreated")
             {
                 Dictionary<string, object> createdUriMessage = message;
-                PostToUi(() => ApplyAdminUriLinkCreated(createdUriMessage));
+                PostToUi(() => RenderUriLinkCreated(createdUriMessage));
             }
             else if (type == "admin.acars.sent")
             {
                 int routed = JsonUtil.GetInt(message, "routed");
-                PostToUi(() => ApplyAdminAcarsSent(routed));
+                PostToUi(new AcarsRoutedContext { context = context, routed = routed }.ShowStatus);
             }
             else if (type == "acars.alert")
             {
                 Dictionary<string, object> acarsMessage = message;
-                PostToUi(() => ApplyAcarsAlert(acarsMessage));
+                PostToUi(() => ShowAcarsAlert(acarsMessage));
             }
             else if (type == "admin.error" || type == "warning")
             {
@@ -105,7 +106,7 @@ namespace CynoVik.Client
                 // An empty warning text still produces a visible warning, with a fixed fallback
                 // message.
                 if (warning.Length == 0) warning = "CynoVik received a non-fatal shard warning.";
-                PostToUi(() => ApplyAdminWarning(warning));
+                PostToUi(new WarningContext { context = context, warningMessage = warning }.ShowWarning);
             }
             else if (type == "ptt.state")
             {
@@ -113,7 +114,7 @@ namespace CynoVik.Client
                 string senderId = JsonUtil.GetString(message, "senderId");
                 string senderName = JsonUtil.GetString(message, "name");
                 bool active = JsonUtil.GetBool(message, "active");
-                PostToUi(() => OnPttState(netId, senderId, senderName, active));
+                PostToUi(new ReceiveStateContext { context = context, netId = netId, senderId = senderId, senderName = senderName, active = active }.Apply);
             }
             else if (type == "disconnect" || type == "error")
             {
@@ -121,7 +122,7 @@ namespace CynoVik.Client
                 // disconnects. Each type has its own fallback when that field is empty.
                 string reason = type == "error" ? JsonUtil.GetString(message, "message") : JsonUtil.GetString(message, "reason");
                 if (reason.Length == 0) reason = type == "error" ? "Voice connection rejected by server." : "Disconnected from CynoVik.";
-                PostToUi(() => ConnectionLost(reason));
+                PostToUi(new ControlCloseContext { context = context, reason = reason }.HandleClose);
             }
         }
 
@@ -146,6 +147,7 @@ namespace CynoVik.Client
                 type = JsonUtil.GetString(message, "type");
             }
             catch (Exception ex) { PostToUi(new Action(() => CrashLog.Write(ex))); return; }
+            OrgLinkMessageContext context = new OrgLinkMessageContext { window = this, sourceSocket = sourceSocket, generation = generation, type = type };
 
             if (type == "joined" || type == "config")
             {
@@ -157,7 +159,7 @@ namespace CynoVik.Client
                 Dictionary<string, object> user = JsonUtil.AsObject(JsonUtil.GetValue(message, "user"));
                 string uid = JsonUtil.GetString(user, "id");
                 if (uid.Length > 0) currentUserId = uid;
-                PostToUi(() => ApplyOrgLinkViewFromServer(nextView, type));
+                PostToUi(new OrgLinkViewContext { context = context, nextView = nextView }.ApplyView);
             }
             else if (type == "ptt.state")
             {
@@ -169,18 +171,18 @@ namespace CynoVik.Client
                 // the Org Link guild as it was when the message arrived, not as it is when the UI
                 // thread runs.
                 string guildId = orgLinkGuildId;
-                PostToUi(() => OnPttState(netId, senderId, senderName, active, guildId));
+                PostToUi(new OrgLinkReceiveStateContext { context = context, netId = netId, senderId = senderId, senderName = senderName, active = active, guildId = guildId }.Apply);
             }
             else if (type == "acars.alert")
             {
                 Dictionary<string, object> acarsMessage = message;
-                PostToUi(() => ApplyAcarsAlert(acarsMessage));
+                PostToUi(new OrgLinkAcarsContext { context = context, acarsMessage = acarsMessage }.ShowAlert);
             }
             else if (type == "disconnect" || type == "error")
             {
                 string reason = type == "error" ? JsonUtil.GetString(message, "message") : JsonUtil.GetString(message, "reason");
                 if (reason.Length == 0) reason = type == "error" ? "Org Link rejected by server." : "Org Link disconnected.";
-                PostToUi(() => OrgLinkDisconnected(reason));
+                PostToUi(new OrgLinkCloseContext { context = context, reason = reason }.HandleClose);
             }
         }
 
@@ -347,7 +349,7 @@ namespace CynoVik.Client
             if ((orgLinkUdpVoiceTransport != null && orgLinkUdpVoiceTransport.IsOpen) || (orgLinkVoiceSocket != null && orgLinkVoiceSocket.IsOpen)) return;
             if (output == null || receiveMixer == null) return;
             // Only one connect attempt can run at a time. The flag goes from 0 to 1 here, and the
-            // catch block resets it to 0 when a start fails.
+            // connect resets it to 0 when it finishes.
             if (Interlocked.CompareExchange(ref orgLinkVoiceConnectInFlight, 1, 0) != 0) return;
             // Voice is marked not ready until the voice socket sends "voice.ready" or "joined".
             Interlocked.Exchange(ref orgLinkVoiceReady, 0);
@@ -357,47 +359,7 @@ namespace CynoVik.Client
             string displayName = ClientConfig.CleanDisplayName(config.DisplayName, "Operator");
             string sessionToken = config.SessionToken;
             string endpoint = orgLinkVoiceEndpoint.Length > 0 ? orgLinkVoiceEndpoint : config.BackendUrl;
-            Thread worker = new Thread(delegate()
-            {
-                try
-                {
-                    int generation = orgLinkConnectGeneration;
-                    CynoVik.Client.StarWebSocket voice = new CynoVik.Client.StarWebSocket(Nonblank(endpoint, config.BackendUrl), guildId, displayName, sessionToken, "voice-link", "org-link");
-                    orgLinkVoiceSocket = voice;
-                    // Each handler captures its own socket and generation, so the handlers can
-                    // recognise events from a socket that has since been replaced.
-                    voice.ControlReceived += delegate(string voiceText) { OnOrgLinkVoiceSocketText(voice, generation, guildId, voiceText); };
-                    voice.Closed += delegate(string reason2) { OnOrgLinkVoiceSocketClosed(voice, generation, reason2); };
-                    voice.Connect();
-                    CynoVik.Client.UdpVoiceTransport transport = null;
-                    // The transport is declared as null first so the close callback can capture
-                    // the variable. Its closed handler then compares that exact transport against
-                    // the current one.
-                    transport = new CynoVik.Client.UdpVoiceTransport(orgLinkUdpVoiceEndpoint.Length > 0 ? orgLinkUdpVoiceEndpoint : UdpVoiceEndpointFromWebSocketEndpoint(endpoint), displayName, sessionToken, delegate(string reason3) { OnOrgLinkUdpVoiceTransportClosed(transport, reason3); });
-                    orgLinkUdpVoiceTransport = transport;
-                    transport.PacketReceived += OnOrgLinkSocketBinary;
-                    transport.Start();
-                    CrashLog.Info("Org Link voice link transport started. Guild=" + guildId + " Endpoint=" + endpoint);
-                    PostToUi(delegate()
-                    {
-                        if (orgLinkStatusText != null)
-                        {
-                            orgLinkStatusText.Text = "Org Link connecting: " + (activeOrgLink == null ? guildId : activeOrgLink.ToString());
-                            orgLinkStatusText.Foreground = ToBrush(accent);
-                        }
-                    });
-                }
-                catch (Exception ex)
-                {
-                    Interlocked.Exchange(ref orgLinkVoiceConnectInFlight, 0);
-                    CrashLog.Write(ex);
-                    PostToUi(delegate()
-                    {
-                        CynoVik.Client.ExceptionUi.Show(ex, "Could not start Org Link voice link.");
-                        UpdateOrgLinkPanel();
-                    });
-                }
-            });
+            Thread worker = new Thread(new OrgLinkVoiceConnectContext { guildId = guildId, displayName = displayName, sessionToken = sessionToken, endpoint = endpoint, window = this }.Connect);
             worker.IsBackground = true;
             worker.Name = "CynoVik Org Link Voice Connect";
             worker.Start();
@@ -443,9 +405,9 @@ namespace CynoVik.Client
                         if (orgLinkStatusText != null)
                         {
                             orgLinkStatusText.Text = "Org Link inactive: " + reason;
-                            orgLinkStatusText.Foreground = ToBrush(config.Warning);
+                            orgLinkStatusText.Foreground = ToBrush(warn);
                         }
-                        OrgLinkDisconnected(reason);
+                        LeaveOrgLink(reason);
                     }));
                 }
             }
@@ -472,7 +434,7 @@ namespace CynoVik.Client
                     if (orgLinkStatusText != null)
                     {
                         orgLinkStatusText.Text = "Org Link voice inactive: " + reason;
-                        orgLinkStatusText.Foreground = ToBrush(config.Warning);
+                        orgLinkStatusText.Foreground = ToBrush(warn);
                     }
                     UpdateOrgLinkPanel();
                 }
@@ -486,7 +448,7 @@ namespace CynoVik.Client
                 if (closing) return;
                 if (!ReferenceEquals(orgLinkSocket, closedSocket)) return;
                 CrashLog.Info("Org Link websocket closed. Reason=" + reason);
-                OrgLinkDisconnected(reason);
+                new OrgLinkClosedContext { window = this, closedSocket = closedSocket, reason = reason }.HandleClosed();
             }));
         }
 
@@ -640,7 +602,7 @@ namespace CynoVik.Client
                     string reason = type == "error" ? JsonUtil.GetString(message, "message") : JsonUtil.GetString(message, "reason");
                     if (reason.Length == 0) reason = "Voice link closed by server.";
                     CrashLog.Info("Voice socket control message received. Type=" + type + " Reason=" + reason);
-                    PostToUi(new Action(() => ConnectionLost(reason)));
+                    PostToUi(new NetworkCloseNotice { messageType = new NetworkMessageType { type = type }, reason = reason, window = this }.Apply);
                 }
             }
             catch (Exception ex) { CrashLog.Write(ex); }

@@ -26,7 +26,6 @@ using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using NetMemberInfo = CynoVik.Client.ChannelMember;
 using SharpDX.DirectInput;
-using User32 = CynoVik.Client.NativeMethods;
 using Windows = System.Collections.ObjectModel;
 
 namespace CynoVik.Client
@@ -68,40 +67,7 @@ namespace CynoVik.Client
             }
 
             // The device is resolved on the calling UI thread, before the worker starts.
-            IMMDevice outputDevice = SelectedOutputDevice();
-            ThreadStart previewWork = delegate
-            {
-                try
-                {
-                    WaveOutPlayer tempOutput = new WaveOutPlayer(outputDevice, 0, 0, 1, 48000);
-                    try
-                    {
-                        if (outbound)
-                        {
-                            tempOutput.PlayTransmitChirp(previewVolume, ChannelOutputMode.Both, path);
-                        }
-                        else
-                        {
-                            tempOutput.PlayReceiveClick(previewVolume, ChannelOutputMode.Both, path);
-                        }
-                        // The thread sleeps for the cue length before Dispose, because disposing
-                        // the temporary player right away would cut the sound off.
-                        System.Threading.Thread.Sleep(ChirpSoundLibrary.PreviewWaitMs(path));
-                    }
-                    finally
-                    {
-                        tempOutput.Dispose();
-                    }
-                }
-                catch
-                {
-                    System.Media.SystemSounds.Asterisk.Play();
-                }
-                finally
-                {
-                    System.Threading.Interlocked.Exchange(ref chirpPreviewActive, 0);
-                }
-            };
+            ThreadStart previewWork = new ChirpPreviewContext { outputDevice = SelectedOutputDevice(), previewVolume = previewVolume, previewPath = path, previewOutbound = outbound, window = this }.Play;
 
             Thread previewThread = new Thread(previewWork)
             {

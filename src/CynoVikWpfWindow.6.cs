@@ -226,44 +226,9 @@ namespace CynoVik.Client
             // releases them on every path, including a thrown exception.
             if (!fromServerSelection) SetButtonsEnabled(false, linkButton, demoButton);
             SetUpdateStatus(fromServerSelection, "Checking for CynoVik updates...", warn);
-            // The download and hash check run on a background thread so the window stays
-            // responsive. Every outcome below, success, up to date or failure, marshals back
-            // through the Dispatcher and re-enables the same button that was disabled above.
-            System.Threading.Thread thread = new System.Threading.Thread(delegate ()
-            {
-                try
-                {
-                    string latestVersion;
-                    string packagePath = DownloadLatestMsixUpdate(out latestVersion);
-                    if (packagePath.Length > 0)
-                    {
-                        Dispatcher.Invoke(new Action(delegate ()
-                        {
-                            PromptAndLaunchClientUpdate(latestVersion, packagePath, fromServerSelection);
-                            (fromServerSelection ? serverCheckUpdatesButton : loginCheckUpdatesButton).IsEnabled = true;
-                        }));
-                    }
-                    else
-                    {
-                        Dispatcher.Invoke(new Action(delegate ()
-                        {
-                            SetUpdateStatus(fromServerSelection, "CynoVik is already up to date.", accent);
-                            (fromServerSelection ? serverCheckUpdatesButton : loginCheckUpdatesButton).IsEnabled = true;
-                        }));
-                    }
-                }
-                catch (Exception e)
-                {
-                    CrashLog.Write(e);
-                    Dispatcher.Invoke(new Action(delegate () { SetUpdateStatus(fromServerSelection, "Update check failed: " + e.Message, danger); (fromServerSelection ? serverCheckUpdatesButton : loginCheckUpdatesButton).IsEnabled = true; }));
-                }
-                finally
-                {
-                    // This runs after the success or failure branch has already been invoked, so
-                    // those buttons come back last.
-                    if (!fromServerSelection) Dispatcher.Invoke(new Action(delegate () { SetButtonsEnabled(true, linkButton, demoButton); }));
-                }
-            });
+            // The manifest check, download and hash check run on a background thread so the
+            // window stays responsive; the worker re-enables the buttons on every outcome.
+            System.Threading.Thread thread = new System.Threading.Thread(delegate () { CheckForUpdatesWorker(fromServerSelection); });
             thread.IsBackground = true;
             thread.Name = "CynoVik WPF Update Check";
             thread.Start();

@@ -549,17 +549,5 @@ namespace CynoVik.Client
                 });
             }
         }
-
-        private sealed partial class AccountLoadRequest
-        {
-            public int generation;
-            public string backendUrl;
-            public string sessionToken;
-            public CynoVikWpfWindow window;
-            public bool fromSavedSession;
-            public AccountLoadRequest()
-            {
-            }
-        }
     }
 }

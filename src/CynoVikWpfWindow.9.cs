@@ -72,79 +72,6 @@ namespace CynoVik.Client
             });
         }
 
-        private void LoadGuilds()
-        {
-            int generation = Interlocked.Increment(ref guildLoadGeneration);
-            // URL and token are captured on the UI thread before queueing, so the worker uses the
-            // values from request time even if api changes meanwhile.
-            string backendUrl = api.BackendUrl;
-            string sessionToken = api.SessionToken;
-            ThreadPool.QueueUserWorkItem(delegate
-            {
-                GuildListResult directory = null;
-                Exception error = null;
-                try { directory = new CynoVikApi(backendUrl, sessionToken).GetGuildDirectory(); }
-                catch (Exception ex) { error = ex; }
-                PostToUi(delegate
-                {
-                    if (generation != guildLoadGeneration) return;
-                    SetButtonsEnabled(true, refreshGuildsButton, enterServerButton);
-                    if (error != null)
-                    {
-                        SetServerStatus(error.Message, danger);
-                        return;
-                    }
-                    guildCombo.Items.Clear();
-                    // A missing theme list becomes an empty list, so later code never sees null.
-                    availableOrgThemes = directory != null && directory.AvailableThemes != null ? directory.AvailableThemes : new List<OrgThemeInfo>();
-                    if (directory != null && directory.Guilds != null)
-                    {
-                        foreach (GuildInfo guild in directory.Guilds) guildCombo.Items.Add(guild);
-                    }
-                    SelectFavoriteGuildOrFirst();
-                    RefreshOrgFlairOptions();
-                    UpdateFavoriteGuildStar();
-                    bool empty = guildCombo.Items.Count == 0;
-                    SetServerStatus(empty ? "No CynoVik-enabled Discord servers were returned for this account." : "Servers refreshed.", empty ? warn : accent);
-                    // A launch link that arrived before the server list existed is handled only
-                    // now that the combo is filled.
-                    ProcessPendingLaunchIntent();
-                });
-            });
-        }
-
-        private void ResolveLaunchUriAsync(string rawUri)
-        {
-            ThreadPool.QueueUserWorkItem(delegate
-            {
-                UriLaunchIntent intent = null;
-                Exception error = null;
-                try { intent = ResolveLaunchUri(rawUri); }
-                catch (Exception ex) { error = ex; }
-                PostToUi(delegate
-                {
-                    // This clears the in-flight flag on both the success and failure paths.
-                    launchIntentInFlight = false;
-                    if (error != null)
-                    {
-                        string message = "Launch link failed: " + error.Message;
-                        SetLoginStatus(message, danger);
-                        SetServerStatus(message, danger);
-                        return;
-                    }
-                    pendingLaunchIntent = intent;
-                    // Without a saved token the intent is kept as pending and runs later from
-                    // LoadGuilds after login.
-                    if (string.IsNullOrEmpty(config.SessionToken))
-                    {
-                        ShowLogin();
-                        SetLoginStatus("Link Discord to continue this CynoVik launch link.", warn);
-                    }
-                    else ProcessPendingLaunchIntent();
-                });
-            });
-        }
-
         private void LoadOrgFlair(GuildInfo guild, OrgThemeInfo theme)
         {
             int generation = Interlocked.Increment(ref themeLoadGeneration);
@@ -269,9 +196,9 @@ namespace CynoVik.Client
         {
             string sessionToken = api.SessionToken;
             // Nothing is queued without a session token or a control endpoint.
-            if (closing || link == null || string.IsNullOrEmpty(sessionToken) || link.ControlEndpoint == null || link.ControlEndpoint.Length == 0) return;
+            if (closing || link == null || string.IsNullOrEmpty(sessionToken) || link.VoiceEndpoint == null || link.VoiceEndpoint.Length == 0) return;
             int generation = Interlocked.Increment(ref orgLinkConnectGeneration);
-            string endpoint = CleanConduitServerUrl(link.ControlEndpoint, config == null ? "" : config.BackendUrl, "");
+            string endpoint = CleanConduitServerUrl(link.VoiceEndpoint, config == null ? "" : config.BackendUrl, "");
             string joinJson = BuildOrgLinkJoinJson(link);
             orgLinkControlEndpoint = endpoint;
             ThreadPool.QueueUserWorkItem(delegate
@@ -319,30 +246,6 @@ namespace CynoVik.Client
                         }
                     });
                 }
-            });
-        }
-
-        private void OnOrgLinkSocketClosed(StarWebSocket callbackSocket, string reason)
-        {
-            // Close events from sockets that were already replaced are ignored, so only the
-            // current socket triggers a reconnect.
-            if (callbackSocket != orgLinkSocket) return;
-            orgLinkSocket = null;
-            if (closing || activeOrgLink == null) return;
-            OrgLinkInfo link = activeOrgLink;
-            ThreadPool.QueueUserWorkItem(delegate
-            {
-                // The half-second delay keeps a socket that closes over and over from reconnecting
-                // in a tight loop.
-                Thread.Sleep(500);
-                PostToUi(delegate
-                {
-                    // Active link and guild are checked again after the delay, because the user
-                    // may have left or switched links meanwhile.
-                    if (closing || activeOrgLink == null || activeOrgLink.GuildId != link.GuildId) return;
-                    CrashLog.Info("Org Link route reconnect. Guild=" + link.GuildId + " Reason=" + reason);
-                    ConnectOrgLinkSocket(link);
-                });
             });
         }
 
