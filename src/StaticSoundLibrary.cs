@@ -108,7 +108,12 @@ namespace CynoVik.Client
         public static byte[] LoadMonoPcm48(string soundId)
         {
             EnsureFiles();
-            string path = Path.Combine(DirectoryPath, NormalizeSoundId(soundId));
+            return ReadMonoPcm48(Path.Combine(DirectoryPath, NormalizeSoundId(soundId)));
+        }
+
+        // Reads any WAV file the same way (the player's chirps use it too).
+        public static byte[] ReadMonoPcm48(string path)
+        {
             if (!File.Exists(path))
                 return null;
             try

@@ -1,0 +1,294 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using CynoVik.Client;
+using NAudio.Wave;
+using Xunit;
+
+namespace CynoVik.Tests
+{
+    public class VoicePathTests
+    {
+        public VoicePathTests()
+        {
+            TestHome.Ensure();
+        }
+
+        // The device boundary only: frames the mixer hands over are recorded, and the mixed
+        // stream the player would hand to WASAPI is kept to be read.
+        private sealed class RecordingPlayer : WaveOutPlayer
+        {
+            public readonly List<byte[]> Frames = new List<byte[]>();
+            public IWaveProvider DeviceStream;
+
+            public override bool PlayStereoFrame(byte[] stereoFrame)
+            {
+                lock (Frames) Frames.Add((byte[])stereoFrame.Clone());
+                return true;
+            }
+
+            protected override IWavePlayer OpenDevice(int deviceIndex, int latencyMs, IWaveProvider source)
+            {
+                DeviceStream = source;
+                return null;
+            }
+
+            public byte[][] Snapshot()
+            {
+                lock (Frames) return Frames.ToArray();
+            }
+        }
+
+        [Fact]
+        public void MixerPlaysEachNetOnItsOutputChannels()
+        {
+            List<byte[]> packets = new OpusAudioEncoder().EncodePackets(4, Sine(3, 440, 9000));
+            foreach (ChannelOutputMode mode in new[] { ChannelOutputMode.Left, ChannelOutputMode.Right, ChannelOutputMode.Both })
+            {
+                byte[][] frames = MixedFrames(packets, new[] { "1001" }, 3, mode);
+                byte[] last = frames[frames.Length - 1];
+                int left = ChannelPeak(last, 0);
+                int right = ChannelPeak(last, 1);
+                Assert.True(mode == ChannelOutputMode.Right ? left == 0 : left > 5000, mode + " left " + left);
+                Assert.True(mode == ChannelOutputMode.Left ? right == 0 : right > 5000, mode + " right " + right);
+            }
+        }
+
+        [Fact]
+        public void LostPacketIsConcealedAndTwoSendersOnANetAreMixed()
+        {
+            List<byte[]> packets = new OpusAudioEncoder().EncodePackets(4, Sine(6, 440, 7000));
+            List<byte[]> withGap = new List<byte[]>(packets);
+            withGap.RemoveAt(3);
+            byte[][] frames = MixedFrames(withGap, new[] { "1001" }, 6, ChannelOutputMode.Both);
+            Assert.True(ChannelPeak(frames[3], 0) > 3000, "concealed frame peak " + ChannelPeak(frames[3], 0));
+            int single = 0;
+            foreach (byte[] frame in frames) single = Math.Max(single, ChannelPeak(frame, 0));
+
+            // The same voice from two senders plays at once: louder than one sender can be.
+            frames = MixedFrames(packets, new[] { "1001", "2002" }, 6, ChannelOutputMode.Both);
+            int mixed = 0;
+            foreach (byte[] frame in frames) mixed = Math.Max(mixed, ChannelPeak(frame, 0));
+            Assert.True(mixed > single * 3 / 2, "single " + single + " mixed " + mixed);
+        }
+
+        [Fact]
+        public void StaticLayerAndCueSoundsAreAppliedAsConfigured()
+        {
+            string staticPath = Path.Combine(StaticSoundLibrary.DirectoryPath, "TEST_TONE.wav");
+            WriteWav(staticPath, 48000, 48000, 10000);
+            List<byte[]> silence = new OpusAudioEncoder().EncodePackets(9, new byte[PcmAudioPacket.FrameBytes * 3]);
+            byte[][] frames = MixedFrames(silence, new[] { "1001" }, 3, ChannelOutputMode.Left, "TEST_TONE.wav");
+            byte[] last = frames[frames.Length - 1];
+            // Static at 100% is scaled by 0.22 and ducked to 85% under one talker, on the
+            // talker's channel only.
+            Assert.InRange(ChannelPeak(last, 0), 1700, 2100);
+            Assert.Equal(0, ChannelPeak(last, 1));
+
+            RecordingPlayer player = new RecordingPlayer();
+            player.Start(0, 60);
+            player.PlayReceiveClick(100, ChannelOutputMode.Right, "");
+            byte[] output = Read(player.DeviceStream, 3);
+            Assert.Equal(0, ChannelPeak(output, 0));
+            Assert.InRange(ChannelPeak(output, 1), 10000, 12500);
+
+            string chirpPath = Path.Combine(ChirpSoundLibrary.DirectoryPath, "TEST_CHIRP_22K.wav");
+            WriteWav(chirpPath, 22050, 2205, 16000);
+            player.PlayTransmitChirp(50, ChannelOutputMode.Left, chirpPath);
+            output = Read(player.DeviceStream, 3);
+            Assert.InRange(ChannelPeak(output, 0), 7000, 9000);
+            Assert.Equal(0, ChannelPeak(output, 1));
+            player.Dispose();
+        }
+
+        [Fact]
+        public void PcmGainScalesClampsAndLevelsQuietVoice()
+        {
+            byte[] pcm = Samples(20000, -20000, 100);
+            Assert.Same(pcm, PcmGain.Apply16(pcm, 100));
+            Assert.Equal(Samples(32767, -32768, 200), PcmGain.Apply16(pcm, 250));
+            Assert.Equal(Samples(10000, -10000, 50), PcmGain.Apply16(pcm, 0));
+
+            int level, sourcePeak, transmitPeak;
+            Assert.Same(pcm, PcmGain.ApplyVoiceLeveling16(pcm, out level, out sourcePeak, out transmitPeak));
+            Assert.Equal(new[] { 100, 20000, 20000 }, new[] { level, sourcePeak, transmitPeak });
+            byte[] quiet = Samples(4000, -2000, 0);
+            Assert.Equal(Samples(12000, -6000, 0), PcmGain.ApplyVoiceLeveling16(quiet, out level, out sourcePeak, out transmitPeak));
+            Assert.Equal(new[] { 300, 4000, 12000 }, new[] { level, sourcePeak, transmitPeak });
+            byte[] noise = Samples(300, -300, 0);
+            Assert.Same(noise, PcmGain.ApplyVoiceLeveling16(noise, out level, out sourcePeak, out transmitPeak));
+            Assert.Equal(100, level);
+        }
+
+        [Fact]
+        public void DevicesFailToOpenWithoutASoundDevice()
+        {
+            WaveInCapture capture = new WaveInCapture();
+            Assert.ThrowsAny<Exception>(() => capture.Start(0));
+            Assert.False(capture.IsInputAvailable);
+            Assert.False(capture.Recover("test"));
+            Assert.Contains("LastError=", capture.Diagnostics);
+            capture.Dispose();
+
+            WaveOutPlayer output = new WaveOutPlayer();
+            Assert.ThrowsAny<Exception>(() => output.Start(0, 60));
+            Assert.False(output.PlayStereoFrame(new byte[3840]));
+            output.PlayReceiveClick(100, ChannelOutputMode.Both, "");
+            Assert.Contains("Started=False", output.Diagnostics);
+            output.Dispose();
+        }
+
+        [Fact]
+        public async Task UdpTransportJoinsRelaysAndReportsServerErrors()
+        {
+            using (UdpClient server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                server.Client.ReceiveTimeout = 5000;
+                string endpoint = "https://127.0.0.1:" + ((IPEndPoint)server.Client.LocalEndPoint).Port;
+                IPEndPoint client = null;
+
+                UdpVoiceTransport rejected = new UdpVoiceTransport();
+                Task rejectedJoin = Task.Run(() => rejected.Connect(endpoint, "bad", "g1", "42", "Op", new List<int> { 3 }, false));
+                server.Receive(ref client);
+                SendControl(server, client, "{\"type\":\"error\",\"message\":\"not a member\"}");
+                // Connect itself gives up after 5 s, so each await here is bounded.
+                InvalidOperationException failure = await Assert.ThrowsAsync<InvalidOperationException>(() => rejectedJoin);
+                Assert.Contains("not a member", failure.Message);
+
+                UdpVoiceTransport transport = new UdpVoiceTransport();
+                List<byte[]> received = new List<byte[]>();
+                List<string> closed = new List<string>();
+                transport.BinaryReceived += packet => { lock (received) received.Add(packet); };
+                transport.Closed += reason => { lock (closed) closed.Add(reason); };
+                Task join = Task.Run(() => transport.Connect(endpoint, "token-1", "g1", "42", "Op", new List<int> { 3 }, true));
+                Dictionary<string, object> joinMessage = ReceiveControl(server, ref client);
+                Assert.Equal("udp.join", JsonUtil.GetString(joinMessage, "type"));
+                Assert.Equal("token-1", JsonUtil.GetString(joinMessage, "token"));
+                Assert.Equal(new List<int> { 3 }, JsonUtil.IntList(JsonUtil.GetArray(joinMessage, "netIds")));
+                Assert.True(JsonUtil.GetBool(joinMessage, "orgLink"));
+                SendControl(server, client, "{\"type\":\"udp.joined\"}");
+                await join;
+                Assert.True(transport.IsOpen);
+
+                byte[] packet = new OpusAudioEncoder().EncodePackets(3, Sine(1, 440, 5000))[0];
+                Assert.True(transport.SendAudioPacket(packet));
+                Assert.Equal(packet, server.Receive(ref client));
+                transport.SendNetSync(new List<int> { 3, 5 });
+                Assert.Equal(new List<int> { 3, 5 }, JsonUtil.IntList(JsonUtil.GetArray(ReceiveControl(server, ref client), "netIds")));
+                byte[] envelope = SharedLayerTests.Envelope(packet, "77");
+                server.Send(envelope, envelope.Length, client);
+                SendControl(server, client, "{\"type\":\"error\",\"message\":\"kicked\"}");
+                Assert.True(WaitFor(() => { lock (closed) return closed.Count > 0; }));
+                lock (received) Assert.Equal(envelope, Assert.Single(received));
+                lock (closed) Assert.Contains("kicked", Assert.Single(closed));
+                Assert.False(transport.IsOpen);
+                Assert.False(transport.SendAudioPacket(packet));
+                transport.Dispose();
+            }
+        }
+
+        // Feeds every packet, as a server envelope from each sender, to a started mixer and
+        // returns the frames it played once at least `expected` have come out.
+        private static byte[][] MixedFrames(List<byte[]> packets, string[] senders, int expected, ChannelOutputMode mode, string staticSound = null)
+        {
+            RecordingPlayer player = new RecordingPlayer();
+            ReceiveAudioMixer mixer = new ReceiveAudioMixer(player);
+            try
+            {
+                if (staticSound != null) mixer.ConfigureStatic(true, 100, staticSound);
+                mixer.Start();
+                foreach (byte[] packet in packets)
+                {
+                    foreach (string sender in senders)
+                    {
+                        Assert.True(mixer.EnqueuePacket(packet[0] + "." + sender, SharedLayerTests.Envelope(packet, sender), 100, mode));
+                    }
+                }
+                Assert.True(WaitFor(() => player.Snapshot().Length >= expected), "frames played: " + player.Snapshot().Length);
+                return player.Snapshot();
+            }
+            finally
+            {
+                mixer.Dispose();
+            }
+        }
+
+        private static bool WaitFor(Func<bool> condition)
+        {
+            DateTime deadline = DateTime.UtcNow.AddSeconds(5);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline) return false;
+                Thread.Sleep(5);
+            }
+            return true;
+        }
+
+        private static byte[] Sine(int frames, int frequency, int amplitude)
+        {
+            byte[] pcm = new byte[PcmAudioPacket.FrameBytes * frames];
+            for (int i = 0; i < pcm.Length / 2; i++)
+            {
+                short sample = (short)(Math.Sin(i * 2 * Math.PI * frequency / 48000) * amplitude);
+                pcm[i * 2] = (byte)sample;
+                pcm[i * 2 + 1] = (byte)(sample >> 8);
+            }
+            return pcm;
+        }
+
+        private static byte[] Samples(params int[] values)
+        {
+            byte[] pcm = new byte[values.Length * 2];
+            for (int i = 0; i < values.Length; i++)
+            {
+                pcm[i * 2] = (byte)values[i];
+                pcm[i * 2 + 1] = (byte)(values[i] >> 8);
+            }
+            return pcm;
+        }
+
+        // A mono 16-bit 300 Hz tone of the given peak.
+        private static void WriteWav(string path, int sampleRate, int samples, int peak)
+        {
+            using (WaveFileWriter writer = new WaveFileWriter(path, new WaveFormat(sampleRate, 16, 1)))
+            {
+                for (int i = 0; i < samples; i++) writer.WriteSample((float)(Math.Sin(i * 2 * Math.PI * 300 / sampleRate) * peak / 32768));
+            }
+        }
+
+        private static byte[] Read(IWaveProvider stream, int frames)
+        {
+            byte[] data = new byte[3840 * frames];
+            Assert.Equal(data.Length, stream.Read(data, 0, data.Length));
+            return data;
+        }
+
+        // Peak of one channel (0 left, 1 right) of interleaved 16-bit stereo.
+        private static int ChannelPeak(byte[] stereo, int channel)
+        {
+            int peak = 0;
+            for (int i = channel * 2; i + 1 < stereo.Length; i += 4) peak = Math.Max(peak, Math.Abs((int)(short)(stereo[i] | (stereo[i + 1] << 8))));
+            return peak;
+        }
+
+        private static void SendControl(UdpClient server, IPEndPoint client, string json)
+        {
+            byte[] body = Encoding.UTF8.GetBytes(json);
+            byte[] datagram = new byte[body.Length + 1];
+            Buffer.BlockCopy(body, 0, datagram, 1, body.Length);
+            server.Send(datagram, datagram.Length, client);
+        }
+
+        private static Dictionary<string, object> ReceiveControl(UdpClient server, ref IPEndPoint client)
+        {
+            byte[] datagram = server.Receive(ref client);
+            Assert.Equal(0, datagram[0]);
+            return JsonUtil.Object(Encoding.UTF8.GetString(datagram, 1, datagram.Length - 1));
+        }
+    }
+}
