@@ -12,8 +12,8 @@ namespace CynoVik.Tests
     [Collection("backend")]
     public class BackendTests
     {
-        private const string LinkedUserId = "301234567890123456";
-        private const string Northwind = "900000000000000001";
+        internal const string LinkedUserId = "301234567890123456";
+        internal const string Northwind = "900000000000000001";
         private const string Harbor = "900000000000000002";
         private readonly BackendHost host;
 
@@ -24,7 +24,12 @@ namespace CynoVik.Tests
 
         private string SignInByLink()
         {
-            CynoVikApi api = new CynoVikApi(host.Url, null);
+            return SignInByLink(host.Url);
+        }
+
+        internal static string SignInByLink(string url)
+        {
+            CynoVikApi api = new CynoVikApi(url, null);
             Dictionary<string, object> link = api.CreateDesktopLink();
             string id = JsonUtil.GetString(link, "id");
             Assert.Equal("pending", JsonUtil.GetString(api.PollDesktopLink(id), "status"));
@@ -37,7 +42,12 @@ namespace CynoVik.Tests
 
         private string DemoToken()
         {
-            return JsonUtil.GetString(new CynoVikApi(host.Url, null).CreateDemoSession(), "token");
+            return DemoToken(host.Url);
+        }
+
+        internal static string DemoToken(string url)
+        {
+            return JsonUtil.GetString(new CynoVikApi(url, null).CreateDemoSession(), "token");
         }
 
         [Fact]

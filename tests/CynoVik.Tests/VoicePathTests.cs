@@ -21,7 +21,7 @@ namespace CynoVik.Tests
 
         // The device boundary only: frames the mixer hands over are recorded, and the mixed
         // stream the player would hand to WASAPI is kept to be read.
-        private sealed class RecordingPlayer : WaveOutPlayer
+        internal sealed class RecordingPlayer : WaveOutPlayer
         {
             public readonly List<byte[]> Frames = new List<byte[]>();
             public IWaveProvider DeviceStream;
@@ -218,7 +218,7 @@ namespace CynoVik.Tests
             }
         }
 
-        private static bool WaitFor(Func<bool> condition)
+        internal static bool WaitFor(Func<bool> condition)
         {
             DateTime deadline = DateTime.UtcNow.AddSeconds(5);
             while (!condition())
@@ -229,7 +229,7 @@ namespace CynoVik.Tests
             return true;
         }
 
-        private static byte[] Sine(int frames, int frequency, int amplitude)
+        internal static byte[] Sine(int frames, int frequency, int amplitude)
         {
             byte[] pcm = new byte[PcmAudioPacket.FrameBytes * frames];
             for (int i = 0; i < pcm.Length / 2; i++)
@@ -269,7 +269,7 @@ namespace CynoVik.Tests
         }
 
         // Peak of one channel (0 left, 1 right) of interleaved 16-bit stereo.
-        private static int ChannelPeak(byte[] stereo, int channel)
+        internal static int ChannelPeak(byte[] stereo, int channel)
         {
             int peak = 0;
             for (int i = channel * 2; i + 1 < stereo.Length; i += 4) peak = Math.Max(peak, Math.Abs((int)(short)(stereo[i] | (stereo[i + 1] << 8))));
@@ -289,6 +289,72 @@ namespace CynoVik.Tests
             byte[] datagram = server.Receive(ref client);
             Assert.Equal(0, datagram[0]);
             return JsonUtil.Object(Encoding.UTF8.GetString(datagram, 1, datagram.Length - 1));
+        }
+    }
+
+    // One client's capture frames, Opus-encoded, cross the backend stand-in to another client's
+    // mixer: over the voice WebSocket and over UDP.
+    [Collection("backend")]
+    public class VoiceRelayTests
+    {
+        private readonly BackendHost host;
+
+        public VoiceRelayTests(BackendHost host)
+        {
+            this.host = host;
+        }
+
+        [Fact]
+        public void VoiceCrossesTheStandInOverWebSocketAndUdp()
+        {
+            string falconToken = BackendTests.SignInByLink(host.Url);
+            string demoToken = BackendTests.DemoToken(host.Url);
+            string udpEndpoint = new CynoVikApi(host.Url, demoToken).GetGuildView(BackendTests.Northwind).UdpVoiceEndpoint;
+            VoicePathTests.RecordingPlayer player = new VoicePathTests.RecordingPlayer();
+            ReceiveAudioMixer mixer = new ReceiveAudioMixer(player);
+            mixer.Start();
+            StarWebSocket falconVoice = VoiceSocket(falconToken, "Falcon");
+            StarWebSocket demoVoice = VoiceSocket(demoToken, "Demo");
+            UdpVoiceTransport falconUdp = new UdpVoiceTransport();
+            UdpVoiceTransport demoUdp = new UdpVoiceTransport();
+            try
+            {
+                ChannelOutputMode mode = ChannelOutputMode.Left;
+                Action<byte[]> receive = packet => mixer.EnqueuePacket(packet[0] + "." + System.Text.Encoding.ASCII.GetString(packet, 1, 20), packet, 100, mode);
+                demoVoice.BinaryReceived += receive;
+                demoUdp.BinaryReceived += receive;
+                OpusAudioEncoder encoder = new OpusAudioEncoder();
+                foreach (byte[] packet in encoder.EncodePackets(1, VoicePathTests.Sine(4, 440, 9000))) Assert.True(falconVoice.SendBinary(packet));
+                Assert.True(VoicePathTests.WaitFor(() => Array.Exists(player.Snapshot(), f => VoicePathTests.ChannelPeak(f, 0) > 5000)));
+                Assert.True(Array.TrueForAll(player.Snapshot(), f => VoicePathTests.ChannelPeak(f, 1) == 0));
+
+                demoVoice.Dispose();
+                mode = ChannelOutputMode.Right;
+                falconUdp.Connect(udpEndpoint, falconToken, BackendTests.Northwind, BackendTests.LinkedUserId, "Falcon", new List<int> { 1, 2 }, false);
+                demoUdp.Connect(udpEndpoint, demoToken, BackendTests.Northwind, "309876543210987654", "Demo", new List<int> { 1 }, false);
+                foreach (byte[] packet in encoder.EncodePackets(1, VoicePathTests.Sine(4, 440, 9000))) Assert.True(falconUdp.SendAudioPacket(packet));
+                Assert.True(VoicePathTests.WaitFor(() => Array.Exists(player.Snapshot(), f => VoicePathTests.ChannelPeak(f, 1) > 5000)));
+            }
+            finally
+            {
+                falconUdp.Dispose();
+                demoUdp.Dispose();
+                falconVoice.Dispose();
+                demoVoice.Dispose();
+                mixer.Dispose();
+            }
+        }
+
+        private StarWebSocket VoiceSocket(string token, string name)
+        {
+            StarWebSocket socket = new StarWebSocket();
+            ManualResetEventSlim ready = new ManualResetEventSlim();
+            socket.TextReceived += text => { if (text.Contains("\"voice.ready\"")) ready.Set(); };
+            socket.Connect(host.Url, token);
+            socket.SendTextBlocking(OpusAudioPacket.HandshakeJson());
+            socket.SendTextBlocking("{\"type\":\"join\",\"guildId\":\"" + BackendTests.Northwind + "\",\"displayName\":\"" + name + "\",\"mode\":\"voice\"}");
+            Assert.True(ready.Wait(5000));
+            return socket;
         }
     }
 }
