@@ -632,88 +632,13 @@ namespace CynoVik.Client {
             string sessionToken = config.SessionToken;
             string displayName = ClientConfig.CleanDisplayName(config.DisplayName, "Operator");
             string joinJson = "{\"type\":\"join\",\"guildId\":\"" + EscapeJson(guildId) + "\",\"displayName\":\"" + EscapeJson(displayName) + "\",\"mode\":\"control\"" + (shardBypass ? ",\"shardBypass\":true" : "") + "}";
-            // Each connect takes a new generation. The worker checks it after every blocking step
-            // and exits quietly once a newer connect has started.
+            // Each connect takes a new generation. A socket that connects after a newer connect has
+            // started is disposed instead of being installed.
             int generation = networkConnectGeneration = networkConnectGeneration + 1;
             SetNetworkStatusL("StatusConnectingNetwork", warn);
-            Thread worker = new Thread(delegate() {
-                try {
-                    string wsUrl;
-                    string websocketKey;
-                    CrashLog.Info("ConnectNetworkSocket worker start guild=" + guildId);
-                    // At most two attempts. If phase 0 is not accepted, a manual re-route is tried
-                    // and phase 1 runs again. If phase 1 is also rejected, the connect fails.
-                    for (int phase = 0; phase < 2; phase++) {
-                        wsUrl = SwitchAudioWebSocketBase(backendUrl) + "/api/v1/network/events";
-                        CrashLog.Info("ConnectNetworkSocket resolving " + wsUrl + " phase=" + phase);
-                        // DNS is resolved every phase, because phase 1 may run after a re-route.
-                        IPAddress[] addresses = Dns.GetHostAddresses(new Uri(wsUrl).Host);
-                        lock (networkSocketLock) { if (generation != networkConnectGeneration) return; }
-                        CrashLog.Info("ConnectNetworkSocket connecting guild=" + guildId + " phase=" + phase);
-                        // The address family that connects is recorded and locked, so later
-                        // connects prefer that same family.
-                        websocketKey = ConnectSwitchPreferredSocket(wsUrl, addresses, sessionToken, lockedNetworkSocketFamily, delegate(AddressFamily family) {
-                            lock (networkSocketLock) { networkSocketFamily = family; lockedNetworkSocketFamily = family; }
-                        });
-                        lock (networkSocketLock) { if (generation != networkConnectGeneration) return; networkSocket.NoDelay = true; }
-                        CrashLog.Info("ConnectNetworkSocket sending join guild=" + guildId + " phase=" + phase);
-                        if (!SendFrame(joinJson)) throw new IOException("Could not send control room join.");
-                        CrashLog.Info("ConnectNetworkSocket join sent guild=" + guildId + " phase=" + phase);
-                        bool joinAccepted = NegotiateNetworkJoinAccepted(displayName);
-                        if (generation != networkConnectGeneration) return;
-                        if (joinAccepted) break;
-                        lock (networkSocketLock) {
-                            if (generation != networkConnectGeneration) return;
-                            CloseSocketLocked();
-                            // The rejected socket is closed and transport state reset before the
-                            // retry, so phase 1 starts from a clean socket.
-                            ResetNetworkTransportForConnect();
-                        }
-                        if (phase > 0) throw new IOException("شبكة link was not accepted. Open admin / shard controls and check the network status.");
-                        CynoVikApiException rerouteError = null;
-                        string rediscoveredEndpoint = AttemptManualControlReroute(backendUrl, guildId, sessionToken, out rerouteError);
-                        if (string.IsNullOrEmpty(rediscoveredEndpoint)) throw new IOException("شبكة link was not accepted and manual shard re-route failed. " + (rerouteError == null ? "" : rerouteError.Message));
-                    }
-                    lock (networkSocketLock) { if (generation == networkConnectGeneration) WriteCompactStreamSettingsLocked(); }
-                    UiInvoke(delegate() {
-                        currentUdpVoiceEndpoint = NormalizeUdpVoiceEndpoint(currentView);
-                        SetNetworkStatus("شبكة link accepted.", accent);
-                        CrashLog.Info("ConnectNetworkSocket accepted guild=" + guildId);
-                    });
-                    ClearBackendReconnectState(true);
-                    ClearShardRouteRetryState("control route verified");
-                    if (Environment.Is64BitOperatingSystem) StartBackgroundUdpProbe();
-                    // ReadNetworkFrames blocks for the life of the connection; join-retry state is
-                    // cleared with a reason that says how the read ended.
-                    if (!ReadNetworkFrames()) { ClearControlJoinRetryState("stale control exit"); }
-                    else ClearControlJoinRetryState("control read ended");
-                } catch (Exception error) {
-                    CrashLog.Info("ConnectNetworkSocket error: " + error.Message);
-                    CrashLog.Write(error);
-                    if (generation != networkConnectGeneration) return;
-                    // On a manual connect, this error type leads to a join retry before the socket
-                    // is closed or any status is shown.
-                    if (!automaticReconnect && IsDeletedControlReconnectError(error)) {
-                        ScheduleControlJoinRetry("manual cached endpoint", currentGuildId, error);
-                        return;
-                    }
-                    // The socket is closed only if it still belongs to this generation, so a newer
-                    // connection's socket is left alone.
-                    lock (networkSocketLock) { if (generation == networkConnectGeneration) CloseSocketLocked(); }
-                    string message = AdminFriendlyNetworkError(error);
-                    bool clearShard = LooksLikeShardRouteFailure(message);
-                    UiInvoke(delegate() {
-                        if (generation != networkConnectGeneration) return;
-                        SetNetworkStatus(message, danger);
-                    });
-                    // Automatic reconnects go back to backend reconnect backoff. Manual connects
-                    // use the join-retry path, labelled by whether the message looks like a
-                    // shard-route failure.
-                    if (automaticReconnect) { ClearControlJoinRetryState("automatic reconnect error"); ScheduleBackendReconnect(message); }
-                    else ScheduleControlJoinRetry(clearShard ? "cached shard route error" : "manual connect error", guildId, error);
-                }
-            }) { IsBackground = true, Name = "CynoVik WPF Control Connect" };
-            worker.Start();
+            // The control socket is a StarWebSocket: ConnectControlSocket connects it on a worker,
+            // and its server messages and close go to OnSocketText and OnSocketClosed.
+            ConnectControlSocket(generation, guildId, backendUrl, sessionToken, joinJson, shardBypass, manualShardBootstrap, activeEndpoint);
         }
 #endregion
     }

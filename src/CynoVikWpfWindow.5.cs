@@ -418,9 +418,9 @@ namespace CynoVik.Client
                     SetNetworkStatus(L("BackendUnavailable") + " " + GuildAccessDeniedMessage(reason), danger);
                     return;
                 }
+                if (HandleMisroutedControlPlaneCloseIfNeeded(reason)) return;
                 // A normal drop marks UDP voice as not ready before reconnecting, so audio is not
                 // sent on a stale link.
-                HandleMisroutedControlPlaneCloseIfNeeded(reason);
                 SetUdpVoiceReady(false);
                 ScheduleBackendReconnect(reason);
             });

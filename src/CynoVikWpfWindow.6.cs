@@ -326,6 +326,8 @@ namespace CynoVik.Client
 
         private void LeaveNetwork()
         {
+            // A control connect still in flight sees the new generation and drops its socket.
+            networkConnectGeneration++;
             ClearBackendReconnectState(true);
             LeaveOrgLink("primary leave");
             // The flags go up before StopAudio and the socket dispose, for the same reason as in

@@ -82,8 +82,6 @@ namespace CynoVik.Client
         private List<OrgLinkInfo> availableOrgLinks = new List<OrgLinkInfo>();
         private StarWebSocket socket, voiceSocket, orgLinkSocket, orgLinkVoiceSocket;
         private UdpVoiceTransport udpVoiceTransport, orgLinkUdpVoiceTransport;
-        private System.Net.Sockets.TcpClient networkSocket;
-        private System.Net.Sockets.AddressFamily networkSocketFamily, lockedNetworkSocketFamily;
         private WaveInCapture capture, micMonitorCapture;
         private WaveOutPlayer output, micMonitorOutput;
         private ReceiveAudioMixer receiveMixer;
@@ -117,7 +115,6 @@ namespace CynoVik.Client
         private readonly object micMonitorLock = new object();
         private readonly object receiveCueLock = new object();
         private readonly object receiveOverlayAudioTouchLock = new object();
-        private readonly object networkSocketLock = new object();
 
         private int accountLoadGeneration, guildLoadGeneration, themeLoadGeneration, orgLinkConnectGeneration, networkConnectGeneration;
         private int enterServerGeneration, adminNetActionGeneration, audioGeneration;

@@ -1,37 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Net.Sockets;
+using System.Threading;
 using System.Windows;
-using System.Windows.Controls;
 
 namespace CynoVik.Client
 {
-    // Network, radio console, push-to-talk and voice (issue 8). Members the window's start,
-    // timers or LeaveNetwork reach do nothing while the area has nothing to act on; the rest
-    // throw until the area is written.
+    // The network: voice transports and audio start, close-reason rules, shard routing, resync
+    // and recovery probes. The control connect itself is ConnectNetworkSocket/ConnectControlSocket.
     internal sealed partial class CynoVikWpfWindow : Window
     {
-        private FrameworkElement BuildRadioContent()
-        {
-            return new Grid();
-        }
-
-        /// <summary>
-        /// Restarts the short render timer, so several changes within 50 ms render once.
-        /// </summary>
-        private void RenderChannels()
-        {
-            if (channelRenderTimer == null) { RenderChannelsNow(); return; }
-            channelRenderTimer.Stop();
-            channelRenderTimer.Start();
-        }
-
-        private void RenderChannelsNow()
-        {
-            // The radio console has no channel cards yet (issue 8).
-        }
-
         private void ConnectStarSocket(StarWebSocket socket, string endpoint, string sessionToken)
         {
             socket.Connect(endpoint, sessionToken);
@@ -52,81 +29,376 @@ namespace CynoVik.Client
             return (value ?? "").IndexOf(part ?? "", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
-        private void CancelPendingPttRelease(string reason)
+        /// <summary>
+        /// Starts voice for the joined guild: nothing while the control socket is down or a start
+        /// runs, and a partial set (a transport without devices, say) is torn down and started
+        /// again. The endpoint and guild of the attempt are kept for the voice close handler.
+        /// </summary>
+        private void EnsureAudioReady()
         {
-            if (pttReleaseDelayTimer != null) pttReleaseDelayTimer.Stop();
-            if (pendingReleaseNetId > 0) CrashLog.Info("PTT release delay canceled. Net=" + pendingReleaseNetId + " Reason=" + reason);
-            pendingReleaseNetId = -1;
-            pendingReleaseGuildId = "";
+            if (closing || socket == null || !socket.IsOpen || currentView == null) return;
+            int inputDevice = SelectedInputDevice();
+            int outputDevice = SelectedOutputDevice();
+            string guildId = currentGuildId;
+            string displayName = ClientConfig.CleanDisplayName(config.DisplayName, "Operator");
+            bool partial;
+            int generation;
+            lock (audioLifecycleLock)
+            {
+                if (audioStarting || (output != null && capture != null)) return;
+                partial = output != null || capture != null || receiveMixer != null || voiceSocket != null || udpVoiceTransport != null;
+            }
+            if (partial) StopAudio(true, false);
+            lock (audioLifecycleLock)
+            {
+                audioStarting = true;
+                generation = ++audioGeneration;
+            }
+            activeVoiceAttemptEndpoint = ActiveVoiceEndpoint();
+            activeVoiceAttemptGuildId = guildId;
+            intentionalVoiceSocketClose = false;
+            CrashLog.Info("EnsureAudioReady. Generation=" + generation + " Input=" + inputDevice + " Output=" + outputDevice + " VoiceEndpoint=" + activeVoiceAttemptEndpoint + " Udp=" + ShouldUseUdpVoiceTransport());
+            SetNetworkStatusL("StatusStartingAudioDevices", warn);
+            QueueAudioWorker(generation, guildId, displayName, inputDevice, outputDevice);
         }
 
+        /// <summary>
+        /// Runs on a pool thread: UDP voice when the view offers it (WebSocket voice when that
+        /// fails), then the player, the mixer and the microphone. A microphone that cannot open
+        /// leaves receive-only mode. Everything is installed on the UI thread only if no stop or
+        /// newer start came meanwhile; otherwise it is disposed here.
+        /// </summary>
+        private void StartAudioWorker(int generation, string guildId, string displayName, int inputDevice, int outputDevice)
+        {
+            StarWebSocket createdVoice = null;
+            UdpVoiceTransport createdUdp = null;
+            WaveOutPlayer createdOutput = null;
+            ReceiveAudioMixer createdMixer = null;
+            WaveInCapture createdCapture = null;
+            try
+            {
+                if (!IsAudioGenerationCurrent(generation)) return;
+                if (ShouldUseUdpVoiceTransport())
+                {
+                    try { createdUdp = ConnectUdpVoiceTransport(guildId, displayName); }
+                    catch (Exception udpEx)
+                    {
+                        Interlocked.Exchange(ref lastUdpVoiceFailureTicks, DateTime.UtcNow.Ticks);
+                        CrashLog.Info("UDP voice failed; falling back to WebSocket voice. Guild=" + guildId + " Reason=" + udpEx.Message);
+                    }
+                }
+                if (createdUdp == null) createdVoice = ConnectVoiceSocket(activeVoiceAttemptEndpoint, guildId, displayName);
+                if (!IsAudioGenerationCurrent(generation)) return;
+                createdOutput = new WaveOutPlayer();
+                createdOutput.Start(outputDevice);
+                createdMixer = new ReceiveAudioMixer(createdOutput);
+                createdMixer.Start();
+                createdCapture = new WaveInCapture();
+                createdCapture.DataAvailable += OnAudioCaptured;
+                try { createdCapture.Start(inputDevice); }
+                catch (Exception captureEx) { CrashLog.Info("No microphone input; receive-only. Error=" + captureEx.Message); }
+                bool receiveOnly = !createdCapture.IsInputAvailable;
+                bool installed = false;
+                UiInvoke(delegate
+                {
+                    if (!IsAudioGenerationCurrent(generation)) return;
+                    ResetAudioLiveness();
+                    voiceSocket = createdVoice;
+                    udpVoiceTransport = createdUdp;
+                    output = createdOutput;
+                    receiveMixer = createdMixer;
+                    capture = createdCapture;
+                    lock (audioCodecLock) opusEncoder = new OpusAudioEncoder();
+                    lock (audioLifecycleLock) audioStarting = false;
+                    SetUdpVoiceReady(createdUdp != null);
+                    UpdatePriorityAudioState();
+                    UpdateStaticAudioState();
+                    SetNetworkStatusL(receiveOnly ? "StatusWasapiReceiveOnly" : "StatusWasapiReady", receiveOnly ? warn : accent);
+                    installed = true;
+                });
+                if (!installed) return;
+                CrashLog.Info("Audio start worker ready. Generation=" + generation + " Transport=" + (createdUdp != null ? "udp" : "websocket") + " Capture={" + createdCapture.Diagnostics + "} Output={" + createdOutput.Diagnostics + "}");
+                createdVoice = null;
+                createdUdp = null;
+                createdOutput = null;
+                createdMixer = null;
+                createdCapture = null;
+            }
+            catch (Exception ex)
+            {
+                CrashLog.Write(ex);
+                lock (audioLifecycleLock) { if (generation == audioGeneration) audioStarting = false; }
+                PostToUi(delegate
+                {
+                    if (generation != audioGeneration) return;
+                    StopAudio(true, false);
+                    SetNetworkStatus("Audio failed: " + ex.Message, danger);
+                });
+            }
+            finally
+            {
+                DisposeAudioObjectsAsync(createdMixer, createdCapture, createdOutput, createdVoice, createdUdp);
+            }
+        }
+
+        /// <summary>
+        /// The voice WebSocket joins the guild in voice mode after the Opus codec handshake; the
+        /// server relays the nets this user is assigned to.
+        /// </summary>
+        private StarWebSocket ConnectVoiceSocket(string endpoint, string guildId, string displayName)
+        {
+            StarWebSocket created = new StarWebSocket();
+            created.TextReceived += OnVoiceSocketText;
+            created.BinaryReceived += OnSocketBinary;
+            created.Closed += delegate(string reason) { OnVoiceSocketClosed(created, reason); };
+            try
+            {
+                ConnectStarSocket(created, endpoint, config.SessionToken);
+                created.SendTextBlocking(OpusAudioPacket.HandshakeJson());
+                created.SendTextBlocking("{\"type\":\"join\",\"guildId\":\"" + EscapeJson(guildId) + "\",\"displayName\":\"" + EscapeJson(displayName) + "\",\"mode\":\"voice\"}");
+                return created;
+            }
+            catch
+            {
+                created.Dispose();
+                throw;
+            }
+        }
+
+        private UdpVoiceTransport ConnectUdpVoiceTransport(string guildId, string displayName)
+        {
+            UdpVoiceTransport created = new UdpVoiceTransport();
+            created.BinaryReceived += delegate(byte[] packet) { OnSocketBinaryForGuild(guildId, packet, null); };
+            created.Closed += delegate(string reason) { OnUdpVoiceTransportClosed(created, reason); };
+            try
+            {
+                created.Connect(ActiveUdpVoiceEndpoint(), config.SessionToken, guildId, currentUserId, displayName, AssignedNetIdsForUdpJoin(), false);
+                return created;
+            }
+            catch
+            {
+                created.Dispose();
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Drops the voice transports and devices but keeps the radio state (active net, held
+        /// inputs), so voice can be joined again on another route.
+        /// </summary>
+        private void StopVoiceSession()
+        {
+            StopAudio(true, false);
+        }
+
+        /// <summary>
+        /// A UDP link marked not ready is closed at once, so no audio goes out on a stale route.
+        /// </summary>
+        private void SetUdpVoiceReady(bool ready)
+        {
+            udpVoiceReady = ready;
+            if (ready) return;
+            UdpVoiceTransport stale = udpVoiceTransport;
+            udpVoiceTransport = null;
+            DisposeUdpVoiceTransportAsync(stale);
+        }
+
+        /// <summary>
+        /// Joins voice again on the current route; the voice join covers every net assigned to
+        /// this user.
+        /// </summary>
+        private void PostSignalingJoinAllAssignedNets(string reason)
+        {
+            CrashLog.Info("Voice join for all assigned nets. Guild=" + currentGuildId + " Nets=" + string.Join(",", AssignedNetIdsForUdpJoin()) + " Reason=" + reason);
+            EnsureAudioReady();
+        }
+
+        private static bool IsDuplicateSessionCloseReason(string reason)
+        {
+            return ContainsIgnoreCase(reason, "duplicate session") || ContainsIgnoreCase(reason, "session replaced") || ContainsIgnoreCase(reason, "another session");
+        }
+
+        private static bool IsPermanentBackendRejection(string reason)
+        {
+            return ContainsIgnoreCase(reason, "not a member") || ContainsIgnoreCase(reason, "unknown guild") || ContainsIgnoreCase(reason, "access denied") || ContainsIgnoreCase(reason, "forbidden");
+        }
+
+        private static bool LooksLikeShardJoinHandshakeFailure(string reason)
+        {
+            return ContainsIgnoreCase(reason, "handshake") || ContainsIgnoreCase(reason, "join");
+        }
+
+        private static string GuildAccessDeniedMessage(string reason)
+        {
+            return "This network refused the join: " + reason + " Choose another Discord server or ask its admins for access.";
+        }
+
+        /// <summary>
+        /// The server closed this socket because the same account joined again elsewhere. The
+        /// client reconnects after the usual backoff, so two clients do not keep displacing each
+        /// other in a tight loop.
+        /// </summary>
+        private void ScheduleReconnectAfterDuplicateSession(string reason)
+        {
+            CrashLog.Info("Control socket closed for a duplicate session. Reason=" + reason);
+            SetUdpVoiceReady(false);
+            StopAudio(true, true);
+            ScheduleBackendReconnect("duplicate session: " + reason);
+            if (backendReconnectScheduled) SetNetworkStatus("This account joined from another session. Reconnecting in about " + FormatReconnectDelay((int)backendReconnectTimer.Interval.TotalMilliseconds) + "...", warn);
+        }
+
+        /// <summary>
+        /// A dedicated-shard handoff, a close of a control socket on a dedicated shard, or one
+        /// whose join was never accepted is a routing matter: the route is re-resolved at once
+        /// (ControlSocketClosedContext) instead of waiting out the backend backoff. Returns
+        /// whether it handled the close.
+        /// </summary>
+        private bool HandleMisroutedControlPlaneCloseIfNeeded(string reason)
+        {
+            bool dedicated = controlSocketEndpoint.Length > 0 && !SameEndpoint(controlSocketEndpoint, config.BackendUrl);
+            if (controlJoinAccepted && !dedicated && !ContainsIgnoreCase(reason, "dedicated-shard-handoff")) return false;
+            new ControlSocketClosedContext { window = this, closedSocket = socket, reason = reason ?? "" }.HandleClosed();
+            return true;
+        }
+
+        /// <summary>
+        /// The voice link to a shard failed: the control socket goes too, and the whole link is
+        /// rebuilt. A dedicated shard is retried twice in its 20 s window before the client falls
+        /// back to the shared route; the central backend goes through the reconnect backoff.
+        /// </summary>
+        private void CloseControlSocketForShardFailure(string reason)
+        {
+            string guildId = currentGuildId;
+            string endpoint = ActiveVoiceEndpoint();
+            CrashLog.Info("Closing control socket for shard failure. Guild=" + guildId + " Endpoint=" + endpoint + " Reason=" + reason);
+            intentionalSocketClose = true;
+            StopAudio(true, true);
+            StarWebSocket old = socket;
+            socket = null;
+            controlSocketEndpoint = "";
+            controlJoinAccepted = false;
+            if (old != null) DisposeSocketAsync(old, "Shard Failure Control Socket Cleanup");
+            if (SameEndpoint(endpoint, config.BackendUrl))
+            {
+                ScheduleBackendReconnect(reason);
+                return;
+            }
+            int attempt = RecordShardRetryAttempt(guildId, endpoint);
+            if (attempt > 2)
+            {
+                FallbackToSharedRouteAfterShardFailure(guildId, endpoint, reason);
+                return;
+            }
+            SetNetworkStatus("Dedicated shard link failed. Retrying...", warn);
+            ScheduleShardRouteRetry(guildId, endpoint, attempt, reason);
+        }
+
+        /// <summary>
+        /// While the shard bypass holds the client on the shared route, at most every 30 s the
+        /// central view is read again and its dedicated shard is health-probed.
+        /// </summary>
         private void QueueShardRecoveryProbe(string reason)
         {
             if (closing || socket == null || !socket.IsOpen) return;
-            throw new NotImplementedException("shard recovery probe (issue 8)");
+            if (!CurrentShardBypassActive() || !SameEndpoint(controlSocketEndpoint, config.BackendUrl)) return;
+            long now = DateTime.UtcNow.Ticks;
+            int sinceLast = AgeMs(Interlocked.Read(ref lastShardRecoveryProbeTicks), now);
+            if (sinceLast >= 0 && sinceLast < 30000) return;
+            if (Interlocked.CompareExchange(ref shardRecoveryProbeActive, 1, 0) != 0) return;
+            Interlocked.Exchange(ref lastShardRecoveryProbeTicks, now);
+            string guildId = currentGuildId;
+            string centralUrl = config.BackendUrl;
+            string sessionToken = config.SessionToken;
+            string failedEndpoint = shardBypassEndpoint;
+            GuildView previous = currentView;
+            new Thread(delegate() { RunShardRecoveryProbe(guildId, centralUrl, sessionToken, previous, failedEndpoint, reason); }) { IsBackground = true, Name = "CynoVik WPF Shard Recovery Probe" }.Start();
         }
 
+        /// <summary>
+        /// Two health checks ShardRecoveryStableProbeDelayMs apart: a shard counts as recovered
+        /// only when both answer.
+        /// </summary>
+        private bool ProbeShardHealthStable(string endpoint, out string reason)
+        {
+            for (int probe = 0; probe < 2; probe++)
+            {
+                if (probe > 0) Thread.Sleep(ShardRecoveryStableProbeDelayMs);
+                try { new CynoVikApi(endpoint, null).Health(); }
+                catch (Exception ex)
+                {
+                    reason = ex.Message;
+                    return false;
+                }
+            }
+            reason = "healthy";
+            return true;
+        }
+
+        /// <summary>
+        /// A resynced view that names a dedicated shard while the control socket sits on the
+        /// central backend: under the bypass the recovery probe decides, otherwise the client
+        /// moves to the shard.
+        /// </summary>
+        private void ReconnectToRecoveredShardIfNeeded(GuildView view, string reason)
+        {
+            string endpoint = NormalizeVoiceEndpoint(view);
+            if (endpoint.Length == 0 || SameEndpoint(endpoint, config.BackendUrl)) return;
+            if (socket == null || !socket.IsOpen || !SameEndpoint(controlSocketEndpoint, config.BackendUrl)) return;
+            if (CurrentShardBypassActive())
+            {
+                QueueShardRecoveryProbe(reason);
+                return;
+            }
+            CrashLog.Info("Dedicated shard route found. Endpoint=" + endpoint + " Reason=" + reason);
+            SetNetworkStatus("Dedicated shard is available. Re-routing connection...", warn);
+            ConnectNetworkSocket(true);
+        }
+
+        /// <summary>
+        /// Every two minutes, and on request, the guild's view is read again over HTTP, one
+        /// resync at a time.
+        /// </summary>
         private void QueueServerResync(string reason)
         {
-            if (closing || currentView == null || networkPanel.Visibility != Visibility.Visible) return;
-            throw new NotImplementedException("server resync (issue 8)");
+            if (closing || currentView == null || networkPanel.Visibility != Visibility.Visible || string.IsNullOrEmpty(currentGuildId)) return;
+            if (Interlocked.Exchange(ref serverResyncActive, 1) == 1) return;
+            string guildId = currentGuildId;
+            string backendUrl = config.BackendUrl;
+            string sessionToken = config.SessionToken;
+            GuildView previous = currentView;
+            new Thread(delegate() { RunServerResync(guildId, backendUrl, sessionToken, previous, reason); }) { IsBackground = true, Name = "CynoVik WPF Server Resync" }.Start();
         }
 
-        private void InputHookWatchdogTick()
+        /// <summary>
+        /// This loads the guild's net list from the server but keeps the locally known assignment
+        /// flags, permissions and members for each net id that already existed: the HTTP view
+        /// does not carry them the way the socket's views do. With a null previous view, the
+        /// server's view is returned unchanged.
+        /// </summary>
+        private GuildView LoadGuildViewPreservingAssignments(string guildId, GuildView previous, CynoVikApi viewApi)
         {
-            if (keyboardHook == null && mouseHook == null) return;
-            throw new NotImplementedException("input hooks (issue 8)");
+            GuildView view = viewApi.GetGuildView(guildId);
+            if (previous == null) return view;
+            Dictionary<int, NetInfo> previousNets = new Dictionary<int, NetInfo>();
+            foreach (NetInfo source in previous.Nets)
+            {
+                if (source != null && source.Id > 0 && !previousNets.ContainsKey(source.Id)) previousNets[source.Id] = source;
+            }
+            foreach (NetInfo target in view.Nets)
+            {
+                NetInfo source;
+                if (target == null || !previousNets.TryGetValue(target.Id, out source)) continue;
+                target.Assigned = source.Assigned;
+                target.CanTransmit = source.CanTransmit;
+                target.CanReceive = source.CanReceive;
+                target.Members = source.Members;
+            }
+            return view;
         }
 
-        private void InputStatePollTick()
+        private void ApplyCurrentView(GuildView view)
         {
-            if (activeInputs.Count == 0 && polledActiveInputs.Count == 0) return;
-            throw new NotImplementedException("input polling (issue 8)");
+            ApplyNetworkViewFromServer(view, "config");
         }
-
-        private void CompletePendingPttRelease() { throw new NotImplementedException("push-to-talk (issue 8)"); }
-        private void SwitchActiveTransmitNet(NetInfo net, string reason) { throw new NotImplementedException("push-to-talk (issue 8)"); }
-        private void SwitchActiveTransmitNetImmediate(NetInfo net, string reason) { throw new NotImplementedException("push-to-talk (issue 8)"); }
-        private string NormalizeInputToken(string token) { throw new NotImplementedException("push-to-talk (issue 8)"); }
-        private bool IsBindingConfirmInput(string token) { throw new NotImplementedException("push-to-talk (issue 8)"); }
-        private string HumanCombo(IEnumerable<string> inputs) { throw new NotImplementedException("push-to-talk (issue 8)"); }
-        private void AddActiveInput(string token) { throw new NotImplementedException("push-to-talk (issue 8)"); }
-        private void RemoveActiveInput(string token) { throw new NotImplementedException("push-to-talk (issue 8)"); }
-        private NetInfo FindNetForActiveInputs() { throw new NotImplementedException("push-to-talk (issue 8)"); }
-        private NetInfo FindNetById(int netId) { throw new NotImplementedException("radio (issue 8)"); }
-        private NetInfo FindNetByIdForGuild(string guildId, int netId) { throw new NotImplementedException("radio (issue 8)"); }
-        private string FindMemberName(NetInfo net, string senderId) { throw new NotImplementedException("radio (issue 8)"); }
-
-        private void EnsureAudioReady() { throw new NotImplementedException("voice (issue 8)"); }
-        private void StartAudioWorker(int generation, string guildId, string displayName, int inputDevice, int outputDevice) { throw new NotImplementedException("voice (issue 8)"); }
-        private void StopVoiceSession() { throw new NotImplementedException("voice (issue 8)"); }
-        private void SetUdpVoiceReady(bool ready) { throw new NotImplementedException("voice (issue 8)"); }
-        private void PostSignalingJoinAllAssignedNets(string reason) { throw new NotImplementedException("voice (issue 8)"); }
-
-        private static string SwitchAudioWebSocketBase(string backendUrl) { throw new NotImplementedException("control connection (issue 8)"); }
-        private string ConnectSwitchPreferredSocket(string wsUrl, IPAddress[] addresses, string sessionToken, AddressFamily preferredFamily, Action<AddressFamily> onConnected) { throw new NotImplementedException("control connection (issue 8)"); }
-        private bool SendFrame(string text) { throw new NotImplementedException("control connection (issue 8)"); }
-        private bool NegotiateNetworkJoinAccepted(string displayName) { throw new NotImplementedException("control connection (issue 8)"); }
-        private bool ReadNetworkFrames() { throw new NotImplementedException("control connection (issue 8)"); }
-        private void CloseSocketLocked() { throw new NotImplementedException("control connection (issue 8)"); }
-        private void WriteCompactStreamSettingsLocked() { throw new NotImplementedException("control connection (issue 8)"); }
-        private void StartBackgroundUdpProbe() { throw new NotImplementedException("control connection (issue 8)"); }
-        private string AttemptManualControlReroute(string backendUrl, string guildId, string sessionToken, out CynoVikApiException rerouteError) { throw new NotImplementedException("control connection (issue 8)"); }
-        private void ClearShardRouteRetryState(string reason) { throw new NotImplementedException("shard routing (issue 8)"); }
-        private bool IsDeletedControlReconnectError(Exception error) { throw new NotImplementedException("shard routing (issue 8)"); }
-        private void ScheduleControlJoinRetry(string reason, string guildId, Exception error) { throw new NotImplementedException("shard routing (issue 8)"); }
-        private string AdminFriendlyNetworkError(Exception error) { throw new NotImplementedException("shard routing (issue 8)"); }
-        private bool LooksLikeShardRouteFailure(string message) { throw new NotImplementedException("shard routing (issue 8)"); }
-        private bool LooksLikeShardJoinHandshakeFailure(string reason) { throw new NotImplementedException("shard routing (issue 8)"); }
-        private bool IsDuplicateSessionCloseReason(string reason) { throw new NotImplementedException("shard routing (issue 8)"); }
-        private void ScheduleReconnectAfterDuplicateSession(string reason) { throw new NotImplementedException("shard routing (issue 8)"); }
-        private bool IsPermanentBackendRejection(string reason) { throw new NotImplementedException("shard routing (issue 8)"); }
-        private string GuildAccessDeniedMessage(string reason) { throw new NotImplementedException("shard routing (issue 8)"); }
-        private void HandleMisroutedControlPlaneCloseIfNeeded(string reason) { throw new NotImplementedException("shard routing (issue 8)"); }
-        private void CloseControlSocketForShardFailure(string reason) { throw new NotImplementedException("shard routing (issue 8)"); }
-        private bool ProbeShardHealthStable(string endpoint, out string reason) { throw new NotImplementedException("shard routing (issue 8)"); }
-        private void ReconnectToRecoveredShardIfNeeded(GuildView view, string reason) { throw new NotImplementedException("shard routing (issue 8)"); }
-        private GuildView LoadGuildViewPreservingAssignments(string guildId, GuildView previous, CynoVikApi viewApi) { throw new NotImplementedException("server resync (issue 8)"); }
-        private void ApplyCurrentView(GuildView view) { throw new NotImplementedException("server resync (issue 8)"); }
     }
 }

@@ -132,6 +132,8 @@ namespace CynoVik.Client
             directInput.InputPressed += OnInputPressed;
             directInput.InputReleased += OnInputReleased;
             directInput.Start();
+            // The keyboard and mouse hooks go in now; the watchdog timer reinstalls a lost one.
+            InputHookWatchdogTick();
             CrashLog.Info("WPF UI initialized. Bounds=" + Left + "," + Top + " " + Width + "x" + Height);
         }
 
