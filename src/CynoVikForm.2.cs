@@ -20,7 +20,7 @@ namespace CynoVik.Client
     {
         private void EnterSelectedServer()
         {
-            GuildInfo selected = guildCombo.SelectedItem as GuildInfo;
+            GuildInfo selected = guildList.SelectedItem as GuildInfo;
             if (selected == null)
             {
                 SetServerStatus("Select a Discord server first.", warn);
@@ -36,53 +36,56 @@ namespace CynoVik.Client
             if (enterServerButton != null) enterServerButton.Enabled = false;
             if (refreshGuildsButton != null) refreshGuildsButton.Enabled = false;
             SetServerStatus("Loading " + guildName + "...", warn);
+            // Any existing network and audio are torn down before the new view is fetched.
+            // Through the generation bump in LeaveNetwork, this also makes any in-flight control
+            // connect see itself as stale.
+            LeaveNetwork();
 
             // Fetching blocks on the network, so it runs on a background thread. Everything that
-            // touches controls is marshalled back through UiInvoke.
+            // touches controls is marshalled back through PostToUi.
             Thread worker = new Thread(delegate()
             {
                 try
                 {
                     if (string.IsNullOrEmpty(guildId)) throw new InvalidOperationException("Choose a Discord server first.");
-                    ClientConfig.ValidateBackendUrl(backendUrl);
+                    NormalizeBackendUrl(backendUrl, true);
                     CrashLog.Info("Entering Discord operation: " + guildId);
-                    // Any existing network and audio are torn down before the new map is fetched.
-                    // Through the generation bump in LeaveNetwork, this also makes any in-flight
-                    // control connect see itself as stale.
-                    LeaveNetwork();
-                    MapView loadedMap = FetchMap(backendUrl, sessionToken, guildId);
-                    UiInvoke(delegate()
+                    GuildView loadedView = new CynoVikApi(backendUrl, sessionToken).GetGuildView(guildId);
+                    PostToUi(delegate()
                     {
                         if (IsDisposed || Disposing || closing) return;
                         // A newer call has incremented the counter, so this result belongs to a
-                        // superseded load and is dropped instead of overwriting the newer map.
+                        // superseded load and is dropped instead of overwriting the newer view.
                         if (generation != enterServerGeneration) return;
-                        GuildInfo currentSelection = guildCombo.SelectedItem as GuildInfo;
-                        // The user may have picked another server while the fetch ran. The map is
-                        // applied only if the combo still shows the guild that was fetched; ids
+                        GuildInfo currentSelection = guildList.SelectedItem as GuildInfo;
+                        // The user may have picked another server while the fetch ran. The view is
+                        // applied only if the list still shows the guild that was fetched; ids
                         // compare case-insensitively.
                         if (currentSelection == null || !string.Equals(currentSelection.Id, guildId, StringComparison.OrdinalIgnoreCase)) return;
-                        ApplyMapView(loadedMap, "Viewing Discord-linked map. Universe/Place " + loadedMap.Universe + " / " + loadedMap.Place + ".", "Just You Viewing Map. Please connect to Discord to use CynoVik.");
+                        currentGuildId = guildId;
+                        ApplyCurrentView(loadedView);
+                        ShowNetwork();
+                        ConnectNetworkSocket();
                         SetServerStatus("Loaded " + guildName + ".", accent);
                     });
                 }
                 catch (Exception ex)
                 {
                     CrashLog.Write(ex);
-                    UiInvoke(delegate()
+                    PostToUi(delegate()
                     {
                         if (IsDisposed || Disposing) return;
                         // The same staleness and selection checks as on success apply, so an error
                         // from an abandoned load never replaces the status of the current one.
                         if (generation != enterServerGeneration) return;
-                        GuildInfo currentSelection = guildCombo.SelectedItem as GuildInfo;
+                        GuildInfo currentSelection = guildList.SelectedItem as GuildInfo;
                         if (currentSelection == null || !string.Equals(currentSelection.Id, guildId, StringComparison.OrdinalIgnoreCase)) return;
-                        SetServerStatus(NetworkErrorMessage(ex, generation), bad);
+                        SetServerStatus(ex.Message, danger);
                     });
                 }
                 finally
                 {
-                    UiInvoke(delegate()
+                    PostToUi(delegate()
                     {
                         // Only the latest attempt re-enables the buttons. An older attempt
                         // finishing late must not unlock them while a newer load is still running.
@@ -130,7 +133,7 @@ namespace CynoVik.Client
                         createdSocket.BinaryReceived += OnSocketBinary;
                         createdSocket.Closed += delegate(string closeMessage)
                         {
-                            ClosedInvoke(delegate()
+                            PostToUi(delegate()
                             {
                                 // CompareExchange with equal values is used here as an atomic read
                                 // of the generation.
@@ -171,18 +174,7 @@ namespace CynoVik.Client
                                     status = "Operator network closed: " + closeMessage;
                                 }
 
-                                SetNetworkStatus(status, bad);
-                                // When a host map is available the client falls back to showing it
-                                // alone; otherwise the map image is cleared.
-                                MapView fallbackMap = currentView == null ? null : currentView.HostMap;
-                                if (fallbackMap != null)
-                                {
-                                    ApplyMapView(fallbackMap, "Viewing host map only. Universe/Place " + fallbackMap.Universe + " / " + fallbackMap.Place + ".", "Network closed. Viewing host map only.");
-                                }
-                                else
-                                {
-                                    mapBox.Image = null;
-                                }
+                                SetNetworkStatus(status, danger);
                             });
                         };
 
@@ -191,7 +183,7 @@ namespace CynoVik.Client
                         // the server sees them in this order before the socket is published.
                         createdSocket.SendTextBlocking(PcmAudioPacket.HandshakeJson());
                         createdSocket.SendTextBlocking(joinJson);
-                        UiInvoke(delegate()
+                        PostToUi(delegate()
                         {
                             // A socket that finished connecting after the form started closing, or
                             // after a newer connect began, is disposed here and never assigned to
@@ -218,9 +210,9 @@ namespace CynoVik.Client
                         if (currentAttempt && createdSocket != null) createdSocket.Dispose();
                         if (currentAttempt)
                         {
-                            UiInvoke(delegate()
+                            PostToUi(delegate()
                             {
-                                if (!IsDisposed && !Disposing) SetNetworkStatus("Network failed: " + ex.Message, bad);
+                                if (!IsDisposed && !Disposing) SetNetworkStatus("Network failed: " + ex.Message, danger);
                             });
                         }
                     }
@@ -323,7 +315,7 @@ namespace CynoVik.Client
                 Panel panel = sender as Panel;
                 if (panel == null) return;
                 Rectangle rect = new Rectangle(0, 0, panel.Width - 1, panel.Height - 1);
-                using (Pen lineEdge = new Pen(Color.FromArgb(95, this.cyan), 1f))
+                using (Pen lineEdge = new Pen(Color.FromArgb(95, accent), 1f))
                 {
                     e.Graphics.DrawRectangle(lineEdge, rect);
                 }
@@ -409,8 +401,8 @@ namespace CynoVik.Client
                 {
                     // Clearing removes only the per-net combo for this guild. The status text
                     // tells the user the net still answers its CynoVik key.
-                    config.ClearKeyComboForNet(currentGuildId, net.Id);
-                    RefreshSelectedDetail();
+                    config.SetKeyComboForNet(currentGuildId, net.Id, "");
+                    RenderChannels();
                     SaveConfigSoon();
                     SetNetworkStatus(net.Name + " uses its CynoVik key only.", warn);
                 };
@@ -472,8 +464,8 @@ namespace CynoVik.Client
             slider.BackColor = card.BackColor;
             slider.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             slider.Tag = net;
-            // Every slider move persists the volume through the debounced SaveConfigSoon. Only the
-            // net currently transmitting gets its output volume changed live.
+            // Every slider move persists the volume through the debounced SaveConfigSoon. Received
+            // audio reads the net's volume from the config for each packet, so the change is live.
             slider.ValueChanged += delegate(object sender, EventArgs e)
             {
                 RadioVolumeSlider clickedSlider = sender as RadioVolumeSlider;
@@ -482,7 +474,6 @@ namespace CynoVik.Client
                 config.SetVolumeForNet(currentGuildId, clickedNet.Id, clickedSlider.Value);
                 volumeLabel.Text = "VOL " + clickedSlider.Value + "%";
                 SaveConfigSoon();
-                if (activeNetId == clickedNet.Id) ApplyActiveOutputVolume(clickedSlider.Value);
             };
             card.Controls.Add(slider);
             return card;
@@ -698,13 +689,7 @@ namespace CynoVik.Client
                         pttLabel.Text = activeNetId < 0 ? "PTT IDLE" : "PTT ACTIVE";
                         pttLabel.ForeColor = activeNetId < 0 ? muted : warn;
                     }
-                    if (currentView != null)
-                    {
-                        StatusSnapshot status = ReadStatus();
-                        ApplyMapView(currentView, "Operation network connected. Verified map refresh is coming next.", "Network is connected as " + status.Username + ". Waiting for map data.");
-                    }
                     SetNetworkStatus("WASAPI audio ready for mic input and overlapping radio playback.", accent);
-                    RefreshVoiceDebugLabel();
                 });
 
                 // The locals are nulled once the objects are owned by the fields, so the finally
@@ -721,7 +706,7 @@ namespace CynoVik.Client
                 // audioStarting is cleared only if this worker is still current. A stale failure
                 // must not clear the flag of a newer start.
                 lock (audioLifecycleLock) { if (generation == audioGeneration) audioStarting = false; }
-                PostToUi(delegate() { StopAudio(); SetNetworkStatus("Audio failed: " + ex.Message, bad); });
+                PostToUi(delegate() { StopAudio(); SetNetworkStatus("Audio failed: " + ex.Message, danger); });
             }
             finally
             {
@@ -823,7 +808,7 @@ namespace CynoVik.Client
                 {
                     // The restart runs on the UI thread because EnsureAudioReady reads controls
                     // and shared audio fields. closing is checked on both sides of the marshal.
-                    if (!closing) UiInvoke(delegate() { if (!closing) EnsureAudioReady(); });
+                    if (!closing) PostToUi(delegate() { if (!closing) EnsureAudioReady(); });
                 }
                 finally
                 {
@@ -1026,7 +1011,7 @@ namespace CynoVik.Client
             createdVoiceSocket.BinaryReceived += OnSocketBinary;
             createdVoiceSocket.Closed += delegate(string message)
             {
-                ClosedInvoke(delegate()
+                PostToUi(delegate()
                 {
                     bool currentVoiceSocket = ReferenceEquals(createdVoiceSocket, voiceSocket);
                     bool intentional = intentionalVoiceSocketClose;

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
-using CynoVik.Client.Audio;
-using CynoVik.Client.Input;
-using CynoVik.Client.Overlay;
 
 namespace CynoVik.Client
 {
@@ -660,7 +657,7 @@ namespace CynoVik.Client
             }
             catch (Exception ex)
             {
-                PostToUi(delegate { SetConnectionState("BAD RESPONSE", warn); SetNetworkStatus("Bad server response.", warn); CrashLog.Write(ex); });
+                PostToUi(delegate { SetNetworkStatus("Bad server response.", warn); CrashLog.Write(ex); });
                 return;
             }
             if (type == "joined" || type == "config")
@@ -672,16 +669,16 @@ namespace CynoVik.Client
                 }
                 catch (Exception ex)
                 {
-                    PostToUi(delegate { CrashLog.Write(ex); SetConnectionState("BAD VIEW", warn); SetNetworkStatus("Bad view: " + ex.Message, warn); });
+                    PostToUi(delegate { CrashLog.Write(ex); SetNetworkStatus("Bad view: " + ex.Message, warn); });
                     return;
                 }
-                PostToUi(delegate { ApplyGuildView(nextView); });
+                // Audio starts once a view says the operation is open.
+                PostToUi(delegate { ApplyCurrentView(nextView); if (currentView.OperationOpen) EnsureAudioReady(); });
             }
             else if (type == "admin.state")
             {
-                // The admin state fetch runs inside PostToUi, and its result is posted again, so
-                // the dialog opens in a later UI message rather than inline with the fetch.
-                PostToUi(delegate { StarConnectApi adminApi = CreateApi(); AdminGuildState state = null; try { state = adminApi.GetAdminState(); } catch { } if (state != null) { AdminGuildState adminState = state; PostToUi(delegate { ShowAdminDialog(adminState); }); } });
+                // The message itself carries the users and channels the admin tab renders.
+                PostToUi(delegate { QueueAdminStateRender(message); });
             }
             else if (type == "ptt.state")
             {
@@ -689,43 +686,28 @@ namespace CynoVik.Client
                 string senderId = JsonUtil.GetString(message, "senderId");
                 string senderName = JsonUtil.GetString(message, "name");
                 bool active = JsonUtil.GetBool(message, "active");
-                PostToUi(delegate { TrackReceiveOverlay(netId, senderId, senderName, active); });
+                PostToUi(delegate { TrackReceiveOverlay(netId, senderId, senderName, active); if (active) MaybePlayReceiveCue(netId, senderId); });
             }
             else if (type == "disconnect")
             {
                 string reason = JsonUtil.GetString(message, "reason");
                 if (reason.Length == 0) reason = "Disconnected from CynoVik.";
-                // A server disconnect tears down the whole session: audio first, then the voice
-                // socket, then the control socket. Each field is nulled before Close so that
-                // callbacks raised by closing see no live socket.
+                // A server disconnect tears down the whole session: ShowLogin leaves the network,
+                // which stops audio and closes the voice socket, then the control socket.
                 PostToUi(delegate {
-                    ClearReceiveOverlayEntries();
-                    StopWaveCapture();
-                    StopRemoteOutput();
-                    WebSocketCore toClose = voiceSocket;
-                    voiceSocket = null;
-                    // PTT is cleared after voiceSocket is nulled, so anything it tries to send
-                    // finds no voice link.
-                    ClearActivePtt(false);
-                    if (toClose != null) try { toClose.Close(); } catch { }
-                    WebSocketCore parent = socket;
-                    socket = null;
-                    if (parent != null) try { parent.Close(); } catch { }
+                    ShowLogin();
                     currentView = null;
-                    currentGuildId = null;
-                    signedIn = false;
-                    CancelOAuthPoll();
-                    RenderGuilds();
+                    currentGuildId = "";
+                    linkId = "";
                     RenderChannels();
-                    ShowPage(authPage);
-                    AuthMessage.Text = reason;
+                    SetLoginStatus(reason, warn);
                 });
             }
             else if (type == "error")
             {
                 string error = JsonUtil.GetString(message, "message");
                 if (error.Length == 0) error = "Voice connection rejected by server.";
-                PostToUi(delegate { SetConnectionState("VOICE ERROR", warn); SetNetworkStatus(error, warn); });
+                PostToUi(delegate { SetNetworkStatus(error, warn); });
             }
         }
 
@@ -742,12 +724,7 @@ namespace CynoVik.Client
                     string reason = type == "error" ? JsonUtil.GetString(message, "message") : JsonUtil.GetString(message, "reason");
                     if (reason.Length == 0) reason = "Voice link closed by server.";
                     PostToUi(delegate {
-                        WebSocketCore toClose = voiceSocket;
-                        voiceSocket = null;
-                        StopWaveCapture();
-                        StopRemoteOutput();
-                        if (toClose != null) try { toClose.Close(); } catch { }
-                        SetConnectionState("VOICE ERROR", warn);
+                        StopAudio(true, false);
                         SetNetworkStatus(reason, warn);
                     });
                 }

@@ -51,33 +51,6 @@ namespace CynoVik.Client {
             if (overlayForm != null) overlayForm.ClearStatus();
         }
 
-        private void OnSocketClosed(StarWebSocket closedSocket, string reason) {
-            PostToUi(delegate() {
-                // Closures from an older socket are ignored. A reconnect that already replaced the
-                // socket is not torn down by the old connection's close event.
-                if (closedSocket != socket) return;
-                socket = null;
-                SetOperationPill("OFFLINE", muted);
-                RefreshAccountPanel();
-                adminNetActionGeneration++;
-                // The admin buttons are re-enabled here because the generation bump above makes
-                // any pending action's callback skip that step.
-                SetAdminNetButtonsEnabled(true);
-                SetNetworkStatus(string.IsNullOrEmpty(reason) ? "CynoVik disconnected." : reason, warn);
-                if (networkPanel != null && networkPanel.Visible) ShowLogin();
-            });
-        }
-
-        private void OnVoiceSocketClosed(StarWebSocket closedSocket, string reason) {
-            PostToUi(delegate() {
-                if (closedSocket != socket) return;
-                activeNetId = 0;
-                SetOperationPill("OFFLINE", muted);
-                SetNetworkStatus(string.IsNullOrEmpty(reason) ? "CynoVik disconnected." : reason, warn);
-                if (networkPanel != null && networkPanel.Visible) RenderChannels();
-            });
-        }
-
         private GuildView ParseGuildView(Dictionary<string, object> viewObj) {
             GuildView view = new GuildView();
             view.GuildId = JsonUtil.GetString(viewObj, "guildId");
@@ -256,7 +229,7 @@ namespace CynoVik.Client {
             GuildView previous = currentView;
             Thread thread = new Thread(delegate() {
                 try {
-                    CynoVikApi viewApi = new CynoVikApi(backendUrl);
+                    CynoVikApi viewApi = new CynoVikApi(backendUrl, sessionToken);
                     viewApi.SessionToken = sessionToken;
                     GuildView view = LoadGuildViewPreservingAssignments(guildId, previous, viewApi);
                     // The guild may have changed while the request ran. The check is repeated on
@@ -327,8 +300,7 @@ namespace CynoVik.Client {
         private void RunAdminNetAction(string workingMessage, string doneMessage, Action<CynoVikApi> action, Action afterSuccess) {
             // Each admin action takes a new generation number. A completion or failure whose
             // generation no longer matches is ignored, so only the newest action re-enables the
-            // buttons and sets the status. OnSocketClosed also bumps the counter, which discards
-            // results still in flight.
+            // buttons and sets the status.
             int generation = ++adminNetActionGeneration;
             // The guild, URL, token and view are captured on the UI thread before the worker
             // starts. The worker then never reads form fields that may change meanwhile. A
@@ -341,7 +313,7 @@ namespace CynoVik.Client {
             SetNetworkStatus(workingMessage, warn);
             Thread thread = new Thread(delegate() {
                 try {
-                    CynoVikApi actionApi = new CynoVikApi(backendUrl);
+                    CynoVikApi actionApi = new CynoVikApi(backendUrl, sessionToken);
                     actionApi.SessionToken = sessionToken;
                     action(actionApi);
                     GuildView view = LoadGuildViewPreservingAssignments(guildId, previous, actionApi);
@@ -725,7 +697,7 @@ namespace CynoVik.Client {
         }
 
         private void ApplyBackend(bool save) {
-            string value = NormalizeBackendUrl("https://voice-relay.example", true);
+            string value = NormalizeBackendUrl(ClientConfig.BuiltInBackendUrl, true);
             config.BackendUrl = value;
             api.BackendUrl = value;
             if (save) config.Save();

@@ -500,6 +500,9 @@ namespace CynoVik.Client
             row.FlowDirection = FlowDirection.LeftToRight;
             row.WrapContents = false;
             row.Margin = new Padding(0, 0, 0, 8);
+            // Mono's flow layout does not stretch a docked child across the stack, so the row
+            // sizes itself to its buttons.
+            row.AutoSize = true;
             return row;
         }
 

@@ -7,8 +7,6 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using NAudio.Wave;
-using CynoVik.Audio;
-using CynoVik.Audio.Wasapi;
 
 namespace CynoVik.Client
 {
@@ -579,14 +577,14 @@ namespace CynoVik.Client
 				try
 				{
 					CynoVikApi worker = new CynoVikApi(backendUrl, sessionToken);
-					Dictionary<string, object> result = worker.StartDiscordLink();
+					Dictionary<string, object> result = worker.CreateDesktopLink();
 					// The result is marshalled back with BeginInvoke because form controls and
 					// config may only be touched on the UI thread. The buttons are re-enabled here
 					// because login completes later through PollDiscordLink.
 					BeginInvoke((MethodInvoker)delegate
 					{
-						linkId = JsonUtil.GetString(result, "link_id");
-						string url = JsonUtil.GetString(result, "authorize_url");
+						linkId = JsonUtil.GetString(result, "id");
+						string url = JsonUtil.GetString(result, "loginUrl");
 						SetLoginStatus("Complete Discord authorization in your browser. Waiting for authentication...", warn);
 						Process.Start(url);
 						if (linkButton != null) linkButton.Enabled = true;
@@ -634,8 +632,8 @@ namespace CynoVik.Client
 				try
 				{
 					CynoVikApi worker = new CynoVikApi(backendUrl, sessionToken);
-					Dictionary<string, object> result = worker.StartDemoSession();
-					Dictionary<string, object> identity = JsonUtil.GetObject(result, "identity");
+					Dictionary<string, object> result = worker.CreateDemoSession();
+					Dictionary<string, object> identity = JsonUtil.GetObject(result, "user");
 
 					// Config, the shared api token and the identity are all replaced together on
 					// the UI thread. lastLoadedToken is set to the new token before the guilds are
@@ -644,7 +642,7 @@ namespace CynoVik.Client
 					{
 						config.BackendUrl = backendUrl;
 						backendUrlBox.Text = backendUrl;
-						config.SessionToken = JsonUtil.GetString(result, "session_token");
+						config.SessionToken = JsonUtil.GetString(result, "token");
 						api.SessionToken = config.SessionToken;
 						// identityFinalized is reset so the new identity is processed again for
 						// the newly stored token.
@@ -653,7 +651,6 @@ namespace CynoVik.Client
 						lastLoadedToken = config.SessionToken;
 						SetLoginStatus("Demonstration account loaded.", accent);
 						config.Save();
-						ApplyDemoAccountAppearance();
 						ShowServerSelect();
 						LoadGuilds();
 					});
@@ -737,7 +734,7 @@ namespace CynoVik.Client
 				try
 				{
 					CynoVikApi worker = new CynoVikApi(backendUrl, sessionToken);
-					Dictionary<string, object> result = worker.LinkStatus(pollLinkId);
+					Dictionary<string, object> result = worker.PollDesktopLink(pollLinkId);
 					string status = JsonUtil.GetString(result, "status");
 					BeginInvoke((MethodInvoker)delegate
 					{
@@ -750,18 +747,18 @@ namespace CynoVik.Client
 						// response for the older pollLinkId is ignored rather than applied to the
 						// wrong attempt.
 						if (activeLink != pollLinkId) return;
-						// Any status other than "ok" or "error" leaves linkId set, so the next
+						// Any status other than "complete" or "error" leaves linkId set, so the next
 						// poll asks again. The buttons stay disabled while the browser
 						// authorization is still pending.
-						if (status == "ok")
+						if (status == "complete")
 						{
 							// linkId is emptied before the session is stored. Later polls then
 							// return at the first check instead of logging in a second time.
 							linkId = "";
-							Dictionary<string, object> identity = JsonUtil.GetObject(result, "identity");
+							Dictionary<string, object> identity = JsonUtil.GetObject(result, "user");
 							config.BackendUrl = backendUrl;
 							backendUrlBox.Text = backendUrl;
-							config.SessionToken = JsonUtil.GetString(result, "session_token");
+							config.SessionToken = JsonUtil.GetString(result, "token");
 							api.SessionToken = config.SessionToken;
 							identityFinalized = false;
 							currentIdentity = identity;
@@ -829,7 +826,7 @@ namespace CynoVik.Client
 				try
 				{
 					CynoVikApi worker = new CynoVikApi(backendUrl, sessionToken);
-					Dictionary<string, object> me = worker.Me();
+					Dictionary<string, object> me = worker.GetMe();
 					BeginInvoke((MethodInvoker)delegate
 					{
 						if (generation != accountLoadGeneration || backendUrl != config.BackendUrl || sessionToken != config.SessionToken) return;
@@ -838,6 +835,7 @@ namespace CynoVik.Client
 						lastLoadedToken = config.SessionToken;
 						config.Save();
 						ShowServerSelect();
+						LoadGuilds();
 					});
 				}
 				catch (Exception exception)
@@ -912,21 +910,14 @@ namespace CynoVik.Client
 				try
 				{
 					CynoVikApi worker = new CynoVikApi(backendUrl, sessionToken);
-					Dictionary<string, object> result = worker.MyGuilds();
-					List<object> rawGuilds = JsonUtil.GetList(result, "guilds");
-					List<Dictionary<string, object>> guilds = new List<Dictionary<string, object>>();
-					// Entries in "guilds" that are not JSON objects are skipped. An empty or
+					// GetGuilds skips entries in "guilds" that are not JSON objects. An empty or
 					// malformed list gives an empty selector rather than an error.
-					foreach (object raw in rawGuilds)
-					{
-						Dictionary<string, object> guild = raw as Dictionary<string, object>;
-						if (guild != null) guilds.Add(guild);
-					}
+					List<GuildInfo> guilds = worker.GetGuilds();
 					BeginInvoke((MethodInvoker)delegate
 					{
 						if (generation != guildLoadGeneration || backendUrl != config.BackendUrl || sessionToken != config.SessionToken) return;
 						guildList.Items.Clear();
-						foreach (Dictionary<string, object> guild in guilds) guildList.Items.Add(new GuildEntry(guild));
+						foreach (GuildInfo guild in guilds) guildList.Items.Add(guild);
 						if (guildList.Items.Count > 0) guildList.SelectedIndex = 0;
 						SetServerStatus("Select an org network.", text);
 					});
