@@ -586,7 +586,17 @@ namespace CynoVik.Client
 						linkId = JsonUtil.GetString(result, "id");
 						string url = JsonUtil.GetString(result, "loginUrl");
 						SetLoginStatus("Complete Discord authorization in your browser. Waiting for authentication...", warn);
-						Process.Start(url);
+						try
+						{
+							Process.Start(url);
+						}
+						catch (Exception exception)
+						{
+							// Mono cannot always hand a URL to a browser, so the address is shown to be
+							// opened by hand; the poll completes the link either way.
+							CrashLog.Write(exception);
+							SetLoginStatus("Open this address in your browser to link Discord: " + url, warn);
+						}
 						if (linkButton != null) linkButton.Enabled = true;
 						if (demoButton != null) demoButton.Enabled = true;
 						if (loginCheckUpdatesButton != null) loginCheckUpdatesButton.Enabled = true;

@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 
+// All tests share the one %APPDATA% below (the client's config file, chirps and logs), so they
+// run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CynoVik.Tests
 {
     // Points the client's %APPDATA% and local app data (XDG folders under Mono) at a fresh
