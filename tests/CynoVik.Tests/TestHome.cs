@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 
 // All tests share the one %APPDATA% below (the client's config file, chirps and logs), so they
 // run one at a time.
@@ -8,11 +10,15 @@ using System.IO;
 namespace CynoVik.Tests
 {
     // Points the client's %APPDATA% and local app data (XDG folders under Mono) at a fresh
-    // folder, so tests never read or write the user's own config, chirps or logs.
+    // folder, so tests never read or write the user's own config, chirps or logs. It also picks
+    // the backend stand-in's address: the client reads CYNOVIK_CLIENT_BACKEND_URL once per
+    // process (ClientConfig.BuiltInBackendUrl), so it is set before any test touches the config.
     internal static class TestHome
     {
         private static readonly object Sync = new object();
         private static string root;
+
+        public static string BackendUrl { get; private set; }
 
         public static string Ensure()
         {
@@ -23,6 +29,11 @@ namespace CynoVik.Tests
                 Directory.CreateDirectory(root);
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
+                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                BackendUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                Environment.SetEnvironmentVariable("CYNOVIK_CLIENT_BACKEND_URL", BackendUrl);
                 return root;
             }
         }
