@@ -39,6 +39,7 @@ namespace CynoVik.Client
             ApplySavedWindowBounds();
             BuildUi();
             CreateTimers();
+            StartMobileRemoteServer();
             SourceInitialized += OnSourceInitialized;
             Closing += OnWindowClosing;
             Closed += OnWindowClosed;

@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using CynoVik.Client;
+using Xunit;
+
+namespace CynoVik.Tests
+{
+    // The test plays the phone; the server's events are joined as the WPF window joins them: a
+    // ptt.start stamps the hold time, and a phone (dis)connecting republishes the snapshot.
+    public class MobileRemoteTests
+    {
+        private const string Token = "pair-Token_42";
+        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
+
+        [Fact]
+        public void PairedPhoneGetsSnapshotsSendsCommandsAndItsSilentPttHoldExpires()
+        {
+            TestHome.Ensure();
+            int port = FreePort();
+            long lastHoldTicks = 0;
+            var started = new BlockingCollection<int>();
+            var stopped = new BlockingCollection<int>();
+            var admin = new BlockingCollection<string>();
+            using (var server = new MobileRemoteServer(port, Token))
+            {
+                server.PttStartReceived += netId => { Interlocked.Exchange(ref lastHoldTicks, DateTime.UtcNow.Ticks); started.Add(netId); };
+                server.PttStopReceived += stopped.Add;
+                server.AdminCommandReceived += (message, type) => admin.Add(type + " " + JsonUtil.GetString(message, "userId") + " " + JsonUtil.GetInt(message, "netId"));
+                server.ClientsChanged += () => server.Broadcast(Snapshot(server.ClientCount));
+                server.Start();
+                server.Broadcast(Snapshot(0));
+
+                using (ClientWebSocket phone = Connect(port, Token))
+                {
+                    Assert.Contains("\"pairedDevices\":0", Receive(phone));
+                    Assert.Contains("\"pairedDevices\":1", Receive(phone));
+                    Assert.Equal(1, server.ClientCount);
+
+                    Send(phone, "{\"type\":\"ptt.start\",\"netId\":3}");
+                    Assert.Equal(3, Take(started));
+                    Assert.False(server.HoldExpired(Interlocked.Read(ref lastHoldTicks)));
+
+                    // The phone goes silent while still connected: the hold expires after the timeout.
+                    Assert.True(SpinWait.SpinUntil(() => server.HoldExpired(Interlocked.Read(ref lastHoldTicks)), Wait));
+                    Assert.True(DateTime.UtcNow.Ticks - Interlocked.Read(ref lastHoldTicks) >= MobileRemoteServer.HoldTimeout.Ticks);
+                    Assert.Equal(1, server.ClientCount);
+
+                    Send(phone, "{\"type\":\"ptt.stop\",\"netId\":3}");
+                    Assert.Equal(3, Take(stopped));
+                    Send(phone, "not json");
+                    Send(phone, "{\"type\":\"admin.assign\",\"userId\":\"u7\",\"netId\":2}");
+                    Assert.Equal("admin.assign u7 2", Take(admin));
+
+                    Send(phone, "{\"type\":\"ptt.start\",\"netId\":4}");
+                    Assert.Equal(4, Take(started));
+                }
+                // The phone dropped its connection: a fresh hold is released at once.
+                Assert.True(SpinWait.SpinUntil(() => server.ClientCount == 0, Wait));
+                Assert.True(DateTime.UtcNow.Ticks - Interlocked.Read(ref lastHoldTicks) < MobileRemoteServer.HoldTimeout.Ticks);
+                Assert.True(server.HoldExpired(Interlocked.Read(ref lastHoldTicks)));
+            }
+        }
+
+        [Fact]
+        public void WrongOrMissingTokenIsRefused()
+        {
+            TestHome.Ensure();
+            int port = FreePort();
+            int changes = 0;
+            using (var server = new MobileRemoteServer(port, Token))
+            {
+                server.ClientsChanged += () => Interlocked.Increment(ref changes);
+                server.Start();
+                Assert.ThrowsAny<Exception>(() => Connect(port, "pair-Token_43"));
+                Assert.ThrowsAny<Exception>(() => Connect(port, ""));
+                Assert.Equal(0, server.ClientCount);
+                Assert.Equal(0, changes);
+            }
+        }
+
+        private static string Snapshot(int pairedDevices)
+        {
+            return "{\"type\":\"snapshot\",\"protocol\":\"cynovik-client-companion\",\"pairedDevices\":" + pairedDevices + "}";
+        }
+
+        private static ClientWebSocket Connect(int port, string token)
+        {
+            var phone = new ClientWebSocket();
+            string query = token.Length == 0 ? "" : "?token=" + Uri.EscapeDataString(token);
+            phone.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/" + query), CancellationToken.None).Wait(Wait);
+            if (phone.State != WebSocketState.Open) throw new WebSocketException("not connected");
+            return phone;
+        }
+
+        private static void Send(ClientWebSocket phone, string text)
+        {
+            Assert.True(phone.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(text)), WebSocketMessageType.Text, true, CancellationToken.None).Wait(Wait));
+        }
+
+        private static string Receive(ClientWebSocket phone)
+        {
+            byte[] buffer = new byte[4096];
+            var receive = phone.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+            Assert.True(receive.Wait(Wait));
+            return Encoding.UTF8.GetString(buffer, 0, receive.Result.Count);
+        }
+
+        private static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        private static T Take<T>(BlockingCollection<T> events)
+        {
+            T item;
+            Assert.True(events.TryTake(out item, Wait));
+            return item;
+        }
+    }
+}
