@@ -267,26 +267,7 @@ namespace CynoVik.Client {
         /// </summary>
         private GuildView LoadGuildViewPreservingAssignments(string guildId, GuildView previous, CynoVikApi viewApi) {
             GuildView view = viewApi.GetGuildView(guildId);
-            if (previous != null) {
-                Dictionary<int, NetInfo> previousNets = new Dictionary<int, NetInfo>();
-                foreach (NetInfo source in previous.Nets) {
-                    if (source != null && source.Id > 0 && !previousNets.ContainsKey(source.Id)) previousNets[source.Id] = source;
-                }
-                foreach (NetInfo target in view.Nets) {
-                    if (target == null) continue;
-                    NetInfo source;
-                    // Nets that are new in the server response keep the server's assignment,
-                    // permission and member values. Only nets with the same id in the previous
-                    // view take over the local values. Nets that disappeared are dropped.
-                    if (!previousNets.TryGetValue(target.Id, out source)) continue;
-                    target.Assigned = source.Assigned;
-                    target.CanTransmit = source.CanTransmit;
-                    target.CanReceive = source.CanReceive;
-                    // The Members list is shared by reference with the previous view, not copied.
-                    // Both views see later changes to either list.
-                    target.Members = source.Members;
-                }
-            }
+            view.KeepNetStateFrom(previous);
             return view;
         }
 

@@ -126,7 +126,5 @@ namespace CynoVik.Client
         private void CloseControlSocketForShardFailure(string reason) { throw new NotImplementedException("shard routing (issue 8)"); }
         private bool ProbeShardHealthStable(string endpoint, out string reason) { throw new NotImplementedException("shard routing (issue 8)"); }
         private void ReconnectToRecoveredShardIfNeeded(GuildView view, string reason) { throw new NotImplementedException("shard routing (issue 8)"); }
-        private GuildView LoadGuildViewPreservingAssignments(string guildId, GuildView previous, CynoVikApi viewApi) { throw new NotImplementedException("server resync (issue 8)"); }
-        private void ApplyCurrentView(GuildView view) { throw new NotImplementedException("server resync (issue 8)"); }
     }
 }

@@ -107,6 +107,8 @@ namespace CynoVik.Client
             UpdatePttReleaseDelayUi();
             if (overlayScaleText != null) overlayScaleText.Text = ClientLanguage.Format(config.LanguageCode, "OverlaySize", config.OverlayScalePercent);
             UpdateMicMonitorButton();
+            UpdateConnectedOperatorsCount();
+            UpdateAcarsPanelText();
         }
 
         /// <summary>

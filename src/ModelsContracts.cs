@@ -157,6 +157,36 @@ namespace CynoVik.Client
         public bool CanCustomizeTheme;
         public List<GuildRoleInfo> RoleOptions = new List<GuildRoleInfo>();
         public List<NetInfo> Nets = new List<NetInfo>();
+
+        /// <summary>
+        /// Keeps the locally known assignment flags, permissions and members for each net id the
+        /// previous view already had, so reloading the net list after a rename or add does not
+        /// wipe per-user state. With a null previous view nothing changes.
+        /// </summary>
+        public void KeepNetStateFrom(GuildView previous)
+        {
+            if (previous == null) return;
+            Dictionary<int, NetInfo> previousNets = new Dictionary<int, NetInfo>();
+            foreach (NetInfo source in previous.Nets)
+            {
+                if (source != null && source.Id > 0 && !previousNets.ContainsKey(source.Id)) previousNets[source.Id] = source;
+            }
+            foreach (NetInfo target in Nets)
+            {
+                if (target == null) continue;
+                NetInfo source;
+                // Nets that are new in the server response keep the server's assignment,
+                // permission and member values. Only nets with the same id in the previous
+                // view take over the local values. Nets that disappeared are dropped.
+                if (!previousNets.TryGetValue(target.Id, out source)) continue;
+                target.Assigned = source.Assigned;
+                target.CanTransmit = source.CanTransmit;
+                target.CanReceive = source.CanReceive;
+                // The Members list is shared by reference with the previous view, not copied.
+                // Both views see later changes to either list.
+                target.Members = source.Members;
+            }
+        }
     }
 
     internal sealed class ShardFeaturesInfo
