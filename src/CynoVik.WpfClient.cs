@@ -521,6 +521,15 @@ namespace CynoVik.Client
         }
         private Border BuildApiKeyRow(Dictionary<string, object> key)
         {
+            return BuildKeyRow(key, RevokeApiKeyHandler, null, "");
+        }
+        /// <summary>
+        /// One key or launch link: a Revoke button (and Delete when a handler is given), status,
+        /// the permissions of a key or the action of a link (an entry with an action), an extra
+        /// detail line when given, and the dates.
+        /// </summary>
+        private Border BuildKeyRow(Dictionary<string, object> key, Func<string, RoutedEventHandler> revokeHandler, Func<string, RoutedEventHandler> deleteHandler, string detail)
+        {
             string keyId = JsonUtil.GetString(key, "id");
             string name = JsonUtil.GetString(key, "name");
             bool revoked = JsonUtil.GetBool(key, "revoked");
@@ -535,6 +544,7 @@ namespace CynoVik.Client
             Grid titleRow = new Grid();
             titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            titleRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             TextBlock title = Text(name.Length == 0 ? "(unnamed key)" : name, text, 14, true);
             titleRow.Children.Add(title);
             // Revoked keys get no Revoke button.
@@ -542,17 +552,26 @@ namespace CynoVik.Client
             {
                 Button revoke = UiButtonL("Revoke", false);
                 revoke.Margin = new Thickness(8, 0, 0, 0);
-                // The id is copied into a local so each button's handler keeps its own key's id.
-                string capturedId = keyId;
-                revoke.Click += delegate { RevokeApiKey(capturedId); };
+                revoke.Click += revokeHandler(keyId);
                 Grid.SetColumn(revoke, 1);
                 titleRow.Children.Add(revoke);
+            }
+            if (deleteHandler != null)
+            {
+                Button delete = UiButton("Delete", false);
+                delete.Margin = new Thickness(8, 0, 0, 0);
+                delete.Click += deleteHandler(keyId);
+                Grid.SetColumn(delete, 2);
+                titleRow.Children.Add(delete);
             }
             stack.Children.Add(titleRow);
 
             string status = revoked ? "REVOKED" : (expired ? "EXPIRED" : "ACTIVE");
             stack.Children.Add(Text("Status: " + status + "    id: " + keyId, muted, 12, false));
-            stack.Children.Add(Text("Permissions: " + (scopes.Count == 0 ? "none" : string.Join(", ", scopes.ToArray())), muted, 12, false));
+            string action = JsonUtil.GetString(key, "action");
+            if (action.Length == 0) stack.Children.Add(Text("Permissions: " + (scopes.Count == 0 ? "none" : string.Join(", ", scopes.ToArray())), muted, 12, false));
+            else stack.Children.Add(Text("Action: " + action, muted, 12, false));
+            if (detail.Length > 0) stack.Children.Add(Text(detail, muted, 12, false));
             string lastUsed = JsonUtil.GetString(key, "lastUsedAt");
             stack.Children.Add(Text("Created: " + ShortDate(JsonUtil.GetString(key, "createdAt")) +
                 "    Expires: " + ShortDate(JsonUtil.GetString(key, "expiresAt")) +

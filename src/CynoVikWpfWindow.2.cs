@@ -587,6 +587,7 @@ namespace CynoVik.Client {
             currentVoiceEndpoint = NormalizeVoiceEndpoint(currentView);
             currentUdpVoiceEndpoint = NormalizeUdpVoiceEndpoint(currentView);
             ConfigureAdminTab();
+            ConfigureShardControlsTab();
             RenderChannels();
             ShowNetwork();
             SetButtonsEnabled(true, enterServerButton, refreshGuildsButton);

@@ -493,7 +493,7 @@ namespace CynoVik.Client
             // Unlike the TCP endpoint, the UDP endpoint survives a view that omits it.
             currentUdpVoiceEndpoint = ResolveUdpVoiceEndpoint(nextView, currentUdpVoiceEndpoint, type);
             CrashLog.Info("Network view received. Type=" + type + " Guild=" + currentView.GuildId + " VoiceEndpoint=" + (currentVoiceEndpoint.Length > 0 ? currentVoiceEndpoint : config.BackendUrl) + " UdpVoiceEndpoint=" + currentUdpVoiceEndpoint + " Changed=" + changed);
-            if (adminChanged || changed) ConfigureAdminTab();
+            if (adminChanged || changed) { ConfigureAdminTab(); ConfigureShardControlsTab(); }
             RefreshCustomThemeAccess();
             // A join always reapplies the theme and re-renders the channels, even if the signature
             // is unchanged.

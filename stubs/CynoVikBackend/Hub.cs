@@ -188,6 +188,7 @@ sealed partial class Hub(Store store)
     }
 
     static object AdminError(string message) => new { type = "admin.error", message };
+    static object PlanError(Guild g) => AdminError(Store.Entitled(g) ? "This shard's plan does not include that." : "This shard's subscription is inactive.");
 
     void Admin(Conn c, string type, JsonObject? m)
     {
@@ -219,6 +220,12 @@ sealed partial class Hub(Store store)
             AdminStateChanged(g);
         }
         else if (type == "admin.acars.send") Acars(c, g, m);
+        else if (type == "admin.shardConfig.refresh")
+        {
+            c.Post(new { type = "config", view = store.View(g, c.User.Id, c.BaseUrl) });
+            AdminStateChanged(g);
+        }
+        else if (type == "admin.shardConfig.save") SaveShardConfig(c, g, m);
         else Keys(c, g, type, m);
     }
 
@@ -237,6 +244,19 @@ sealed partial class Hub(Store store)
         c.Post(new { type = "admin.acars.sent", routed = targets.DistinctBy(o => o.User.Id).Count() });
     }
 
+    // The shard's public net, global PTT and ACARS settings from `features`; everyone gets the new view.
+    void SaveShardConfig(Conn c, Guild g, JsonObject? m)
+    {
+        if (!Store.Capability(g, "adminControls") || !Store.Capability(g, "featureControls")) { c.Post(PlanError(g)); return; }
+        JsonObject? features = m?["features"] as JsonObject, publicNet = features?["publicNet"] as JsonObject;
+        Features f = g.Shard!.Features;
+        f.GlobalPttEnabled = J.Bool(features, "globalPttEnabled");
+        f.AcarsEnabled = J.Bool(features, "acarsEnabled");
+        string name = J.Str(publicNet, "name").Trim();
+        f.PublicNet = new PublicNet { Enabled = J.Bool(publicNet, "enabled"), Name = name.Length > 0 ? name : "Public Net", RoleIds = J.Strings(publicNet, "roleIds") };
+        GuildChanged(g);
+    }
+
     // admin.{apiKeys|serviceKeys|uriLinks}.{list|create|revoke|delete}
     void Keys(Conn c, Guild g, string type, JsonObject? m)
     {
@@ -249,11 +269,7 @@ sealed partial class Hub(Store store)
             ["entitled"] = Store.Entitled(g)
         };
         if (parts[2] == "list") { c.Post(List()); return; }
-        if (!Store.Capability(g, kind.Capability))
-        {
-            c.Post(AdminError(Store.Entitled(g) ? "This shard's plan does not include that." : "This shard's subscription is inactive."));
-            return;
-        }
+        if (!Store.Capability(g, kind.Capability)) { c.Post(PlanError(g)); return; }
         if (parts[2] == "create")
         {
             string name = J.Str(m, "name").Trim(), action = J.Str(m, "action");
