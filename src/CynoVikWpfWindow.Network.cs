@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Threading;
 using System.Windows;
 
@@ -367,38 +366,6 @@ namespace CynoVik.Client
             string sessionToken = config.SessionToken;
             GuildView previous = currentView;
             new Thread(delegate() { RunServerResync(guildId, backendUrl, sessionToken, previous, reason); }) { IsBackground = true, Name = "CynoVik WPF Server Resync" }.Start();
-        }
-
-        /// <summary>
-        /// This loads the guild's net list from the server but keeps the locally known assignment
-        /// flags, permissions and members for each net id that already existed: the HTTP view
-        /// does not carry them the way the socket's views do. With a null previous view, the
-        /// server's view is returned unchanged.
-        /// </summary>
-        private GuildView LoadGuildViewPreservingAssignments(string guildId, GuildView previous, CynoVikApi viewApi)
-        {
-            GuildView view = viewApi.GetGuildView(guildId);
-            if (previous == null) return view;
-            Dictionary<int, NetInfo> previousNets = new Dictionary<int, NetInfo>();
-            foreach (NetInfo source in previous.Nets)
-            {
-                if (source != null && source.Id > 0 && !previousNets.ContainsKey(source.Id)) previousNets[source.Id] = source;
-            }
-            foreach (NetInfo target in view.Nets)
-            {
-                NetInfo source;
-                if (target == null || !previousNets.TryGetValue(target.Id, out source)) continue;
-                target.Assigned = source.Assigned;
-                target.CanTransmit = source.CanTransmit;
-                target.CanReceive = source.CanReceive;
-                target.Members = source.Members;
-            }
-            return view;
-        }
-
-        private void ApplyCurrentView(GuildView view)
-        {
-            ApplyNetworkViewFromServer(view, "config");
         }
     }
 }
