@@ -586,8 +586,27 @@ namespace CynoVik.Client
         private void InputHookWatchdogTick()
         {
             if (closing) return;
-            if (keyboardHook == null) keyboardHook = LowLevelInputHook.Install(false, OnInputPressed, OnInputReleased);
-            if (mouseHook == null) mouseHook = LowLevelInputHook.Install(true, OnInputPressed, OnInputReleased);
+            if (keyboardHook == null) keyboardHook = InstallInputHook(false);
+            if (mouseHook == null) mouseHook = InstallInputHook(true);
+        }
+
+        /// <summary>
+        /// A low-level hook reports keys and mouse buttons as "K:" tokens, like the other inputs.
+        /// </summary>
+        private IDisposable InstallInputHook(bool mouseButtons)
+        {
+            try
+            {
+                GlobalKeyboardHook hook = new GlobalKeyboardHook(mouseButtons);
+                hook.KeyDown += delegate(Keys key) { OnInputPressed("K:" + key); };
+                hook.KeyUp += delegate(Keys key) { OnInputReleased("K:" + key); };
+                return hook;
+            }
+            catch (Exception ex)
+            {
+                CrashLog.Info((mouseButtons ? "Mouse" : "Keyboard") + " hook unavailable: " + ex.Message);
+                return null;
+            }
         }
 
         /// <summary>
@@ -608,7 +627,7 @@ namespace CynoVik.Client
             {
                 Keys key;
                 if (!token.StartsWith("K:", StringComparison.Ordinal) || !TryKeyboardToken(token, out key)) continue;
-                bool down = LowLevelInputHook.IsDown(key);
+                bool down = GlobalKeyboardHook.IsKeyDown(key);
                 if (down && polledActiveInputs.Add(token) && !activeInputs.Contains(token)) OnInputPressed(token);
                 else if (!down && (polledActiveInputs.Remove(token) | activeInputs.Contains(token))) OnInputReleased(token);
             }
