@@ -145,6 +145,7 @@ namespace CynoVik.Client
                 {
                     GuildId = JsonUtil.GetString(linkObj, "guildId"),
                     GuildName = JsonUtil.GetString(linkObj, "guildName"),
+                    ControlEndpoint = JsonUtil.GetString(linkObj, "controlEndpoint"),
                     VoiceEndpoint = JsonUtil.GetString(linkObj, "voiceEndpoint"),
                     UdpVoiceEndpoint = JsonUtil.GetString(linkObj, "udpVoiceEndpoint"),
                     NetId = JsonUtil.GetInt(linkObj, "netId"),

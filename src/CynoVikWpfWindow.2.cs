@@ -418,17 +418,18 @@ namespace CynoVik.Client {
                 OrgLinkInfo link = new OrgLinkInfo();
                 link.GuildId = intent.GuildId;
                 link.GuildName = String.IsNullOrEmpty(intent.GuildName) ? guild.Name : intent.GuildName;
+                link.ControlEndpoint = intent.ShardUrl;
                 link.VoiceEndpoint = intent.ShardUrl;
                 link.UdpVoiceEndpoint = guild.UdpVoiceEndpoint;
                 link.ShardName = guild.ShardName;
                 link.ShardHostingMode = guild.ShardHostingMode;
                 link.ShardCapabilities = guild.ShardCapabilities ?? new ShardCapabilitiesInfo();
-                // The guild's UDP endpoint and shard details are reused, while the voice endpoint
-                // comes from the resolved link.
+                // The guild's UDP endpoint and shard details are reused, while the control and
+                // voice endpoints come from the resolved link.
                 link.ShardActive = true;
                 link.NetUid = intent.OrgLinkNetUid;
                 link.NetName = intent.OrgLinkNetName;
-                ConnectOrgLinkSocket(link);
+                JoinOrgLink(link, "launch link");
                 return;
             }
             // Any other action, including an empty one, is treated as a join of the selected

@@ -196,9 +196,9 @@ namespace CynoVik.Client
         {
             string sessionToken = api.SessionToken;
             // Nothing is queued without a session token or a control endpoint.
-            if (closing || link == null || string.IsNullOrEmpty(sessionToken) || link.VoiceEndpoint == null || link.VoiceEndpoint.Length == 0) return;
+            if (closing || link == null || string.IsNullOrEmpty(sessionToken) || link.ControlEndpoint == null || link.ControlEndpoint.Length == 0) return;
             int generation = Interlocked.Increment(ref orgLinkConnectGeneration);
-            string endpoint = CleanConduitServerUrl(link.VoiceEndpoint, config == null ? "" : config.BackendUrl, "");
+            string endpoint = CleanConduitServerUrl(link.ControlEndpoint, config == null ? "" : config.BackendUrl, "");
             string joinJson = BuildOrgLinkJoinJson(link);
             orgLinkControlEndpoint = endpoint;
             ThreadPool.QueueUserWorkItem(delegate

@@ -15,7 +15,8 @@ namespace CynoVik.Client
         private StackPanel channelCardStack;
 
         /// <summary>
-        /// The console (PTT state, display name, mic test, leave) beside the channel cards.
+        /// The console (PTT state, display name, mic test, leave, Org Link) beside the channel
+        /// cards.
         /// </summary>
         private FrameworkElement BuildRadioContent()
         {
@@ -45,6 +46,30 @@ namespace CynoVik.Client
                 ShowServerSelect();
             };
             stack.Children.Add(ButtonRow(micTestButton, leaveButton));
+            // The Org Link box: a partner org's net to join beside this network.
+            Border orgLinkBox = BorderBox(panelSoft, border, 1);
+            orgLinkBox.Padding = new Thickness(12, 8, 12, 10);
+            orgLinkBox.Margin = new Thickness(0, 8, 0, 0);
+            StackPanel orgLinkStack = new StackPanel();
+            orgLinkBox.Child = orgLinkStack;
+            orgLinkStack.Children.Add(FieldLabelL("OrgLinkAction"));
+            orgLinkCombo = Combo(240);
+            orgLinkCombo.SelectionChanged += delegate { UpdateOrgLinkPanel(); };
+            orgLinkStack.Children.Add(orgLinkCombo);
+            orgLinkJoinButton = UiButtonL("Join", true);
+            orgLinkJoinButton.Click += delegate { JoinOrgLink(orgLinkCombo.SelectedItem as OrgLinkInfo, "org link box"); };
+            orgLinkLeaveButton = UiButtonL("Leave", false);
+            orgLinkLeaveButton.Click += delegate
+            {
+                LeaveOrgLink("left by user");
+                SetOrgLinkStatus("Org Link left.", muted);
+            };
+            orgLinkStack.Children.Add(ButtonRow(orgLinkJoinButton, orgLinkLeaveButton));
+            orgLinkStatusText = Text("", muted, 12, false);
+            orgLinkStatusText.TextWrapping = TextWrapping.Wrap;
+            orgLinkStack.Children.Add(orgLinkStatusText);
+            stack.Children.Add(orgLinkBox);
+            UpdateOrgLinkPanel();
             content.Children.Add(console);
 
             Border channels = PanelBox();

@@ -41,6 +41,10 @@ namespace CynoVik.Client
     {
         public string GuildId;
         public string GuildName;
+        /// <summary>
+        /// The server the link's control socket joins; the voice endpoints come with its view.
+        /// </summary>
+        public string ControlEndpoint;
         public string VoiceEndpoint;
         public string UdpVoiceEndpoint;
         public string ShardName;
@@ -56,6 +60,11 @@ namespace CynoVik.Client
         /// Default label used in ToString when no net name is supplied.
         /// </summary>
         public string NetName = "Org Link";
+
+        public OrgLinkInfo Clone()
+        {
+            return (OrgLinkInfo)MemberwiseClone();
+        }
 
         public override string ToString()
         {

@@ -131,7 +131,7 @@ sealed partial class Hub(Store store)
     void Join(Conn c, JsonObject? m)
     {
         Guild? g = store.GuildById(J.Str(m, "guildId"));
-        if (g == null || !store.CanJoin(g, c.User.Id))
+        if (g == null || !store.CanJoin(g, c.User.Id, J.Bool(m, "orgLink")))
         {
             string problem = g == null ? "Unknown guild." : "You are not a member of this guild.";
             c.Post(new { type = "error", message = problem });

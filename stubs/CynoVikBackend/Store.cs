@@ -98,7 +98,8 @@ sealed class Store
         !g.Members.Contains(userId) && OrgLinkNet(g) != null
         && Guilds.Any(o => g.OrgLinkGuestGuildIds.Contains(o.Id) && o.Members.Contains(userId));
 
-    public bool CanJoin(Guild g, string userId) => g.Members.Contains(userId) || IsGuest(g, userId);
+    // A guest comes in only through Org Link (a join marked orgLink).
+    public bool CanJoin(Guild g, string userId, bool orgLink) => g.Members.Contains(userId) || orgLink && IsGuest(g, userId);
 
     public List<int> AssignedNets(Guild g, string userId) =>
         IsGuest(g, userId) ? [OrgLinkNet(g)!.Id] : g.Assignments.GetValueOrDefault(userId) ?? [];

@@ -60,7 +60,7 @@ sealed partial class Hub
             string userId = J.Str(m, "userId");
             string? problem = user == null ? "Your CynoVik session is missing or has expired. Sign in again."
                 : g == null ? "Unknown guild."
-                : !store.CanJoin(g, user.Id) ? "You are not a member of this guild."
+                : !store.CanJoin(g, user.Id, J.Bool(m, "orgLink")) ? "You are not a member of this guild."
                 : userId.Length > 0 && userId != user.Id ? "The session token belongs to another user." : null;
             if (problem != null) { SendJson(from, new { type = "error", message = problem }); return; }
             udpMembers[from] = new UdpMember(from, g!, user!.Id, J.Ints(m, "netIds"));

@@ -14,7 +14,7 @@ namespace CynoVik.Tests
     {
         internal const string LinkedUserId = "301234567890123456";
         internal const string Northwind = "900000000000000001";
-        private const string Harbor = "900000000000000002";
+        internal const string Harbor = "900000000000000002";
         private readonly BackendHost host;
 
         public BackendTests(BackendHost host)
@@ -157,7 +157,7 @@ namespace CynoVik.Tests
             public readonly BlockingCollection<string> Closes = new BlockingCollection<string>();
             private readonly BlockingCollection<Dictionary<string, object>> texts = new BlockingCollection<Dictionary<string, object>>();
 
-            public Peer(string url, string token, string mode, string name)
+            public Peer(string url, string token, string mode, string name, string guildId = Northwind, bool orgLink = false)
             {
                 Token = token;
                 Socket.TextReceived += text => texts.Add(JsonUtil.Object(text));
@@ -165,7 +165,7 @@ namespace CynoVik.Tests
                 Socket.Closed += Closes.Add;
                 Socket.Connect(url, token);
                 Socket.SendTextBlocking(PcmAudioPacket.HandshakeJson());
-                Socket.SendTextBlocking("{\"type\":\"join\",\"guildId\":\"" + Northwind + "\",\"displayName\":\"" + name + "\",\"mode\":\"" + mode + "\"}");
+                Socket.SendTextBlocking("{\"type\":\"join\",\"guildId\":\"" + guildId + "\",\"displayName\":\"" + name + "\",\"mode\":\"" + mode + "\"" + (orgLink ? ",\"orgLink\":true" : "") + "}");
             }
 
             public Dictionary<string, object> Next(string type)
