@@ -321,6 +321,10 @@ namespace CynoVik.Client
                 }
             };
 
+            // The net's name heads the card, with its roster below.
+            card.Controls.Add(new Label { Name = "title_" + net.Id, Text = net.Name, ForeColor = text, BackColor = Color.Transparent, Font = new Font("Bahnschrift SemiBold", 13f, FontStyle.Bold), Left = 18, Top = 18, Width = 200, Height = 28, AutoEllipsis = true });
+            card.Controls.Add(new Label { Name = "roster_" + net.Id, Text = rosterText, ForeColor = muted, BackColor = Color.Transparent, Font = new Font("Consolas", 9f, FontStyle.Bold), Left = 18, Top = 58, Width = card.Width - 36, Height = 22, AutoEllipsis = true });
+
             Label keyLabel = new Label();
             keyLabel.Name = "key_label_" + net.Id;
             keyLabel.Text = waitingForThisKey ? "PRESS INPUTS, THEN SAVE" : "KEY  " + (hasKeyCombo ? HumanCombo(keyCombo) : "UNBOUND");
@@ -660,7 +664,7 @@ namespace CynoVik.Client
                 createdOutput.Start(outputDevice);
                 if (!IsAudioGenerationCurrent(generation) || !createdVoice.IsOpen) return;
 
-                createdMixer = new ReceiveAudioMixer(createdOutput);
+                createdMixer = new ReceiveAudioMixer(createdOutput, true);
                 createdMixer.Start();
 
                 createdEncoder = new PcmAudioEncoder();

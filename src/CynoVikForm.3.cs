@@ -677,8 +677,9 @@ namespace CynoVik.Client
             }
             else if (type == "admin.state")
             {
-                // The message itself carries the users and channels the admin tab renders.
-                PostToUi(delegate { QueueAdminStateRender(message); });
+                // The users and channels the admin tab renders come under "state".
+                Dictionary<string, object> state = JsonUtil.AsObject(JsonUtil.GetValue(message, "state"));
+                PostToUi(delegate { QueueAdminStateRender(state); });
             }
             else if (type == "ptt.state")
             {

@@ -109,7 +109,7 @@ namespace CynoVik.Client
             catch (Exception ex)
             {
                 CrashLog.Write(ex);
-                CrashLog.Info("Global keyboard hook unavailable; keyboard PTT works only while the window has focus.");
+                CrashLog.Info("Global keyboard hook unavailable; keyboard PTT is off, joystick PTT still works.");
             }
             ShowLogin();
         }

@@ -4,6 +4,13 @@ using System.Diagnostics;
 using System.Threading;
 
 namespace CynoVik.Client {
+    // What the mixer calls on a stream's decoder: OpusAudioDecoder for the WPF client's Opus
+    // stream, PcmAudioDecoder for the WinForms client's PCM stream.
+    internal interface IVoiceDecoder {
+        byte[] ReadServerEnvelope(byte[] packet);
+        byte[] ReadLostFrame();
+    }
+
     internal sealed class ReceiveAudioMixer : IDisposable {
         private const int FrameSamples = 960;
         private const int StereoFrameBytes = 3840;
@@ -45,7 +52,7 @@ namespace CynoVik.Client {
             public readonly string StreamKey;
             public readonly Queue<IncomingPacket> PendingPackets = new Queue<IncomingPacket>();
             public readonly Queue<DecodedFrame> Frames = new Queue<DecodedFrame>();
-            public readonly OpusAudioDecoder Decoder = new OpusAudioDecoder();
+            public readonly IVoiceDecoder Decoder;
             public DateTime LastSeenUtc = DateTime.UtcNow;
             public DateTime ActiveUntilUtc = DateTime.MinValue;
             public ushort NextSequence;
@@ -57,8 +64,9 @@ namespace CynoVik.Client {
             public bool Started;
             public bool DecodeScheduled;
 
-            public StreamQueue(string streamKey, int targetBufferFrames) {
+            public StreamQueue(string streamKey, int targetBufferFrames, IVoiceDecoder decoder) {
                 StreamKey = streamKey;
+                Decoder = decoder;
                 TargetBufferFrames = targetBufferFrames;
             }
         }
@@ -74,6 +82,7 @@ namespace CynoVik.Client {
         }
 
         private readonly WaveOutPlayer player;
+        private readonly bool pcm;
         private readonly Dictionary<string, StreamQueue> streams = new Dictionary<string, StreamQueue>();
         private readonly Queue<StreamQueue> decodeReadyStreams = new Queue<StreamQueue>();
         private readonly Stack<byte[]> stereoBufferPool = new Stack<byte[]>();
@@ -106,8 +115,10 @@ namespace CynoVik.Client {
         private byte[] staticMonoPcm;
         private int staticSampleOffset;
 
-        public ReceiveAudioMixer(WaveOutPlayer player) {
+        // pcm: the server envelopes carry PCM frames (PcmAudioPacket) rather than Opus ones.
+        public ReceiveAudioMixer(WaveOutPlayer player, bool pcm = false) {
             this.player = player;
+            this.pcm = pcm;
         }
 
         public void Start() {
@@ -133,7 +144,7 @@ namespace CynoVik.Client {
         }
 
         public bool EnqueuePacket(string streamKey, byte[] packet, int volumePercent, ChannelOutputMode outputMode) {
-            if (!running || string.IsNullOrEmpty(streamKey) || !OpusAudioPacket.IsServerEnvelope(packet)) return false;
+            if (!running || string.IsNullOrEmpty(streamKey) || !(pcm ? PcmAudioPacket.IsServerEnvelope(packet) : OpusAudioPacket.IsServerEnvelope(packet))) return false;
             // The net id is the first byte of the server envelope, so it is always in the range 0
             // to 255.
             int netId = packet[0];
@@ -145,7 +156,7 @@ namespace CynoVik.Client {
                     // When all 24 stream slots are in use, the least recently seen stream is
                     // evicted with its buffers before the new stream is added.
                     if (streams.Count >= MaxStreams) DropOldestStream();
-                    queue = new StreamQueue(streamKey, MinInitialBufferFrames);
+                    queue = new StreamQueue(streamKey, MinInitialBufferFrames, pcm ? (IVoiceDecoder)new PcmAudioDecoder() : new OpusAudioDecoder());
                     streams[streamKey] = queue;
                 }
                 queue.LastSeenUtc = now;
@@ -413,7 +424,7 @@ namespace CynoVik.Client {
                     if (!streams.TryGetValue(packet.StreamKey, out current) || !ReferenceEquals(current, queue)) return;
                     queue.LastSeenUtc = DateTime.UtcNow;
                     queue.ActiveUntilUtc = queue.LastSeenUtc.AddMilliseconds(RecentTalkerMs);
-                    sequence = OpusAudioPacket.ServerSequence(packet.Packet);
+                    sequence = pcm ? PcmAudioPacket.ServerSequence(packet.Packet) : OpusAudioPacket.ServerSequence(packet.Packet);
                     if (queue.HasSequence) {
                         int gap = SequenceGap(queue.NextSequence, sequence);
                         if (gap < 0) {

@@ -89,7 +89,7 @@ namespace CynoVik.Client {
     /// Decodes one sender's Opus stream to 48 kHz mono s16le frames; a lost frame is concealed
     /// from the decoder's state.
     /// </summary>
-    internal sealed class OpusAudioDecoder {
+    internal sealed class OpusAudioDecoder : IVoiceDecoder {
         private readonly IOpusDecoder decoder = OpusCodecFactory.CreateDecoder(PcmAudioPacket.SampleRate, PcmAudioPacket.Channels);
         private readonly short[] samples = new short[PcmAudioPacket.FrameSamples];
 

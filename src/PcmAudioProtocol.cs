@@ -143,7 +143,7 @@ namespace CynoVik.Client {
         }
     }
 
-    internal sealed class PcmAudioDecoder {
+    internal sealed class PcmAudioDecoder : IVoiceDecoder {
         private static readonly byte[] Silence = new byte[PcmAudioPacket.FrameBytes];
 
         public byte[] ReadServerEnvelope(byte[] packet) {
