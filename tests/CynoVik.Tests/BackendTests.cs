@@ -149,7 +149,7 @@ namespace CynoVik.Tests
             }
         }
 
-        private sealed class Peer : IDisposable
+        internal sealed class Peer : IDisposable
         {
             public readonly StarWebSocket Socket = new StarWebSocket();
             public readonly string Token;
