@@ -42,7 +42,7 @@ namespace CynoVik.Client
                 server.PttStartReceived += delegate(int netId) { Interlocked.Exchange(ref mobileRemoteLastHoldTicks, DateTime.UtcNow.Ticks); PostToUi(StartMobileRemotePttAction(netId)); };
                 server.PttStopReceived += delegate(int netId) { PostToUi(StopMobileRemotePttAction(netId)); };
                 server.AdminCommandReceived += delegate(Dictionary<string, object> message, string adminType) { PostToUi(MobileRemoteAdminAction(message, adminType)); };
-                server.ClientsChanged += delegate { PostToUi(delegate { PublishMobileRemoteSnapshot(); UpdateMobileRemoteSettingsUi(); }); };
+                server.ClientsChanged += delegate { PostToUi(delegate { PublishMobileRemoteSnapshot(); UpdateMobileRemoteSettingsUi(false); }); };
                 try
                 {
                     server.Start();
@@ -222,14 +222,18 @@ namespace CynoVik.Client
         }
 
         /// <summary>
-        /// Streamer mode hides the token, the link with the LAN address and the QR.
+        /// Streamer mode hides the token, the link with the LAN address and the QR. A phone
+        /// connecting or leaving refreshes the status without refilling the boxes being edited.
         /// </summary>
-        private void UpdateMobileRemoteSettingsUi()
+        private void UpdateMobileRemoteSettingsUi(bool fillBoxes = true)
         {
             if (mobileRemotePairingPanel == null) return;
             MobileRemoteServer server = mobileRemoteServer;
-            mobileRemotePortBox.Text = config.MobileRemoteControlPort.ToString();
-            mobileRemoteTokenBox.Text = config.MobileRemoteControlToken;
+            if (fillBoxes)
+            {
+                mobileRemotePortBox.Text = config.MobileRemoteControlPort.ToString();
+                mobileRemoteTokenBox.Text = config.MobileRemoteControlToken;
+            }
             mobileRemoteHiddenText.Visibility = config.StreamerModeEnabled ? Visibility.Visible : Visibility.Collapsed;
             mobileRemotePairingPanel.Visibility = config.StreamerModeEnabled ? Visibility.Collapsed : Visibility.Visible;
             string link = "ws://" + MobileRemoteLanAddress() + ":" + config.MobileRemoteControlPort + "/?token=" + config.MobileRemoteControlToken;

@@ -124,13 +124,11 @@ namespace CynoVik.Client
 
         /// <summary>
         /// Shows the tab to full admins of a guild with a shard; what each section may do follows
-        /// the shard's capabilities. An open tab is refreshed for the new view.
+        /// the shard's capabilities.
         /// </summary>
         private void ConfigureShardControlsTab()
         {
-            bool allowed = currentView != null && currentView.IsFullAdmin && currentView.ShardPresent;
-            SetShardControlsTabVisible(allowed);
-            if (allowed && activeTab == "shard-controls") ShowShardControlsTab();
+            SetShardControlsTabVisible(currentView != null && currentView.IsFullAdmin && currentView.ShardPresent);
         }
 
         private void SetShardControlsTabVisible(bool visible)

@@ -69,11 +69,6 @@ namespace CynoVik.Client
             return list != null ? list.ToArray() : new object[0];
         }
 
-        public static List<object> GetList(Dictionary<string, object> obj, string key)
-        {
-            return new List<object>(GetArray(obj, key));
-        }
-
         public static Dictionary<string, object> GetObject(Dictionary<string, object> obj, string key)
         {
             return AsObject(GetValue(obj, key));

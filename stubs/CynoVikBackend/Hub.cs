@@ -31,7 +31,7 @@ sealed class Conn(WebSocket ws, User user, string baseUrl)
     public readonly string BaseUrl = baseUrl;
     public readonly DateTime ConnectedAt = DateTime.UtcNow;
     public Guild? Guild;
-    public string Mode = "", DisplayName = "", Codec = "pcm";
+    public string Mode = "", DisplayName = "";
     readonly Channel<(byte[]? Data, bool Binary, string? Close)> outbox = Channel.CreateUnbounded<(byte[]?, bool, string?)>();
 
     public void Post(object message) => outbox.Writer.TryWrite((JsonSerializer.SerializeToUtf8Bytes(message, Store.Json), false, null));
@@ -120,8 +120,7 @@ sealed partial class Hub(Store store)
         if (type == "audio.codec")
         {
             string codec = J.Str(m, "codec");
-            if (codec is "pcm" or "opus") c.Codec = codec;
-            else c.Post(new { type = "error", message = "Unsupported codec " + codec + "." });
+            if (codec is not ("pcm" or "opus")) c.Post(new { type = "error", message = "Unsupported codec " + codec + "." });
         }
         else if (type == "join") Join(c, m);
         else if (type == "ptt.state") Ptt(c, m);
@@ -296,7 +295,7 @@ sealed partial class Hub(Store store)
             return;
         }
         Key? target = g.Keys.FirstOrDefault(k => k.Kind == parts[1] && k.Id == J.Str(m, "keyId"));
-        if (target == null || parts[2] is not ("revoke" or "delete")) { c.Post(AdminError("Unknown key or request.")); return; }
+        if (target == null || !(parts[2] == "revoke" || (parts[2] == "delete" && parts[1] == "serviceKeys"))) { c.Post(AdminError("Unknown key or request.")); return; }
         if (parts[2] == "delete") g.Keys.Remove(target);
         else target.Revoked = true;
         c.Post(List());

@@ -60,7 +60,7 @@ namespace CynoVik.Tests
             });
             Dictionary<string, object> back = JsonUtil.Object(json);
             Assert.Equal(new List<int> { 30 }, JsonUtil.IntList(new object[] { JsonUtil.GetValue(back, "expiresDays") }));
-            Assert.Equal("ptt", JsonUtil.GetList(back, "scopes")[1]);
+            Assert.Equal("ptt", JsonUtil.GetArray(back, "scopes")[1]);
             Assert.True(JsonUtil.GetBool(JsonUtil.AsObject(JsonUtil.GetArray(back, "nested")[0]), "ok"));
         }
 
