@@ -47,6 +47,8 @@ namespace CynoVik.Client
             Loaded += delegate
             {
                 ShowLogin();
+                EnsureOverlayWindows();
+                ApplyStreamerOverlayServer();
                 if (config.SessionToken.Length > 0) TryLoadAccount(true);
                 QueueLaunchUri(launchUri);
             };

@@ -107,6 +107,7 @@ namespace CynoVik.Client
             UpdatePttReleaseDelayUi();
             if (overlayScaleText != null) overlayScaleText.Text = ClientLanguage.Format(config.LanguageCode, "OverlaySize", config.OverlayScalePercent);
             UpdateMicMonitorButton();
+            RefreshSettingsLabels();
         }
 
         /// <summary>

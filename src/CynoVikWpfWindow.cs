@@ -156,6 +156,7 @@ namespace CynoVik.Client
             if (virpilInput != null) virpilInput.Dispose();
             if (overlayWindow != null) overlayWindow.Close();
             if (acarsOverlayWindow != null) acarsOverlayWindow.Close();
+            if (streamerOverlayServer != null) streamerOverlayServer.Dispose();
             // The config is saved again last, so changes made while shutting down the services are
             // persisted as well.
             config.Save();

@@ -44,6 +44,9 @@ namespace CynoVik.Client
             result.Warn = ColorOr(colors, "warn", result.Warn);
             result.Danger = ColorOr(colors, "danger", result.Danger);
             result.ButtonGlow = JsonUtil.GetString(manifest, "buttonGlow");
+            result.OverlayGlow = JsonUtil.GetString(manifest, "overlayGlow");
+            result.MainScreenEffect = JsonUtil.GetString(manifest, "mainScreenEffect");
+            result.EffectColor = ColorOr(colors, "effect", Color.Empty);
 
             string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ClientFlavor.ConfigRootFolder, "themes", theme.Id);
             result.LogoPath = SaveAsset(manifestUri, JsonUtil.GetString(manifest, "logo"), folder, "logo");
