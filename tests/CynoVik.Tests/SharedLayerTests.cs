@@ -14,13 +14,35 @@ namespace CynoVik.Tests
         }
 
         [Fact]
-        public void ConfigSaveAndLoadKeepsOutputModesAndStaticSound()
+        public void ConfigSaveAndLoadKeepsOutputModesStaticSoundAndTheSettingsTab()
         {
             ClientConfig config = ClientConfig.Load();
             config.SetOutputModeForNet("guild-1", 3, ChannelOutputMode.Left);
             config.SetOutputModeForNet("guild-1", 4, ChannelOutputMode.Right);
             config.RadioStaticEnabled = true;
             config.RadioStaticSound = Path.Combine("sounds", "HF_HISS.wav");
+            // The Settings tab's values, out-of-range ones clamped on the way.
+            config.InputDeviceId = 2;
+            config.MicGainPercent = 500;
+            config.OutboundRadioCueSound = Path.Combine("C:", "chirps", "KY_58_TX.wav");
+            config.RadioCueVolume = 40;
+            config.PttReleaseDelayEnabled = true;
+            config.PttReleaseDelayMs = 5000;
+            config.UseUdpVoiceTransport = false;
+            config.DiscordAttenuationEnabled = true;
+            config.DiscordAttenuationPercent = 15;
+            config.PriorityAttenuationPercent = 60;
+            config.OverlayEnabled = false;
+            config.OverlayPosition = "Custom";
+            config.OverlayCustomLeft = -1200;
+            config.OverlayScalePercent = 20;
+            config.OverlayScreenDeviceName = @"\\.\DISPLAY2";
+            config.StreamerOverlayEnabled = true;
+            config.StreamerOverlayObsUrl = "ws://127.0.0.1:4460/";
+            config.StreamerOverlayWidth = 100;
+            config.GenerateRuntimeLogs = false;
+            config.SetCustomThemeColor("Accent", System.Drawing.Color.FromArgb(255, 136, 0).ToArgb());
+            config.CustomThemeEnabled = true;
             config.Save();
 
             ClientConfig loaded = ClientConfig.Load();
@@ -30,6 +52,29 @@ namespace CynoVik.Tests
             Assert.True(loaded.RadioStaticEnabled);
             Assert.Equal("HF_HISS.wav", loaded.RadioStaticSound);
             Assert.Equal("UHF_NOISE.wav", StaticSoundLibrary.NormalizeSoundId(" "));
+            Assert.Equal(2, loaded.InputDeviceId);
+            Assert.Equal(ClientConfig.MaxMicGainPercent, loaded.MicGainPercent);
+            Assert.Equal("KY_58_TX.wav", loaded.OutboundRadioCueSound);
+            Assert.Equal(40, loaded.RadioCueVolume);
+            Assert.True(loaded.PttReleaseDelayEnabled);
+            Assert.Equal(ClientConfig.MaxPttReleaseDelayMs, loaded.PttReleaseDelayMs);
+            Assert.False(loaded.UseUdpVoiceTransport);
+            Assert.True(loaded.DiscordAttenuationEnabled);
+            Assert.Equal(15, loaded.DiscordAttenuationPercent);
+            Assert.Equal(60, loaded.PriorityAttenuationPercent);
+            Assert.False(loaded.OverlayEnabled);
+            Assert.Equal("Custom", loaded.OverlayPosition);
+            Assert.Equal(-1200, loaded.OverlayCustomLeft);
+            Assert.Equal(int.MinValue, loaded.OverlayCustomTop);
+            Assert.Equal(ClientConfig.MinOverlayScalePercent, loaded.OverlayScalePercent);
+            Assert.Equal(@"\\.\DISPLAY2", loaded.OverlayScreenDeviceName);
+            Assert.True(loaded.StreamerOverlayEnabled);
+            Assert.Equal("ws://127.0.0.1:4460", loaded.StreamerOverlayObsUrl);
+            Assert.Equal(320, loaded.StreamerOverlayWidth);
+            Assert.False(loaded.GenerateRuntimeLogs);
+            Assert.True(loaded.CustomThemeEnabled);
+            Assert.Equal(System.Drawing.Color.FromArgb(255, 136, 0).ToArgb(), loaded.CustomThemeColor("accent", 0));
+            Assert.Equal(7, loaded.CustomThemeColor("Danger", 7));
         }
 
         [Fact]
