@@ -48,6 +48,7 @@ namespace CynoVik.Client
             sections.AddSection("AudioSettings", BuildAudioSettingsSection());
             sections.AddSection("PttTiming", BuildPttTimingSection());
             sections.AddSection("DiscordAttenuation", BuildDiscordAttenuationSection());
+            sections.AddSection("MobileRemote", BuildMobileRemoteSettingsSection());
             sections.AddSection("OverlaySettings", BuildOverlaySettingsSection());
             sections.AddSection("CustomColorScheme", BuildCustomColorSchemeSection());
             sections.AddSection("StreamerOverlay", BuildStreamerOverlaySection());
@@ -67,14 +68,12 @@ namespace CynoVik.Client
             stack.Children.Add(outputCombo);
             LoadDevices();
             // The gain is applied to every captured frame as it is read, so a change is heard at
-            // once on the air and in the mic test.
+            // once on the air and in the radio console's mic test.
             SettingsSlider(stack, "MicrophoneGain", ClientConfig.MinMicGainPercent, ClientConfig.MaxMicGainPercent, config.MicGainPercent, v => config.MicGainPercent = v);
-            micTestButton = UiButton(L("TestMic"), true);
-            micTestButton.Click += delegate { ToggleMicMonitorTest(); };
-            Button saveAudio = UiButtonL("SaveAudio", false);
+            // The mic test is the radio console's (one micTestButton).
+            Button saveAudio = UiButtonL("SaveAudio", true);
             saveAudio.Click += delegate { SaveAudioSettings(); };
-            stack.Children.Add(ButtonRow(micTestButton, saveAudio));
-            UpdateMicMonitorButton();
+            stack.Children.Add(ButtonRow(saveAudio));
 
             stack.Children.Add(FieldLabelL("DisplayName"));
             settingsDisplayNameBox = TextField(config.DisplayName, 360);
