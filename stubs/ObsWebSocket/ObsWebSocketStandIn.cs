@@ -61,6 +61,8 @@ namespace CynoVik.Tests
                 var close = new List<byte> { 0x0F, 0xA9 };
                 close.AddRange(Encoding.ASCII.GetBytes("Authentication failed."));
                 WriteFrame(stream, 0x88, close.ToArray());
+                // The socket stays open until the client has read the close and hung up.
+                Receive(stream);
                 return;
             }
             Send(stream, 2, new Dictionary<string, object> { { "negotiatedRpcVersion", 1 } });
