@@ -109,6 +109,7 @@ namespace CynoVik.Client
             UpdateMicMonitorButton();
             UpdateConnectedOperatorsCount();
             UpdateAcarsPanelText();
+            RefreshSettingsLabels();
         }
 
         /// <summary>
