@@ -131,59 +131,13 @@ namespace CynoVik.Client
                         createdSocket = new StarWebSocket();
                         createdSocket.TextReceived += OnSocketText;
                         createdSocket.BinaryReceived += OnSocketBinary;
-                        createdSocket.Closed += delegate(string closeMessage)
-                        {
-                            PostToUi(delegate()
-                            {
-                                // CompareExchange with equal values is used here as an atomic read
-                                // of the generation.
-                                bool staleConnection = Interlocked.CompareExchange(ref networkConnectGeneration, 0, 0) != generation;
-                                bool currentConnection = ReferenceEquals(createdSocket, socket);
-                                bool intentionalClose = intentionalSocketClose;
-                                CrashLog.Info("Control socket closed. CurrentMatch=" + currentConnection + " IntentionalClose=" + intentionalClose + " StartupGeneration=" + staleConnection + " Guild=" + guildId + " Message=" + closeMessage);
-                                // Close events are ignored for sockets that were replaced, for
-                                // deliberate closes, and while the form is closing. This keeps an
-                                // old socket's late Closed event from wiping the state of a newer
-                                // connection.
-                                if (IsDisposed || Disposing || closing || intentionalClose || pendingCloseStatus.StartsWith("Disconnected from operation", StringComparison.OrdinalIgnoreCase) || !currentConnection)
-                                    return;
-
-                                // From here the close is unexpected for the live socket. The
-                                // reference is cleared first so the rest of the client treats the
-                                // network as down before the lists and audio are reset.
-                                socket = null;
-                                if (connectedUsersList != null) connectedUsersList.Items.Clear();
-                                if (channelAssignmentFlow != null) channelAssignmentFlow.Controls.Clear();
-                                StopAudio();
-
-                                string status = "Operator network closed.";
-                                // Known server close reasons are matched by substring,
-                                // case-insensitively, to pick a friendlier status. Any other
-                                // non-empty reason is shown verbatim, and an empty one gives the
-                                // generic text.
-                                if (closeMessage.IndexOf("Application client shutdown", StringComparison.OrdinalIgnoreCase) >= 0)
-                                {
-                                    status = "Edit token changed. Please reconnect and join the game again.";
-                                }
-                                else if (closeMessage.IndexOf("Operation was deleted", StringComparison.OrdinalIgnoreCase) >= 0)
-                                {
-                                    status = "This Discord operation is ended. Choose another host or start a new operation on Discord.";
-                                }
-                                else if (!string.IsNullOrEmpty(closeMessage))
-                                {
-                                    status = "Operator network closed: " + closeMessage;
-                                }
-
-                                SetNetworkStatus(status, danger);
-                            });
-                        };
+                        createdSocket.Closed += delegate(string closeMessage) { OnSocketClosed(createdSocket, closeMessage); };
 
                         createdSocket.Connect(backendUrl, sessionToken);
-                        // The handshake goes out before the join, and both are blocking sends, so
-                        // the server sees them in this order before the socket is published.
-                        createdSocket.SendTextBlocking(PcmAudioPacket.HandshakeJson());
-                        createdSocket.SendTextBlocking(joinJson);
-                        PostToUi(delegate()
+                        // The socket is published before the join goes out, so the server's answer
+                        // (joined, or an error and a close) always finds it in the socket field.
+                        bool published = false;
+                        UiInvokeWait(delegate()
                         {
                             // A socket that finished connecting after the form started closing, or
                             // after a newer connect began, is disposed here and never assigned to
@@ -198,8 +152,15 @@ namespace CynoVik.Client
                             // The socket is published only on the UI thread and only for the
                             // current generation. Event handlers compare against this field.
                             socket = createdSocket;
+                            published = true;
+                            SetConnectionState("ONLINE", accent);
                             SetNetworkStatus("Connected. Local assigned nets will load in a moment.", accent);
                         });
+                        if (!published) return;
+                        // The handshake goes out before the join, and both are blocking sends, so
+                        // the server sees them in this order.
+                        createdSocket.SendTextBlocking(PcmAudioPacket.HandshakeJson());
+                        createdSocket.SendTextBlocking(joinJson);
                     }
                     catch (Exception ex)
                     {
@@ -1013,39 +974,7 @@ namespace CynoVik.Client
             StarWebSocket createdVoiceSocket = new StarWebSocket();
             createdVoiceSocket.TextReceived += OnVoiceSocketText;
             createdVoiceSocket.BinaryReceived += OnSocketBinary;
-            createdVoiceSocket.Closed += delegate(string message)
-            {
-                PostToUi(delegate()
-                {
-                    bool currentVoiceSocket = ReferenceEquals(createdVoiceSocket, voiceSocket);
-                    bool intentional = intentionalVoiceSocketClose;
-                    // The control socket decides the outcome. With it down the operation is over,
-                    // and with it up the voice link is rebuilt.
-                    bool activeVoiceSocket = socket != null && socket.IsOpen;
-                    CrashLog.Info("Voice socket closed. CurrentMatch=" + currentVoiceSocket + " IntentionalClose=" + intentional + " Message=" + message);
-                    if (!currentVoiceSocket || intentional) return;
-                    if (!activeVoiceSocket)
-                    {
-                        StopAudio();
-                        SetNetworkStatus("Operation ended. Choose another Discord server.", warn);
-                        return;
-                    }
-
-                    // This keeps the voice socket field but clears the radio state.
-                    // EnsureAudioReady then sees a partial set and closes the old socket before
-                    // starting again.
-                    StopAudio(false);
-                    if (currentView != null)
-                    {
-                        EnsureAudioReady();
-                        SetNetworkStatus("Voice reconnecting...", warn);
-                    }
-                    else
-                    {
-                        SetNetworkStatus("Voice connection closed: " + message, warn);
-                    }
-                });
-            };
+            createdVoiceSocket.Closed += delegate(string message) { OnVoiceSocketClosed(createdVoiceSocket, message); };
             createdVoiceSocket.Connect(config.BackendUrl, config.SessionToken);
             createdVoiceSocket.SendTextBlocking(PcmAudioPacket.HandshakeJson());
             // The voice socket joins the same guild in "voice" mode after the same handshake as
@@ -1067,6 +996,7 @@ namespace CynoVik.Client
             StarWebSocket socketToDispose = socket;
             socket = null;
             DisposeSocketAsync(socketToDispose, "CynoVik Control Socket Cleanup");
+            SetConnectionState("OFFLINE", muted);
             if (connectedUsersList != null) connectedUsersList.Items.Clear();
             if (channelAssignmentFlow != null) channelAssignmentFlow.Controls.Clear();
         }

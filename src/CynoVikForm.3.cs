@@ -657,7 +657,7 @@ namespace CynoVik.Client
             }
             catch (Exception ex)
             {
-                PostToUi(delegate { SetNetworkStatus("Bad server response.", warn); CrashLog.Write(ex); });
+                PostToUi(delegate { SetConnectionState("BAD RESPONSE", warn); SetNetworkStatus("Bad server response.", warn); CrashLog.Write(ex); });
                 return;
             }
             if (type == "joined" || type == "config")
@@ -669,7 +669,7 @@ namespace CynoVik.Client
                 }
                 catch (Exception ex)
                 {
-                    PostToUi(delegate { CrashLog.Write(ex); SetNetworkStatus("Bad view: " + ex.Message, warn); });
+                    PostToUi(delegate { CrashLog.Write(ex); SetConnectionState("BAD VIEW", warn); SetNetworkStatus("Bad view: " + ex.Message, warn); });
                     return;
                 }
                 // Audio starts once a view says the operation is open.
@@ -708,7 +708,7 @@ namespace CynoVik.Client
             {
                 string error = JsonUtil.GetString(message, "message");
                 if (error.Length == 0) error = "Voice connection rejected by server.";
-                PostToUi(delegate { SetNetworkStatus(error, warn); });
+                PostToUi(delegate { SetConnectionState("VOICE ERROR", warn); SetNetworkStatus(error, warn); });
             }
         }
 
@@ -726,6 +726,7 @@ namespace CynoVik.Client
                     if (reason.Length == 0) reason = "Voice link closed by server.";
                     PostToUi(delegate {
                         StopAudio(true, false);
+                        SetConnectionState("VOICE ERROR", warn);
                         SetNetworkStatus(reason, warn);
                     });
                 }

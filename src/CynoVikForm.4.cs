@@ -51,6 +51,68 @@ namespace CynoVik.Client {
             if (overlayForm != null) overlayForm.ClearStatus();
         }
 
+        private void OnSocketClosed(StarWebSocket closedSocket, string reason) {
+            PostToUi(delegate() {
+                bool intentionalClose = intentionalSocketClose;
+                CrashLog.Info("Control socket closed. CurrentMatch=" + (closedSocket == socket) + " IntentionalClose=" + intentionalClose + " Guild=" + currentGuildId + " Message=" + reason);
+                // Closures from an older socket are ignored. A reconnect that already replaced the
+                // socket is not torn down by the old connection's close event. Deliberate closes
+                // and closes while the form is closing are ignored as well.
+                if (closedSocket != socket || IsDisposed || Disposing || closing || intentionalClose || pendingCloseStatus.StartsWith("Disconnected from operation", StringComparison.OrdinalIgnoreCase)) return;
+                // The reference is cleared first so the rest of the client treats the network as
+                // down before the lists and audio are reset.
+                socket = null;
+                if (connectedUsersList != null) connectedUsersList.Items.Clear();
+                if (channelAssignmentFlow != null) channelAssignmentFlow.Controls.Clear();
+                StopAudio();
+                SetConnectionState("OFFLINE", muted);
+                adminNetActionGeneration++;
+                // The admin buttons are re-enabled here because the generation bump above makes
+                // any pending action's callback skip that step.
+                SetAdminNetButtonsEnabled(true);
+                string status = "Operator network closed.";
+                // Known server close reasons are matched by substring, case-insensitively, to pick
+                // a friendlier status. Any other non-empty reason is shown verbatim, and an empty
+                // one gives the generic text.
+                if (reason.IndexOf("Application client shutdown", StringComparison.OrdinalIgnoreCase) >= 0) {
+                    status = "Edit token changed. Please reconnect and join the game again.";
+                } else if (reason.IndexOf("Operation was deleted", StringComparison.OrdinalIgnoreCase) >= 0) {
+                    status = "This Discord operation is ended. Choose another host or start a new operation on Discord.";
+                } else if (!string.IsNullOrEmpty(reason)) {
+                    status = "Operator network closed: " + reason;
+                }
+                SetNetworkStatus(status, danger);
+            });
+        }
+
+        private void OnVoiceSocketClosed(StarWebSocket closedSocket, string reason) {
+            PostToUi(delegate() {
+                bool intentional = intentionalVoiceSocketClose;
+                CrashLog.Info("Voice socket closed. CurrentMatch=" + (closedSocket == voiceSocket) + " IntentionalClose=" + intentional + " Message=" + reason);
+                if (closedSocket != voiceSocket || intentional) return;
+                // The control socket decides the outcome. With it down the operation is over,
+                // and with it up the voice link is rebuilt.
+                if (socket == null || !socket.IsOpen) {
+                    StopAudio();
+                    SetConnectionState("OFFLINE", muted);
+                    SetNetworkStatus("Operation ended. Choose another Discord server.", warn);
+                } else {
+                    // This keeps the voice socket field but clears the radio state.
+                    // EnsureAudioReady then sees a partial set and closes the old socket before
+                    // starting again.
+                    StopAudio(false);
+                    if (currentView != null) {
+                        EnsureAudioReady();
+                        SetNetworkStatus("Voice reconnecting...", warn);
+                    } else {
+                        SetNetworkStatus("Voice connection closed: " + reason, warn);
+                    }
+                }
+                // StopAudio released any keyed net, so the cards are drawn again.
+                if (networkPanel != null && networkPanel.Visible) RenderChannels();
+            });
+        }
+
         private GuildView ParseGuildView(Dictionary<string, object> viewObj) {
             GuildView view = new GuildView();
             view.GuildId = JsonUtil.GetString(viewObj, "guildId");
@@ -281,7 +343,8 @@ namespace CynoVik.Client {
         private void RunAdminNetAction(string workingMessage, string doneMessage, Action<CynoVikApi> action, Action afterSuccess) {
             // Each admin action takes a new generation number. A completion or failure whose
             // generation no longer matches is ignored, so only the newest action re-enables the
-            // buttons and sets the status.
+            // buttons and sets the status. OnSocketClosed also bumps the counter, which discards
+            // results still in flight.
             int generation = ++adminNetActionGeneration;
             // The guild, URL, token and view are captured on the UI thread before the worker
             // starts. The worker then never reads form fields that may change meanwhile. A

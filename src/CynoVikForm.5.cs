@@ -405,6 +405,13 @@ namespace CynoVik.Client
             networkStatusLabel.ForeColor = color;
         }
 
+        /// <summary>The connection state readout above the PTT state in the radio console.</summary>
+        private void SetConnectionState(string state, Color color)
+        {
+            connectionStateLabel.Text = state;
+            connectionStateLabel.ForeColor = color;
+        }
+
         private TableLayoutPanel TwoColumn(int leftPercent, int rightPercent)
         {
             return new TableLayoutPanel

@@ -47,7 +47,7 @@ namespace CynoVik.Client
         private Button linkButton, demoButton, loginCheckUpdatesButton, refreshGuildsButton, enterServerButton, serverCheckUpdatesButton;
         private Button radioTabButton, adminTabButton, settingsTabButton, leaveButton, kickButton, addNetButton, renameNetButton, removeNetButton;
         private TextBox backendUrlBox, displayNameBox, settingsDisplayNameBox, netNameBox;
-        private Label loginStatusLabel, serverStatusLabel, networkStatusLabel, pttLabel, chirpVolumeLabel, outboundChirpVolumeLabel, overlaySizeLabel;
+        private Label loginStatusLabel, serverStatusLabel, networkStatusLabel, connectionStateLabel, pttLabel, chirpVolumeLabel, outboundChirpVolumeLabel, overlaySizeLabel;
         private ListBox guildList, connectedUsersList;
         private ComboBox inputCombo, outputCombo, netManagementCombo, outboundChirpSoundCombo, overlayPositionCombo, overlayDisplayCombo;
         private TrackBar chirpVolumeSlider, outboundChirpVolumeSlider, overlayScaleSlider;

@@ -27,6 +27,8 @@ namespace CynoVik.Client
 			radio.Controls.Add(radioStack);
 			radioStack.Controls.Add(SectionTitle("Radio Console"));
 
+			connectionStateLabel = StatusReadout("OFFLINE", muted);
+			radioStack.Controls.Add(connectionStateLabel);
 			pttLabel = StatusReadout("PTT IDLE", muted);
 			radioStack.Controls.Add(pttLabel);
 
@@ -661,6 +663,7 @@ namespace CynoVik.Client
 						lastLoadedToken = config.SessionToken;
 						SetLoginStatus("Demonstration account loaded.", accent);
 						config.Save();
+						ApplyDemoAccountAppearance();
 						ShowServerSelect();
 						LoadGuilds();
 					});
@@ -891,6 +894,17 @@ namespace CynoVik.Client
 			// The box being edited is passed as source, so only the other display-name box is
 			// overwritten. Overwriting the box in use would reset its caret mid-typing.
 			SyncDisplayNameBoxes(source);
+			SaveConfigSoon();
+		}
+
+		private void ApplyDemoAccountAppearance()
+		{
+			// As in the WPF client, the demo account's name becomes the radio display name only
+			// while none is set.
+			string globalName = JsonUtil.GetString(currentIdentity, "globalName");
+			if (globalName.Length == 0 || config.DisplayName.Trim().Length > 0) return;
+			config.DisplayName = ClientConfig.CleanDisplayName(globalName, "Demo Operator");
+			SyncDisplayNameBoxes();
 			SaveConfigSoon();
 		}
 

@@ -23,6 +23,7 @@ namespace CynoVik.Tests
             this.backend = backend;
             ClientConfig config = ClientConfig.Load();
             config.SessionToken = "";
+            config.DisplayName = "";
             config.Save();
         }
 
@@ -34,6 +35,8 @@ namespace CynoVik.Tests
             {
                 form.Click("demoButton");
                 form.WaitFor(() => form.Visible("serverPanel") && form.Field<ListBox>("guildList").Items.Count == 3);
+                // With no display name set, the demo account's name is taken.
+                Assert.Equal("Demo Operator", form.Ui(() => form.Field<TextBox>("displayNameBox").Text));
                 // The demo operator administers Demo Squadron, so its network shows the admin tab.
                 form.Ui(() => form.Field<ListBox>("guildList").SelectedIndex = form.Field<ListBox>("guildList").FindStringExact("Demo Squadron"));
                 form.Click("enterServerButton");
@@ -48,6 +51,19 @@ namespace CynoVik.Tests
                 form.WaitFor(() => form.Visible("loginPanel"));
             }
             Assert.Equal("", ClientConfig.Load().SessionToken);
+        }
+
+        [Fact]
+        public void AJoinTheServerRejectsClosesTheNetworkWithItsReason()
+        {
+            using (FormHost form = new FormHost())
+            {
+                form.Click("demoButton");
+                form.WaitFor(() => form.Visible("serverPanel"));
+                form.Ui(() => { form.Set("currentGuildId", "999"); form.Call("ConnectNetworkSocket"); });
+                form.WaitFor(() => form.Field<Label>("networkStatusLabel").Text == "Operator network closed: Unknown guild.");
+                Assert.True(form.Ui(() => form.Field<StarWebSocket>("socket") == null && form.Field<Label>("connectionStateLabel").Text == "OFFLINE"));
+            }
         }
 
         [Fact]
