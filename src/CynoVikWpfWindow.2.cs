@@ -91,6 +91,7 @@ namespace CynoVik.Client {
             if (mobileRemoteWatchdogTimer != null) mobileRemoteWatchdogTimer.Stop();
             if (mobileRemoteSnapshotTimer != null) mobileRemoteSnapshotTimer.Stop();
             if (apiKeySecretHideTimer != null) apiKeySecretHideTimer.Stop();
+            if (themeEffectTimer != null) themeEffectTimer.Stop();
         }
 
         void ShowLogin() {

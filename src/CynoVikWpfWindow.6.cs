@@ -568,17 +568,17 @@ namespace CynoVik.Client
             }
         }
 
-        private void OpenLogsDirectory()
+        private void OpenFolder(string path)
         {
             try
             {
-                System.IO.Directory.CreateDirectory(CrashLog.LogsDirectory);
-                OpenExternal(CrashLog.LogsDirectory);
+                System.IO.Directory.CreateDirectory(path);
+                OpenExternal(path);
             }
             catch (Exception e)
             {
                 CrashLog.Write(e);
-                SetNetworkStatus("Could not open logs folder: " + e.Message, danger);
+                SetNetworkStatus("Could not open folder: " + e.Message, danger);
             }
         }
 

@@ -50,6 +50,71 @@ namespace CynoVik.Client
                 }
             }
 
+            Dictionary<string, object> overlay = BuildOverlaySnapshot();
+
+            Dictionary<string, object> snapshot = new Dictionary<string, object>
+            {
+                { "type", "snapshot" },
+                { "protocol", "cynovik-client-companion" },
+                { "protocolVersion", 1 },
+                { "app", "cynovik-client" },
+                { "version", "1.1.13" },
+                { "connected", connected },
+                { "pairedDevices", mobileRemoteServer == null ? 0 : mobileRemoteServer.ClientCount },
+                { "userId", currentUserId ?? "" },
+                { "displayName", ClientConfig.CleanDisplayName(config.DisplayName, L("Operator")) },
+                { "guildId", currentGuildId ?? "" },
+                { "guildName", currentView != null ? currentView.GuildName ?? "" : "" },
+                { "operationOpen", currentView != null && currentView.OperationOpen },
+                { "socketStatus", socket == null ? "offline" : (socket.IsOpen ? "connected" : "closed") },
+                { "activeNetId", activeNetId },
+                { "activeGuildId", activeNetGuildId ?? "" },
+                { "relay", new Dictionary<string, object>
+                    {
+                        { "guildId", currentGuildId ?? "" },
+                        { "guildName", currentView != null ? currentView.GuildName ?? "" : "" },
+                        { "voiceEndpoint", currentVoiceEndpoint ?? "" },
+                        { "udpVoiceEndpoint", currentUdpVoiceEndpoint ?? "" },
+                        { "shardName", currentView != null ? currentView.ShardName ?? "" : "" },
+                        { "shardActive", currentView != null && currentView.ShardActive },
+                        { "operationOpen", currentView != null && currentView.OperationOpen }
+                    }
+                },
+                { "access", new Dictionary<string, object>
+                    {
+                        { "isAdmin", currentView != null && currentView.IsAdmin },
+                        { "isFullAdmin", currentView != null && currentView.IsFullAdmin },
+                        { "canCustomizeTheme", currentView != null && currentView.CanCustomizeTheme }
+                    }
+                },
+                { "channels", channels },
+                { "receiving", overlay["receiving"] },
+                { "ptt", new Dictionary<string, object>
+                    {
+                        { "active", activeNetId > 0 },
+                        { "netId", activeNetId },
+                        { "channel", overlay["transmitChannel"] },
+                        { "color", overlay["transmitColor"] }
+                    }
+                },
+                { "overlay", overlay }
+            };
+            // The "admin" key is present only for admins. Others get no key at all, not a null
+            // value.
+            Dictionary<string, object> adminSnapshot = BuildMobileAdminSnapshot();
+            if (adminSnapshot != null)
+            {
+                snapshot["admin"] = adminSnapshot;
+            }
+
+            return JsonUtil.Stringify(snapshot);
+        }
+
+        /// <summary>
+        /// The snapshot's "overlay" block, which the streamer overlay page polls as well.
+        /// </summary>
+        private Dictionary<string, object> BuildOverlaySnapshot()
+        {
             List<ReceiveOverlayEntry> receivingEntries = new List<ReceiveOverlayEntry>();
             foreach (KeyValuePair<string, ReceiveOverlayEntry> pair in receiveOverlayEntries)
             {
@@ -101,80 +166,24 @@ namespace CynoVik.Client
                 }
             }
 
-            Dictionary<string, object> snapshot = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
-                { "type", "snapshot" },
-                { "protocol", "cynovik-client-companion" },
-                { "protocolVersion", 1 },
-                { "app", "cynovik-client" },
-                { "version", "1.1.13" },
-                { "connected", connected },
-                { "pairedDevices", mobileRemoteServer == null ? 0 : mobileRemoteServer.ClientCount },
-                { "userId", currentUserId ?? "" },
-                { "displayName", ClientConfig.CleanDisplayName(config.DisplayName, L("Operator")) },
-                { "guildId", currentGuildId ?? "" },
-                { "guildName", currentView != null ? currentView.GuildName ?? "" : "" },
-                { "operationOpen", currentView != null && currentView.OperationOpen },
-                { "socketStatus", socket == null ? "offline" : (socket.IsOpen ? "connected" : "closed") },
-                { "activeNetId", activeNetId },
-                { "activeGuildId", activeNetGuildId ?? "" },
-                { "relay", new Dictionary<string, object>
+                { "transmitting", transmitting },
+                { "transmitChannel", transmitChannel },
+                { "transmitColor", ColorRgbHex(transmitColor) },
+                { "tag", ClientFlavor.OverlayTag },
+                { "language", ClientLanguage.Normalize(config.LanguageCode) },
+                { "labels", new Dictionary<string, object>
                     {
-                        { "guildId", currentGuildId ?? "" },
-                        { "guildName", currentView != null ? currentView.GuildName ?? "" : "" },
-                        { "voiceEndpoint", currentVoiceEndpoint ?? "" },
-                        { "udpVoiceEndpoint", currentUdpVoiceEndpoint ?? "" },
-                        { "shardName", currentView != null ? currentView.ShardName ?? "" : "" },
-                        { "shardActive", currentView != null && currentView.ShardActive },
-                        { "operationOpen", currentView != null && currentView.OperationOpen }
+                        { "transmitting", L("Transmitting") },
+                        { "receiving", L("Receiving") },
+                        { "ready", L("CynoVikReady") },
+                        { "commandNet", L("Command") },
+                        { "radioNet", L("Radio") }
                     }
                 },
-                { "access", new Dictionary<string, object>
-                    {
-                        { "isAdmin", currentView != null && currentView.IsAdmin },
-                        { "isFullAdmin", currentView != null && currentView.IsFullAdmin },
-                        { "canCustomizeTheme", currentView != null && currentView.CanCustomizeTheme }
-                    }
-                },
-                { "channels", channels },
-                { "receiving", receiving },
-                { "ptt", new Dictionary<string, object>
-                    {
-                        { "active", activeNetId > 0 },
-                        { "netId", activeNetId },
-                        { "channel", transmitChannel },
-                        { "color", ColorRgbHex(transmitColor) }
-                    }
-                },
-                { "overlay", new Dictionary<string, object>
-                    {
-                        { "transmitting", transmitting },
-                        { "transmitChannel", transmitChannel },
-                        { "transmitColor", ColorRgbHex(transmitColor) },
-                        { "tag", ClientFlavor.OverlayTag },
-                        { "language", ClientLanguage.Normalize(config.LanguageCode) },
-                        { "labels", new Dictionary<string, object>
-                            {
-                                { "transmitting", L("Transmitting") },
-                                { "receiving", L("Receiving") },
-                                { "ready", L("CynoVikReady") },
-                                { "commandNet", L("Command") },
-                                { "radioNet", L("Radio") }
-                            }
-                        },
-                        { "receiving", receiving }
-                    }
-                }
+                { "receiving", receiving }
             };
-            // The "admin" key is present only for admins. Others get no key at all, not a null
-            // value.
-            Dictionary<string, object> adminSnapshot = BuildMobileAdminSnapshot();
-            if (adminSnapshot != null)
-            {
-                snapshot["admin"] = adminSnapshot;
-            }
-
-            return JsonUtil.Stringify(snapshot);
         }
 
         /// <summary>

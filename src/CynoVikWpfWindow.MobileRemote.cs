@@ -42,7 +42,7 @@ namespace CynoVik.Client
                 server.PttStartReceived += delegate(int netId) { Interlocked.Exchange(ref mobileRemoteLastHoldTicks, DateTime.UtcNow.Ticks); PostToUi(StartMobileRemotePttAction(netId)); };
                 server.PttStopReceived += delegate(int netId) { PostToUi(StopMobileRemotePttAction(netId)); };
                 server.AdminCommandReceived += delegate(Dictionary<string, object> message, string adminType) { PostToUi(MobileRemoteAdminAction(message, adminType)); };
-                server.ClientsChanged += delegate { PostToUi(delegate { PublishMobileRemoteSnapshot(); UpdateMobileRemoteSettingsUi(false); }); };
+                server.ClientsChanged += delegate { PostToUi(delegate { BroadcastMobileRemoteSnapshotNow(); UpdateMobileRemoteSettingsUi(false); }); };
                 try
                 {
                     server.Start();

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using Color = System.Drawing.Color;
 
 namespace CynoVik.Client
 {
@@ -28,12 +27,12 @@ namespace CynoVik.Client
         private void UpdateOrgLinkPanel()
         {
             if (orgLinkStatusText == null) return;
-            bool joined = currentView != null && socket != null && socket.IsOpen;
+            bool joined = IsNetworkLive();
             bool linked = activeOrgLink != null;
             if (joined && !linked && !orgLinkDiscoveryAttempted)
             {
                 orgLinkDiscoveryAttempted = true;
-                SetOrgLinkStatus("Looking for partner Org Links...", muted);
+                SetStatusText(orgLinkStatusText, "Looking for partner Org Links...", muted);
                 ConnectOrgLinks("network joined");
             }
             orgLinkCombo.IsEnabled = !linked && orgLinkCombo.Items.Count > 0;
@@ -56,14 +55,7 @@ namespace CynoVik.Client
                 orgLinkCombo.Items.Add(link);
             }
             orgLinkCombo.SelectedIndex = orgLinkCombo.Items.Count > 0 ? keep : -1;
-            if (activeOrgLink == null) SetOrgLinkStatus(availableOrgLinks.Count == 0 ? "No partner Org Links for this network." : "Partner Org Links available: " + availableOrgLinks.Count, muted);
-        }
-
-        private void SetOrgLinkStatus(string message, Color color)
-        {
-            if (orgLinkStatusText == null) return;
-            orgLinkStatusText.Text = message;
-            orgLinkStatusText.Foreground = ToBrush(color);
+            if (activeOrgLink == null) SetStatusText(orgLinkStatusText, availableOrgLinks.Count == 0 ? "No partner Org Links for this network." : "Partner Org Links available: " + availableOrgLinks.Count, muted);
         }
 
         /// <summary>
@@ -73,12 +65,16 @@ namespace CynoVik.Client
         private void JoinOrgLink(OrgLinkInfo link, string reason)
         {
             if (closing || link == null) return;
+            // Leaving starts no discovery here: the connect below would make it stale.
+            bool discoveryAttempted = orgLinkDiscoveryAttempted;
+            orgLinkDiscoveryAttempted = true;
             if (activeOrgLink != null || orgLinkSocket != null) LeaveOrgLink("org link switch: " + reason);
+            orgLinkDiscoveryAttempted = discoveryAttempted;
             activeOrgLink = CloneOrgLinkInfo(link);
             // LeaveOrgLink raised these; closes of the new link's sockets are unexpected again.
             intentionalOrgLinkSocketClose = false;
             intentionalOrgLinkVoiceSocketClose = false;
-            SetOrgLinkStatus("Org Link connecting: " + activeOrgLink, accent);
+            SetStatusText(orgLinkStatusText, "Org Link connecting: " + activeOrgLink, accent);
             CrashLog.Info("Org Link join. Guild=" + link.GuildId + " Net=" + link.NetId + " Reason=" + reason);
             ConnectOrgLinkSocket(activeOrgLink);
             UpdateOrgLinkPanel();
@@ -119,7 +115,7 @@ namespace CynoVik.Client
                         return;
                     }
                     LeaveOrgLink("route refresh: " + reason);
-                    SetOrgLinkStatus(error.Length > 0 ? "Org Link re-route failed: " + error : "Org Link is no longer offered: " + link, warn);
+                    SetStatusText(orgLinkStatusText, error.Length > 0 ? "Org Link re-route failed: " + error : "Org Link is no longer offered: " + link, warn);
                 });
             });
         }

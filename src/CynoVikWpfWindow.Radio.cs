@@ -62,7 +62,7 @@ namespace CynoVik.Client
             orgLinkLeaveButton.Click += delegate
             {
                 LeaveOrgLink("left by user");
-                SetOrgLinkStatus("Org Link left.", muted);
+                SetStatusText(orgLinkStatusText, "Org Link left.", muted);
             };
             orgLinkStack.Children.Add(ButtonRow(orgLinkJoinButton, orgLinkLeaveButton));
             orgLinkStatusText = Text("", muted, 12, false);

@@ -19,7 +19,7 @@ namespace CynoVik.Client
         private readonly List<Action> settingsLabelRefreshers = new List<Action>();
         private readonly List<ThemePetal> themePetals = new List<ThemePetal>();
         private readonly Random themeEffectRandom = new Random();
-        private DispatcherTimer themeEffectTimer;
+        private DispatcherTimer themeEffectTimer, udpVoiceRestartTimer;
         private StreamerOverlayServer streamerOverlayServer;
         private TextBlock streamerOverlayStatusText;
 
@@ -132,9 +132,9 @@ namespace CynoVik.Client
             };
 
             Button chirpFolder = UiButtonL("ChirpFolder", false);
-            chirpFolder.Click += delegate { OpenSoundFolder(ChirpSoundLibrary.DirectoryPath); };
+            chirpFolder.Click += delegate { OpenFolder(ChirpSoundLibrary.DirectoryPath); };
             Button staticFolder = UiButtonL("StaticFolder", false);
-            staticFolder.Click += delegate { OpenSoundFolder(StaticSoundLibrary.DirectoryPath); };
+            staticFolder.Click += delegate { OpenFolder(StaticSoundLibrary.DirectoryPath); };
             Button rescan = UiButtonL("Rescan", true);
             rescan.Click += delegate { RefreshChirpSoundControls(); };
             stack.Children.Add(ButtonRow(chirpFolder, staticFolder, rescan));
@@ -300,7 +300,7 @@ namespace CynoVik.Client
             StackPanel stack = SettingsSection("Diagnostics");
             stack.Children.Add(SettingsCheck("GenerateRuntimeLogs", "GenerateRuntimeLogsTooltip", config.GenerateRuntimeLogs, SetRuntimeLogGeneration));
             Button viewLogs = UiButtonL("ViewLogs", false);
-            viewLogs.Click += delegate { OpenLogsDirectory(); };
+            viewLogs.Click += delegate { OpenFolder(CrashLog.LogsDirectory); };
             stack.Children.Add(ButtonRow(viewLogs));
             return stack;
         }
@@ -406,30 +406,22 @@ namespace CynoVik.Client
             bool transmitting = activeNetId > 0;
             if (transmitting) SetNetworkStatusL(enabled ? "StatusUdpVoiceEnabledIdle" : "StatusUdpVoiceDisabledIdle", warn);
             else SetNetworkStatusL(enabled ? "StatusUdpVoiceEnabledReconnect" : "StatusUdpVoiceDisabledReconnect", warn);
-            DispatcherTimer idleWait = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(transmitting ? 250 : 1) };
-            idleWait.Tick += delegate
+            if (udpVoiceRestartTimer == null)
             {
-                if (activeNetId > 0 && !closing) return;
-                idleWait.Stop();
-                if (closing || !IsNetworkLive()) return;
-                StopAudio(true, false);
-                EnsureAudioReady();
-            };
-            idleWait.Start();
-        }
-
-        private void OpenSoundFolder(string path)
-        {
-            try
-            {
-                System.IO.Directory.CreateDirectory(path);
-                OpenExternal(path);
+                udpVoiceRestartTimer = new DispatcherTimer();
+                udpVoiceRestartTimer.Tick += delegate
+                {
+                    if (activeNetId > 0 && !closing) return;
+                    udpVoiceRestartTimer.Stop();
+                    if (closing || !IsNetworkLive()) return;
+                    StopAudio(true, false);
+                    EnsureAudioReady();
+                };
             }
-            catch (Exception e)
-            {
-                CrashLog.Write(e);
-                SetNetworkStatus("Could not open folder: " + e.Message, danger);
-            }
+            // One restart however often the setting is toggled meanwhile.
+            udpVoiceRestartTimer.Stop();
+            udpVoiceRestartTimer.Interval = TimeSpan.FromMilliseconds(transmitting ? 250 : 1);
+            udpVoiceRestartTimer.Start();
         }
 
         private void OverlayMoved()
@@ -666,7 +658,7 @@ namespace CynoVik.Client
             {
                 Dispatcher.Invoke((Action)delegate
                 {
-                    if (!closing) json = JsonUtil.Stringify(JsonUtil.GetValue(JsonUtil.Object(BuildMobileRemoteSnapshotJson()), "overlay"));
+                    if (!closing) json = JsonUtil.Stringify(BuildOverlaySnapshot());
                 }, DispatcherPriority.Normal, CancellationToken.None, TimeSpan.FromSeconds(1));
             }
             catch (Exception ex)

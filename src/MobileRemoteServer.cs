@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -15,7 +13,7 @@ namespace CynoVik.Client
     /// The local server the mobile remote (companion app) pairs with (README, protocol notes): a
     /// WebSocket on the LAN control port of every interface. A phone connects with the pairing
     /// token in the query string; any other token is refused before the upgrade. Each phone gets
-    /// every snapshot broadcast, and the latest one as soon as it connects. Its ptt.start,
+    /// every snapshot broadcast (the window broadcasts one when a phone connects). Its ptt.start,
     /// ptt.stop and admin.* messages are raised on its connection's thread.
     /// </summary>
     internal sealed class MobileRemoteServer : IDisposable
@@ -25,14 +23,12 @@ namespace CynoVik.Client
         /// belongs to a phone that went silent.
         /// </summary>
         public static readonly TimeSpan HoldTimeout = TimeSpan.FromMilliseconds(1500);
-        private const string AcceptGuid = "258EAFA5-E914-47DA-95CA-C5AB0DC85B11";
         private const int HandshakeTimeoutMs = 5000;
         private const int CloseTimeoutMs = 1000;
 
         private readonly TcpListener listener;
         private readonly string token;
         private readonly List<Phone> phones = new List<Phone>();
-        private string latestSnapshot;
         private volatile bool disposed;
 
         public event Action<int> PttStartReceived;
@@ -51,16 +47,12 @@ namespace CynoVik.Client
         public void Start()
         {
             listener.Start();
-            new Thread(AcceptLoop) { IsBackground = true, Name = "CynoVik Mobile Remote" }.Start();
+            LocalHttpServer.StartAcceptLoop(listener, "CynoVik Mobile Remote", Serve);
         }
 
         public void Broadcast(string snapshotJson)
         {
-            lock (phones)
-            {
-                latestSnapshot = snapshotJson;
-                foreach (Phone phone in phones) phone.Send(snapshotJson);
-            }
+            lock (phones) foreach (Phone phone in phones) phone.Send(snapshotJson);
         }
 
         /// <summary>
@@ -72,17 +64,6 @@ namespace CynoVik.Client
             return ClientCount == 0 || DateTime.UtcNow.Ticks - lastHoldTicks > HoldTimeout.Ticks;
         }
 
-        private void AcceptLoop()
-        {
-            while (!disposed)
-            {
-                TcpClient tcp;
-                try { tcp = listener.AcceptTcpClient(); }
-                catch { return; }
-                new Thread(() => Serve(tcp)) { IsBackground = true, Name = "CynoVik Mobile Remote Phone" }.Start();
-            }
-        }
-
         private void Serve(TcpClient tcp)
         {
             Phone phone = null;
@@ -90,26 +71,24 @@ namespace CynoVik.Client
             {
                 NetworkStream stream = tcp.GetStream();
                 stream.ReadTimeout = HandshakeTimeoutMs;
-                string head = ReadRequestHead(stream);
-                string key = HeaderValue(head, "Sec-WebSocket-Key");
+                string head = LocalHttpServer.ReadRequestHead(stream);
+                string key = LocalHttpServer.HeaderValue(head, "Sec-WebSocket-Key");
                 string status = key.Length == 0 ? "400 Bad Request" : (token.Length == 0 || QueryToken(head) != token ? "401 Unauthorized" : null);
                 if (status != null)
                 {
-                    WriteAscii(stream, "HTTP/1.1 " + status + "\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                    LocalHttpServer.WriteAscii(stream, "HTTP/1.1 " + status + "\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
                     return;
                 }
-                string accept = Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.ASCII.GetBytes(key + AcceptGuid)));
-                WriteAscii(stream, "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
                 stream.ReadTimeout = Timeout.Infinite;
-                phone = new Phone(WebSocketProtocol.CreateFromStream(stream, true, null, TimeSpan.FromSeconds(30)));
+                phone = new Phone(LocalHttpServer.AcceptWebSocket(stream, head));
                 lock (phones)
                 {
                     if (disposed) return;
                     phones.Add(phone);
-                    if (latestSnapshot != null) phone.Send(latestSnapshot);
                 }
                 Raise(ClientsChanged);
-                ReceiveLoop(phone.Socket);
+                string text;
+                while (!disposed && (text = LocalHttpServer.ReceiveText(phone.Socket, CancellationToken.None)) != null) Handle(text);
             }
             catch (Exception ex)
             {
@@ -122,24 +101,6 @@ namespace CynoVik.Client
                 if (phone != null) phone.Close();
                 tcp.Close();
                 if (removed && !disposed) Raise(ClientsChanged);
-            }
-        }
-
-        private void ReceiveLoop(WebSocket ws)
-        {
-            byte[] buffer = new byte[8192];
-            using (MemoryStream message = new MemoryStream())
-            {
-                while (!disposed)
-                {
-                    WebSocketReceiveResult result = ws.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None).GetAwaiter().GetResult();
-                    if (result.MessageType == WebSocketMessageType.Close) return;
-                    message.Write(buffer, 0, result.Count);
-                    if (!result.EndOfMessage) continue;
-                    string text = Encoding.UTF8.GetString(message.ToArray());
-                    message.SetLength(0);
-                    if (result.MessageType == WebSocketMessageType.Text) Handle(text);
-                }
             }
         }
 
@@ -168,32 +129,6 @@ namespace CynoVik.Client
         }
 
         /// <summary>
-        /// Reads byte by byte up to the blank line, so no WebSocket frame after it is consumed.
-        /// </summary>
-        private static string ReadRequestHead(Stream stream)
-        {
-            StringBuilder head = new StringBuilder();
-            while (head.Length < 8192)
-            {
-                int next = stream.ReadByte();
-                if (next < 0) break;
-                head.Append((char)next);
-                if (head.Length >= 4 && head.ToString(head.Length - 4, 4) == "\r\n\r\n") break;
-            }
-            return head.ToString();
-        }
-
-        private static string HeaderValue(string head, string name)
-        {
-            foreach (string line in head.Split(new[] { "\r\n" }, StringSplitOptions.None))
-            {
-                int colon = line.IndexOf(':');
-                if (colon > 0 && string.Equals(line.Substring(0, colon).Trim(), name, StringComparison.OrdinalIgnoreCase)) return line.Substring(colon + 1).Trim();
-            }
-            return "";
-        }
-
-        /// <summary>
         /// The token parameter of the request line's query: "GET /?token=abc HTTP/1.1" gives "abc".
         /// </summary>
         private static string QueryToken(string head)
@@ -206,12 +141,6 @@ namespace CynoVik.Client
                 if (pair.StartsWith("token=", StringComparison.Ordinal)) return Uri.UnescapeDataString(pair.Substring(6));
             }
             return "";
-        }
-
-        private static void WriteAscii(Stream stream, string text)
-        {
-            byte[] bytes = Encoding.ASCII.GetBytes(text);
-            stream.Write(bytes, 0, bytes.Length);
         }
 
         public void Dispose()

@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 
 namespace CynoVik.Client
 {
@@ -16,7 +15,6 @@ namespace CynoVik.Client
         public const int DefaultPort = 8799;
         private readonly TcpListener listener;
         private readonly Func<string> state;
-        private volatile bool stopped;
 
         public StreamerOverlayServer(int port, Func<string> state)
         {
@@ -24,7 +22,7 @@ namespace CynoVik.Client
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Url = UrlFor(((IPEndPoint)listener.LocalEndpoint).Port);
-            new Thread(AcceptLoop) { IsBackground = true, Name = "CynoVik Streamer Overlay" }.Start();
+            LocalHttpServer.StartAcceptLoop(listener, "CynoVik Streamer Overlay", Serve);
         }
 
         public string Url { get; private set; }
@@ -36,19 +34,7 @@ namespace CynoVik.Client
 
         public void Dispose()
         {
-            stopped = true;
             listener.Stop();
-        }
-
-        private void AcceptLoop()
-        {
-            while (!stopped)
-            {
-                TcpClient client;
-                try { client = listener.AcceptTcpClient(); }
-                catch { return; }
-                ThreadPool.QueueUserWorkItem(delegate { Serve(client); });
-            }
         }
 
         private void Serve(TcpClient client)
@@ -59,7 +45,7 @@ namespace CynoVik.Client
                 using (NetworkStream stream = client.GetStream())
                 {
                     stream.ReadTimeout = 5000;
-                    string[] requestLine = ReadRequestHead(stream).Split(new[] { "\r\n" }, StringSplitOptions.None)[0].Split(' ');
+                    string[] requestLine = LocalHttpServer.ReadRequestHead(stream).Split(new[] { "\r\n" }, StringSplitOptions.None)[0].Split(' ');
                     string path = requestLine.Length > 1 ? requestLine[1].Split('?')[0].TrimEnd('/') : "";
                     if (path == "/overlay") Respond(stream, "200 OK", "text/html", Page);
                     else if (path == "/overlay/state") Respond(stream, "200 OK", "application/json", state == null ? "{}" : state());
@@ -72,25 +58,11 @@ namespace CynoVik.Client
             }
         }
 
-        private static string ReadRequestHead(NetworkStream stream)
-        {
-            StringBuilder head = new StringBuilder();
-            byte[] buffer = new byte[1024];
-            while (head.Length < 8192 && head.ToString().IndexOf("\r\n\r\n", StringComparison.Ordinal) < 0)
-            {
-                int read = stream.Read(buffer, 0, buffer.Length);
-                if (read <= 0) break;
-                head.Append(Encoding.ASCII.GetString(buffer, 0, read));
-            }
-            return head.ToString();
-        }
-
         private static void Respond(NetworkStream stream, string status, string contentType, string body)
         {
             byte[] content = Encoding.UTF8.GetBytes(body ?? "");
-            byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Type: " + contentType + "; charset=utf-8\r\nContent-Length: " + content.Length +
+            LocalHttpServer.WriteAscii(stream, "HTTP/1.1 " + status + "\r\nContent-Type: " + contentType + "; charset=utf-8\r\nContent-Length: " + content.Length +
                 "\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n");
-            stream.Write(head, 0, head.Length);
             stream.Write(content, 0, content.Length);
         }
 

@@ -69,6 +69,8 @@ namespace CynoVik.Client
                 acarsText = "";
                 Render();
             };
+            // A tick after closing would Show() a closed window.
+            Closed += delegate { hideTimer.Stop(); };
             SourceInitialized += delegate { MakeClickThrough(); };
             SizeChanged += delegate { Reposition(); };
         }

@@ -40,7 +40,7 @@ IResult InGuild(HttpContext ctx, string guildId, bool adminOnly, Func<User, Guil
 {
     Guild? g = store.GuildById(guildId);
     if (g == null) return Error(404, "Unknown guild.");
-    if (!store.CanJoin(g, user.Id, true)) return Error(403, "You are not a member of this guild.");
+    if (!store.CanJoin(g, user.Id, false)) return Error(403, "You are not a member of this guild.");
     if (adminOnly && !Store.IsAdmin(g, user.Id)) return Error(403, "Only guild admins can edit nets.");
     return handler(user, g);
 });

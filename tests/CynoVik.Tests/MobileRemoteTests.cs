@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -21,7 +19,7 @@ namespace CynoVik.Tests
         public void PairedPhoneGetsSnapshotsSendsCommandsAndItsSilentPttHoldExpires()
         {
             TestHome.Ensure();
-            int port = FreePort();
+            int port = TestHome.FreePort();
             long lastHoldTicks = 0;
             var started = new BlockingCollection<int>();
             var stopped = new BlockingCollection<int>();
@@ -37,7 +35,6 @@ namespace CynoVik.Tests
 
                 using (ClientWebSocket phone = Connect(port, Token))
                 {
-                    Assert.Contains("\"pairedDevices\":0", Receive(phone));
                     Assert.Contains("\"pairedDevices\":1", Receive(phone));
                     Assert.Equal(1, server.ClientCount);
 
@@ -70,7 +67,7 @@ namespace CynoVik.Tests
         public void WrongOrMissingTokenIsRefused()
         {
             TestHome.Ensure();
-            int port = FreePort();
+            int port = TestHome.FreePort();
             int changes = 0;
             using (var server = new MobileRemoteServer(port, Token))
             {
@@ -108,15 +105,6 @@ namespace CynoVik.Tests
             var receive = phone.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
             Assert.True(receive.Wait(Wait));
             return Encoding.UTF8.GetString(buffer, 0, receive.Result.Count);
-        }
-
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         private static T Take<T>(BlockingCollection<T> events)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -42,11 +41,7 @@ namespace CynoVik.Tests
 
         private static HttpListener Serve(Dictionary<string, byte[]> files, out string baseUrl)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            baseUrl = "http://127.0.0.1:" + port + "/";
+            baseUrl = "http://127.0.0.1:" + TestHome.FreePort() + "/";
             var server = new HttpListener();
             server.Prefixes.Add(baseUrl);
             server.Start();

@@ -29,13 +29,19 @@ namespace CynoVik.Tests
                 Directory.CreateDirectory(root);
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
-                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                BackendUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
+                BackendUrl = "http://127.0.0.1:" + FreePort();
                 Environment.SetEnvironmentVariable("CYNOVIK_CLIENT_BACKEND_URL", BackendUrl);
                 return root;
             }
+        }
+
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
     }
 }
