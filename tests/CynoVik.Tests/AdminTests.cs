@@ -11,7 +11,6 @@ namespace CynoVik.Tests
     [Collection("backend")]
     public class AdminTests
     {
-        private const string DemoUserId = "309876543210987654";
         private readonly BackendHost host;
 
         public AdminTests(BackendHost host)
@@ -27,15 +26,15 @@ namespace CynoVik.Tests
                 // Net 3 is Logistics, which Demo is not on.
                 foreach (bool assign in new[] { true, false })
                 {
-                    falcon.Socket.SendText("{\"type\":\"admin." + (assign ? "assign" : "unassign") + "\",\"userId\":\"" + DemoUserId + "\",\"netId\":3}");
+                    falcon.Socket.SendText("{\"type\":\"admin." + (assign ? "assign" : "unassign") + "\",\"userId\":\"" + BackendTests.DemoUserId + "\",\"netId\":3}");
                     Until(falcon, "admin.state", m =>
                     {
                         Dictionary<string, object> state = JsonUtil.GetObject(m, "state");
                         // States sent before Demo joined do not list Demo yet.
-                        Dictionary<string, object> user = Items(state, "users").FirstOrDefault(u => JsonUtil.GetString(u, "userId") == DemoUserId);
+                        Dictionary<string, object> user = Items(state, "users").FirstOrDefault(u => JsonUtil.GetString(u, "userId") == BackendTests.DemoUserId);
                         if (user == null) return false;
                         Dictionary<string, object> logistics = Items(state, "channels").Single(c => JsonUtil.GetInt(c, "id") == 3);
-                        bool listed = JsonUtil.GetArray(logistics, "userIds").Contains(DemoUserId);
+                        bool listed = JsonUtil.GetArray(logistics, "userIds").Contains(BackendTests.DemoUserId);
                         Assert.Equal(listed, JsonUtil.IntList(JsonUtil.GetArray(user, "assignedNetIds")).Contains(3));
                         return listed == assign;
                     });

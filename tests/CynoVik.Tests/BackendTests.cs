@@ -13,6 +13,7 @@ namespace CynoVik.Tests
     public class BackendTests
     {
         internal const string LinkedUserId = "301234567890123456";
+        internal const string DemoUserId = "309876543210987654";
         internal const string Northwind = "900000000000000001";
         internal const string Harbor = "900000000000000002";
         private readonly BackendHost host;
@@ -140,7 +141,7 @@ namespace CynoVik.Tests
                 Assert.True(demoVoice.Socket.HasConfirmedActivity);
 
                 // An admin's disconnect closes the operator's sockets with the reason.
-                falcon.Socket.SendText("{\"type\":\"admin.disconnect\",\"userId\":\"309876543210987654\"}");
+                falcon.Socket.SendText("{\"type\":\"admin.disconnect\",\"userId\":\"" + DemoUserId + "\"}");
                 Assert.Equal("Disconnected by a guild admin.", JsonUtil.GetString(demo.Next("disconnect"), "reason"));
                 string reason;
                 Assert.True(demoVoice.Closes.TryTake(out reason, 5000));

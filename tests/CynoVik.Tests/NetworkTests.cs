@@ -10,7 +10,6 @@ namespace CynoVik.Tests
     [Collection("backend")]
     public class NetworkTests
     {
-        private const string DemoUserId = "309876543210987654";
         private const string DemoSquadron = "900000000000000003";
         private readonly BackendHost host;
 
@@ -32,18 +31,18 @@ namespace CynoVik.Tests
             {
                 admin.Next("joined");
                 Assert.False(JsonUtil.GetBool(Net(demo.Next("joined"), 2), "assigned"));
-                admin.Socket.SendText("{\"type\":\"admin.assign\",\"userId\":\"" + DemoUserId + "\",\"netId\":2}");
+                admin.Socket.SendText("{\"type\":\"admin.assign\",\"userId\":\"" + BackendTests.DemoUserId + "\",\"netId\":2}");
                 try
                 {
                     Dictionary<string, object> flight = Net(demo.Next("config"), 2);
                     Assert.True(JsonUtil.GetBool(flight, "assigned") && JsonUtil.GetBool(flight, "canTransmit"));
-                    Assert.Contains(DemoUserId, JsonUtil.GetArray(flight, "members").Select(m => JsonUtil.GetString(JsonUtil.AsObject(m), "userId")));
+                    Assert.Contains(BackendTests.DemoUserId, JsonUtil.GetArray(flight, "members").Select(m => JsonUtil.GetString(JsonUtil.AsObject(m), "userId")));
                     admin.Socket.SendText("{\"type\":\"ptt.state\",\"netId\":2,\"active\":true}");
                     Assert.Equal(2, JsonUtil.GetInt(demo.Next("ptt.state"), "netId"));
                 }
                 finally
                 {
-                    admin.Socket.SendText("{\"type\":\"admin.unassign\",\"userId\":\"" + DemoUserId + "\",\"netId\":2}");
+                    admin.Socket.SendText("{\"type\":\"admin.unassign\",\"userId\":\"" + BackendTests.DemoUserId + "\",\"netId\":2}");
                 }
                 Assert.False(JsonUtil.GetBool(Net(demo.Next("config"), 2), "assigned"));
             }

@@ -13,7 +13,6 @@ namespace CynoVik.Tests
     [Collection("backend")]
     public class OrgLinkTests
     {
-        private const string DemoUserId = "309876543210987654";
         private readonly BackendHost host;
 
         public OrgLinkTests(BackendHost host)
@@ -86,7 +85,7 @@ namespace CynoVik.Tests
                 Assert.True(received.TryTake(out envelope, 5000));
                 Assert.True(OpusAudioPacket.IsServerEnvelope(envelope));
                 Assert.Equal(link.NetId, envelope[0]);
-                Assert.Equal("00" + DemoUserId, Encoding.ASCII.GetString(envelope, 1, 20));
+                Assert.Equal("00" + BackendTests.DemoUserId, Encoding.ASCII.GetString(envelope, 1, 20));
                 Assert.Equal(5, OpusAudioPacket.ServerSequence(envelope));
             }
         }

@@ -331,7 +331,7 @@ namespace CynoVik.Tests
                 demoVoice.Dispose();
                 mode = ChannelOutputMode.Right;
                 falconUdp.Connect(udpEndpoint, falconToken, BackendTests.Northwind, BackendTests.LinkedUserId, "Falcon", new List<int> { 1, 2 }, false);
-                demoUdp.Connect(udpEndpoint, demoToken, BackendTests.Northwind, "309876543210987654", "Demo", new List<int> { 1 }, false);
+                demoUdp.Connect(udpEndpoint, demoToken, BackendTests.Northwind, BackendTests.DemoUserId, "Demo", new List<int> { 1 }, false);
                 foreach (byte[] packet in encoder.EncodePackets(1, VoicePathTests.Sine(4, 440, 9000))) Assert.True(falconUdp.SendAudioPacket(packet));
                 Assert.True(VoicePathTests.WaitFor(() => Array.Exists(player.Snapshot(), f => VoicePathTests.ChannelPeak(f, 1) > 5000)));
             }
