@@ -661,6 +661,9 @@ namespace CynoVik.Client
 						identityFinalized = false;
 						currentIdentity = identity;
 						lastLoadedToken = config.SessionToken;
+						if (linkButton != null) linkButton.Enabled = true;
+						if (demoButton != null) demoButton.Enabled = true;
+						if (loginCheckUpdatesButton != null) loginCheckUpdatesButton.Enabled = true;
 						SetLoginStatus("Demonstration account loaded.", accent);
 						config.Save();
 						ApplyDemoAccountAppearance();

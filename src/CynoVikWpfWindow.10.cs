@@ -83,6 +83,8 @@ namespace CynoVik.Client
                 // A join made while the shard bypass is active was made through the central shared
                 // route, so a probe is queued to check whether the dedicated shard has recovered.
                 if (context.type == "joined" && context.ui.CurrentShardBypassActive()) context.ui.QueueShardRecoveryProbe("central shared route joined");
+                // A launch link kept until a primary network joined (join:org-link) runs now.
+                if (context.type == "joined") context.ui.ProcessPendingLaunchIntent();
             }
         }
 
@@ -257,12 +259,13 @@ namespace CynoVik.Client
                         return;
                     }
                 }
-                // The reason is kept in pendingCloseStatus so the later socket-closed handler
-                // shows this message instead of its own generic text.
+                // The reason is kept in pendingCloseStatus and shown after LeaveNetwork, whose
+                // "Disconnected." would cover it; the socket is detached by then, so no
+                // socket-closed handler shows it.
                 context.ui.pendingCloseStatus = reason;
                 context.ui.pendingCloseColor = context.type == "error" ? context.ui.danger : context.ui.warn;
-                context.ui.SetNetworkStatus(context.ui.pendingCloseStatus, context.ui.pendingCloseColor);
                 context.ui.LeaveNetwork();
+                context.ui.SetNetworkStatus(context.ui.pendingCloseStatus, context.ui.pendingCloseColor);
             }
         }
 

@@ -277,16 +277,17 @@ namespace CynoVik.Client {
                         availableOrgThemes = themes;
                         guildCombo.ItemsSource = allGuilds;
                         RefreshOrgFlairOptions();
-                        ProcessPendingLaunchIntent();
                         if (allGuilds.Length == 0) {
                             SetServerStatus("No mutual active CynoVik Discord automation found.", warn);
                             enterServerButton.IsEnabled = false;
                         } else {
-                            if (pendingLaunchIntent == null) SelectFavoriteGuildOrFirst();
+                            SelectFavoriteGuildOrFirst();
                             SetServerStatus(allGuilds.Length + " networks found.", accent);
                             enterServerButton.IsEnabled = true;
                         }
                         refreshGuildsButton.IsEnabled = true;
+                        // The launch link's guild is selected after the default, so it stays selected.
+                        ProcessPendingLaunchIntent();
                     });
                 } catch (Exception error) {
                     bool authFailure = IsSavedSessionAuthFailure(error);

@@ -649,6 +649,15 @@ namespace CynoVik.Client
             ApplyOverlayThemeEffects();
             UpdateThemeEffectVisibility();
             UpdateVisualTree(rootGrid);
+            // The Settings and Shard Controls sections off screen are held, not attached to the
+            // window, and the walk sets every section button to the secondary style.
+            foreach (Border held in shardControlsSectionPanels.Values) UpdateVisualTree(held);
+            MarkShardControlsSectionButtons();
+            if (settingsSections != null)
+            {
+                foreach (Border held in settingsSections.sectionPanels) UpdateVisualTree(held);
+                settingsSections.SelectSection(settingsSections.selectedIndex);
+            }
             UpdateFavoriteGuildStar();
             RefreshTabButtonsForTheme();
             UpdateMicMonitorButton();

@@ -403,11 +403,13 @@ namespace CynoVik.Client
             public ContentControl contentHost;
             public Action<int> selectSection;
             public CynoVikWpfWindow window;
+            public int selectedIndex;
             public SettingsSectionBuilder()
             {
             }
             public void SelectSection(int selectedIndex)
             {
+                this.selectedIndex = selectedIndex;
                 for (int i = 0; i < sectionButtons.Count; i++)
                 {
                     bool active = i == selectedIndex;

@@ -107,6 +107,7 @@ namespace CynoVik.Client
         private readonly Dictionary<string, CheckBox> shardPublicNetRoleChecks = new Dictionary<string, CheckBox>();
         private readonly Dictionary<string, Border> shardControlsSectionPanels = new Dictionary<string, Border>();
         private readonly List<Button> shardControlsSectionButtons = new List<Button>();
+        private SettingsSectionBuilder settingsSections;
         private readonly List<FrameworkElement> localizedElements = new List<FrameworkElement>();
         private Dictionary<string, object> latestAdminStateMessage;
 

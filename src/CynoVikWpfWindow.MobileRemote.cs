@@ -11,7 +11,7 @@ using System.Windows.Media.Imaging;
 
 namespace CynoVik.Client
 {
-    // The mobile remote (issue 13): the companion server a phone pairs with, the snapshots it
+    // The mobile remote: the companion server a phone pairs with, the snapshots it
     // is sent, its PTT and admin commands, and the Settings section that pairs it.
     internal sealed partial class CynoVikWpfWindow : Window
     {

@@ -10,7 +10,7 @@ using Color = System.Drawing.Color;
 
 namespace CynoVik.Client
 {
-    // The Settings tab, the overlay, the OBS streamer overlay and the theme effects (issue 11).
+    // The Settings tab, the overlay, the OBS streamer overlay and the theme effects.
     // Each setting is saved to the config (SaveConfigSoon) and applied where it is read.
     internal sealed partial class CynoVikWpfWindow : Window
     {
@@ -43,7 +43,7 @@ namespace CynoVik.Client
             Grid.SetColumn(scroller, 1);
             content.Children.Add(scroller);
 
-            SettingsSectionBuilder sections = new SettingsSectionBuilder { navStack = nav, sectionButtons = new List<Button>(), sectionPanels = new List<Border>(), contentHost = host, window = this };
+            SettingsSectionBuilder sections = settingsSections = new SettingsSectionBuilder { navStack = nav, sectionButtons = new List<Button>(), sectionPanels = new List<Border>(), contentHost = host, window = this };
             sections.selectSection = sections.SelectSection;
             sections.AddSection("AudioSettings", BuildAudioSettingsSection());
             sections.AddSection("PttTiming", BuildPttTimingSection());

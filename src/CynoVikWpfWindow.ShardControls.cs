@@ -146,18 +146,23 @@ namespace CynoVik.Client
             Border sectionPanel;
             if (!shardControlsSectionPanels.TryGetValue(sectionId, out sectionPanel)) return;
             activeShardControlsSection = sectionId;
-            foreach (Button button in shardControlsSectionButtons)
-            {
-                bool active = (button.Tag as string) == sectionId;
-                button.Background = ToBrush(active ? accent : panelSoft);
-                button.Foreground = ToBrush(active ? panel : text);
-                button.BorderBrush = ToBrush(active ? accent : border);
-            }
+            MarkShardControlsSectionButtons();
             shardControlsSectionHost.Content = sectionPanel;
             if (sectionId == "api") RequestApiKeyList();
             else if (sectionId == "listeners") RequestServiceKeyList();
             else if (sectionId == "uri") RequestUriLinkList();
             else if (sectionId == "config") RequestShardConfigRefresh("shard controls");
+        }
+
+        private void MarkShardControlsSectionButtons()
+        {
+            foreach (Button button in shardControlsSectionButtons)
+            {
+                bool active = (button.Tag as string) == activeShardControlsSection;
+                button.Background = ToBrush(active ? accent : panelSoft);
+                button.Foreground = ToBrush(active ? panel : text);
+                button.BorderBrush = ToBrush(active ? accent : border);
+            }
         }
 
         /// <summary>

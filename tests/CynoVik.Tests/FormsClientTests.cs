@@ -49,6 +49,8 @@ namespace CynoVik.Tests
                 form.WaitFor(() => form.Visible("serverPanel") && form.Field<StarWebSocket>("socket") == null);
                 form.Ui(() => FormHost.Find<Button>(form.Field<Control>("serverPanel"), b => b.Text == "Sign Out").PerformClick());
                 form.WaitFor(() => form.Visible("loginPanel"));
+                // Signed out of the demo account, both ways to sign in again are open.
+                Assert.True(form.Ui(() => form.Field<Button>("demoButton").Enabled && form.Field<Button>("linkButton").Enabled));
             }
             Assert.Equal("", ClientConfig.Load().SessionToken);
         }
