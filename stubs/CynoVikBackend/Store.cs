@@ -3,6 +3,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace CynoVikBackend;
 
@@ -23,11 +24,11 @@ sealed class Shard
 {
     public string Name { get; set; } = "";
     public string HostingMode { get; set; } = "central_hosted";
-    // What the shard's plan includes; each is reported on only while the subscription is active.
+    // What the shard's plan includes, whatever the subscription.
     public Dictionary<string, bool> Capabilities { get; set; } = [];
     public Features Features { get; set; } = new();
-    // The billing stand-in: inactive unless a test sets it through /test/.
-    public bool Entitled { get; set; }
+    // The billing stand-in: the subscription is inactive, and the seed cannot set it.
+    [JsonIgnore] public bool Entitled { get; }
 }
 // An owner API key, a listener service key or a URI launch link; only a hash of its secret is kept.
 sealed class Key
@@ -112,12 +113,12 @@ sealed class Store
 
     public object? ShardJson(Guild g, string baseUrl) => g.Shard is not { } s ? null : new
     {
-        active = s.Entitled,
+        active = true,
         name = s.Name,
         hostingMode = s.HostingMode,
         publicUrl = baseUrl,
         entitled = s.Entitled,
-        capabilities = s.Capabilities.ToDictionary(c => c.Key, c => c.Value && s.Entitled),
+        capabilities = s.Capabilities,
         features = s.Features
     };
 

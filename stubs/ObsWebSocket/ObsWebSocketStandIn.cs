@@ -1,3 +1,9 @@
+// Stand-in for OBS Studio's WebSocket server (obs-websocket 5, RPC version 1), compiled into
+// the tests, on a plain TCP socket (Mono's HttpListener has no server WebSockets). It answers
+// what ObsWebSocketSetup sends: Hello / Identify / Identified, with the password challenge when
+// it is given one (a wrong answer closes with 4009 as OBS does), and the requests GetSceneList,
+// GetInputSettings, SetInputSettings and CreateInput against one scene and the inputs it holds
+// in memory.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -10,11 +16,6 @@ using CynoVik.Client;
 
 namespace CynoVik.Tests
 {
-    // Stand-in for OBS Studio's WebSocket server (obs-websocket 5, RPC version 1), compiled into
-    // the tests, on a plain TCP socket (Mono's HttpListener has no server WebSockets). It answers what ObsWebSocketSetup sends: Hello / Identify / Identified, with the
-    // password challenge when it is given one (a wrong answer closes with 4009 as OBS does), and
-    // the requests GetSceneList, GetInputSettings, SetInputSettings and CreateInput against one
-    // scene and the inputs it holds in memory.
     internal sealed class ObsWebSocketStandIn : IDisposable
     {
         public const string SceneName = "Scene";
