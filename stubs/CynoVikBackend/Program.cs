@@ -170,21 +170,6 @@ app.MapPost("/api/v1/uri-links/resolve", async (HttpContext ctx) =>
     }
 });
 
-// Test control, not part of the real backend: sets a guild's shard subscription (the billing
-// stand-in answers inactive until a test calls this).
-app.MapPost("/test/guilds/{guildId}/subscription", async (HttpContext ctx, string guildId) =>
-{
-    bool entitled = (bool?)(await Body(ctx))["entitled"] ?? false;
-    lock (store)
-    {
-        Guild? g = store.GuildById(guildId);
-        if (g?.Shard == null) return Error(404, "Unknown guild or no shard.");
-        g.Shard.Entitled = entitled;
-        hub.GuildChanged(g);
-        return Results.Json(new { entitled });
-    }
-});
-
 app.Map("/api/v1/network/events", hub.Accept);
 
 app.Run();

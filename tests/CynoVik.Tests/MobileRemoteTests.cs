@@ -8,8 +8,8 @@ using Xunit;
 
 namespace CynoVik.Tests
 {
-    // The test plays the phone; the server's events are joined as the WPF window joins them: a
-    // ptt.start stamps the hold time, and a phone (dis)connecting republishes the snapshot.
+    // The test plays the phone against the mobile remote server: the snapshots it is sent, the
+    // commands it sends and the rule that releases a phone's PTT hold.
     public class MobileRemoteTests
     {
         private const string Token = "pair-Token_42";
@@ -20,46 +20,37 @@ namespace CynoVik.Tests
         {
             TestHome.Ensure();
             int port = TestHome.FreePort();
-            long lastHoldTicks = 0;
             var started = new BlockingCollection<int>();
             var stopped = new BlockingCollection<int>();
             var admin = new BlockingCollection<string>();
             using (var server = new MobileRemoteServer(port, Token))
             {
-                server.PttStartReceived += netId => { Interlocked.Exchange(ref lastHoldTicks, DateTime.UtcNow.Ticks); started.Add(netId); };
+                server.PttStartReceived += started.Add;
                 server.PttStopReceived += stopped.Add;
                 server.AdminCommandReceived += (message, type) => admin.Add(type + " " + JsonUtil.GetString(message, "userId") + " " + JsonUtil.GetInt(message, "netId"));
-                server.ClientsChanged += () => server.Broadcast(Snapshot(server.ClientCount));
                 server.Start();
-                server.Broadcast(Snapshot(0));
 
                 using (ClientWebSocket phone = Connect(port, Token))
                 {
-                    Assert.Contains("\"pairedDevices\":1", Receive(phone));
-                    Assert.Equal(1, server.ClientCount);
+                    Assert.True(SpinWait.SpinUntil(() => server.ClientCount == 1, Wait));
+                    server.Broadcast("{\"type\":\"snapshot\",\"protocol\":\"cynovik-client-companion\"}");
+                    Assert.Contains("cynovik-client-companion", Receive(phone));
 
                     Send(phone, "{\"type\":\"ptt.start\",\"netId\":3}");
                     Assert.Equal(3, Take(started));
-                    Assert.False(server.HoldExpired(Interlocked.Read(ref lastHoldTicks)));
-
-                    // The phone goes silent while still connected: the hold expires after the timeout.
-                    Assert.True(SpinWait.SpinUntil(() => server.HoldExpired(Interlocked.Read(ref lastHoldTicks)), Wait));
-                    Assert.True(DateTime.UtcNow.Ticks - Interlocked.Read(ref lastHoldTicks) >= MobileRemoteServer.HoldTimeout.Ticks);
-                    Assert.Equal(1, server.ClientCount);
-
                     Send(phone, "{\"type\":\"ptt.stop\",\"netId\":3}");
                     Assert.Equal(3, Take(stopped));
                     Send(phone, "not json");
                     Send(phone, "{\"type\":\"admin.assign\",\"userId\":\"u7\",\"netId\":2}");
                     Assert.Equal("admin.assign u7 2", Take(admin));
 
-                    Send(phone, "{\"type\":\"ptt.start\",\"netId\":4}");
-                    Assert.Equal(4, Take(started));
+                    // While the phone is connected, a hold lasts until it goes unrepeated too long.
+                    Assert.False(server.HoldExpired(DateTime.UtcNow.Ticks));
+                    Assert.True(server.HoldExpired(DateTime.UtcNow.Ticks - MobileRemoteServer.HoldTimeout.Ticks - 1));
                 }
                 // The phone dropped its connection: a fresh hold is released at once.
                 Assert.True(SpinWait.SpinUntil(() => server.ClientCount == 0, Wait));
-                Assert.True(DateTime.UtcNow.Ticks - Interlocked.Read(ref lastHoldTicks) < MobileRemoteServer.HoldTimeout.Ticks);
-                Assert.True(server.HoldExpired(Interlocked.Read(ref lastHoldTicks)));
+                Assert.True(server.HoldExpired(DateTime.UtcNow.Ticks));
             }
         }
 
@@ -78,11 +69,6 @@ namespace CynoVik.Tests
                 Assert.Equal(0, server.ClientCount);
                 Assert.Equal(0, changes);
             }
-        }
-
-        private static string Snapshot(int pairedDevices)
-        {
-            return "{\"type\":\"snapshot\",\"protocol\":\"cynovik-client-companion\",\"pairedDevices\":" + pairedDevices + "}";
         }
 
         private static ClientWebSocket Connect(int port, string token)

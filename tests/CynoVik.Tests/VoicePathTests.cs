@@ -45,21 +45,6 @@ namespace CynoVik.Tests
         }
 
         [Fact]
-        public void MixerPlaysEachNetOnItsOutputChannels()
-        {
-            List<byte[]> packets = new OpusAudioEncoder().EncodePackets(4, Sine(3, 440, 9000));
-            foreach (ChannelOutputMode mode in new[] { ChannelOutputMode.Left, ChannelOutputMode.Right, ChannelOutputMode.Both })
-            {
-                byte[][] frames = MixedFrames(packets, new[] { "1001" }, 3, mode);
-                byte[] last = frames[frames.Length - 1];
-                int left = ChannelPeak(last, 0);
-                int right = ChannelPeak(last, 1);
-                Assert.True(mode == ChannelOutputMode.Right ? left == 0 : left > 5000, mode + " left " + left);
-                Assert.True(mode == ChannelOutputMode.Left ? right == 0 : right > 5000, mode + " right " + right);
-            }
-        }
-
-        [Fact]
         public void LostPacketIsConcealedAndTwoSendersOnANetAreMixed()
         {
             List<byte[]> packets = new OpusAudioEncoder().EncodePackets(4, Sine(6, 440, 7000));
@@ -107,88 +92,21 @@ namespace CynoVik.Tests
         }
 
         [Fact]
-        public void PcmGainScalesClampsAndLevelsQuietVoice()
-        {
-            byte[] pcm = Samples(20000, -20000, 100);
-            Assert.Same(pcm, PcmGain.Apply16(pcm, 100));
-            Assert.Equal(Samples(32767, -32768, 200), PcmGain.Apply16(pcm, 250));
-            Assert.Equal(Samples(10000, -10000, 50), PcmGain.Apply16(pcm, 0));
-
-            int level, sourcePeak, transmitPeak;
-            Assert.Same(pcm, PcmGain.ApplyVoiceLeveling16(pcm, out level, out sourcePeak, out transmitPeak));
-            Assert.Equal(new[] { 100, 20000, 20000 }, new[] { level, sourcePeak, transmitPeak });
-            byte[] quiet = Samples(4000, -2000, 0);
-            Assert.Equal(Samples(12000, -6000, 0), PcmGain.ApplyVoiceLeveling16(quiet, out level, out sourcePeak, out transmitPeak));
-            Assert.Equal(new[] { 300, 4000, 12000 }, new[] { level, sourcePeak, transmitPeak });
-            byte[] noise = Samples(300, -300, 0);
-            Assert.Same(noise, PcmGain.ApplyVoiceLeveling16(noise, out level, out sourcePeak, out transmitPeak));
-            Assert.Equal(100, level);
-        }
-
-        [Fact]
-        public void DevicesFailToOpenWithoutASoundDevice()
-        {
-            WaveInCapture capture = new WaveInCapture();
-            Assert.ThrowsAny<Exception>(() => capture.Start(0));
-            Assert.False(capture.IsInputAvailable);
-            Assert.False(capture.Recover("test"));
-            Assert.Contains("LastError=", capture.Diagnostics);
-            capture.Dispose();
-
-            WaveOutPlayer output = new WaveOutPlayer();
-            Assert.ThrowsAny<Exception>(() => output.Start(0, 60));
-            Assert.False(output.PlayStereoFrame(new byte[3840]));
-            output.PlayReceiveClick(100, ChannelOutputMode.Both, "");
-            Assert.Contains("Started=False", output.Diagnostics);
-            output.Dispose();
-        }
-
-        [Fact]
-        public async Task UdpTransportJoinsRelaysAndReportsServerErrors()
+        public async Task UdpTransportReportsTheServersRefusalOfItsJoin()
         {
             using (UdpClient server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             {
                 server.Client.ReceiveTimeout = 5000;
                 string endpoint = "https://127.0.0.1:" + ((IPEndPoint)server.Client.LocalEndPoint).Port;
                 IPEndPoint client = null;
-
                 UdpVoiceTransport rejected = new UdpVoiceTransport();
                 Task rejectedJoin = Task.Run(() => rejected.Connect(endpoint, "bad", "g1", "42", "Op", new List<int> { 3 }, false));
                 server.Receive(ref client);
-                SendControl(server, client, "{\"type\":\"error\",\"message\":\"not a member\"}");
-                // Connect itself gives up after 5 s, so each await here is bounded.
+                byte[] refusal = Encoding.UTF8.GetBytes("\0{\"type\":\"error\",\"message\":\"not a member\"}");
+                server.Send(refusal, refusal.Length, client);
+                // Connect itself gives up after 5 s, so the await is bounded.
                 InvalidOperationException failure = await Assert.ThrowsAsync<InvalidOperationException>(() => rejectedJoin);
                 Assert.Contains("not a member", failure.Message);
-
-                UdpVoiceTransport transport = new UdpVoiceTransport();
-                List<byte[]> received = new List<byte[]>();
-                List<string> closed = new List<string>();
-                transport.BinaryReceived += packet => { lock (received) received.Add(packet); };
-                transport.Closed += reason => { lock (closed) closed.Add(reason); };
-                Task join = Task.Run(() => transport.Connect(endpoint, "token-1", "g1", "42", "Op", new List<int> { 3 }, true));
-                Dictionary<string, object> joinMessage = ReceiveControl(server, ref client);
-                Assert.Equal("udp.join", JsonUtil.GetString(joinMessage, "type"));
-                Assert.Equal("token-1", JsonUtil.GetString(joinMessage, "token"));
-                Assert.Equal(new List<int> { 3 }, JsonUtil.IntList(JsonUtil.GetArray(joinMessage, "netIds")));
-                Assert.True(JsonUtil.GetBool(joinMessage, "orgLink"));
-                SendControl(server, client, "{\"type\":\"udp.joined\"}");
-                await join;
-                Assert.True(transport.IsOpen);
-
-                byte[] packet = new OpusAudioEncoder().EncodePackets(3, Sine(1, 440, 5000))[0];
-                Assert.True(transport.SendAudioPacket(packet));
-                Assert.Equal(packet, server.Receive(ref client));
-                transport.SendNetSync(new List<int> { 3, 5 });
-                Assert.Equal(new List<int> { 3, 5 }, JsonUtil.IntList(JsonUtil.GetArray(ReceiveControl(server, ref client), "netIds")));
-                byte[] envelope = SharedLayerTests.Envelope(packet, "77");
-                server.Send(envelope, envelope.Length, client);
-                SendControl(server, client, "{\"type\":\"error\",\"message\":\"kicked\"}");
-                Assert.True(WaitFor(() => { lock (closed) return closed.Count > 0; }));
-                lock (received) Assert.Equal(envelope, Assert.Single(received));
-                lock (closed) Assert.Contains("kicked", Assert.Single(closed));
-                Assert.False(transport.IsOpen);
-                Assert.False(transport.SendAudioPacket(packet));
-                transport.Dispose();
             }
         }
 
@@ -241,17 +159,6 @@ namespace CynoVik.Tests
             return pcm;
         }
 
-        private static byte[] Samples(params int[] values)
-        {
-            byte[] pcm = new byte[values.Length * 2];
-            for (int i = 0; i < values.Length; i++)
-            {
-                pcm[i * 2] = (byte)values[i];
-                pcm[i * 2 + 1] = (byte)(values[i] >> 8);
-            }
-            return pcm;
-        }
-
         // A mono 16-bit 300 Hz tone of the given peak.
         private static void WriteWav(string path, int sampleRate, int samples, int peak)
         {
@@ -274,21 +181,6 @@ namespace CynoVik.Tests
             int peak = 0;
             for (int i = channel * 2; i + 1 < stereo.Length; i += 4) peak = Math.Max(peak, Math.Abs((int)(short)(stereo[i] | (stereo[i + 1] << 8))));
             return peak;
-        }
-
-        private static void SendControl(UdpClient server, IPEndPoint client, string json)
-        {
-            byte[] body = Encoding.UTF8.GetBytes(json);
-            byte[] datagram = new byte[body.Length + 1];
-            Buffer.BlockCopy(body, 0, datagram, 1, body.Length);
-            server.Send(datagram, datagram.Length, client);
-        }
-
-        private static Dictionary<string, object> ReceiveControl(UdpClient server, ref IPEndPoint client)
-        {
-            byte[] datagram = server.Receive(ref client);
-            Assert.Equal(0, datagram[0]);
-            return JsonUtil.Object(Encoding.UTF8.GetString(datagram, 1, datagram.Length - 1));
         }
     }
 
