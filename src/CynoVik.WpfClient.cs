@@ -503,9 +503,9 @@ namespace CynoVik.Client
             {
                 Dictionary<string, object> key = JsonUtil.AsObject(item);
                 if (key == null) continue;
-                // Only revoked keys are left out of the active count here; expired keys still
-                // count, unlike the service key count.
-                if (!JsonUtil.GetBool(key, "revoked")) active++;
+                // Revoked and expired keys are left out of the active count, as in the service
+                // key count.
+                if (!JsonUtil.GetBool(key, "revoked") && !JsonUtil.GetBool(key, "expired")) active++;
                 apiKeyListStack.Children.Add(BuildApiKeyRow(key));
             }
             // The empty message depends on the raw array length, so an array holding only

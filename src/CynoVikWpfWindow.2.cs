@@ -420,14 +420,14 @@ namespace CynoVik.Client {
                 OrgLinkInfo link = new OrgLinkInfo();
                 link.GuildId = intent.GuildId;
                 link.GuildName = String.IsNullOrEmpty(intent.GuildName) ? guild.Name : intent.GuildName;
-                link.ControlEndpoint = intent.ShardUrl;
-                link.VoiceEndpoint = intent.ShardUrl;
+                link.ControlEndpoint = String.IsNullOrEmpty(guild.VoiceEndpoint) ? config.BackendUrl : guild.VoiceEndpoint;
+                link.VoiceEndpoint = link.ControlEndpoint;
                 link.UdpVoiceEndpoint = guild.UdpVoiceEndpoint;
                 link.ShardName = guild.ShardName;
                 link.ShardHostingMode = guild.ShardHostingMode;
                 link.ShardCapabilities = guild.ShardCapabilities ?? new ShardCapabilitiesInfo();
-                // The guild's UDP endpoint and shard details are reused, while the control and
-                // voice endpoints come from the resolved link.
+                // The guild's own endpoints and shard details are used (the backend when it names
+                // no endpoint), never a host the link names.
                 link.ShardActive = true;
                 link.NetUid = intent.OrgLinkNetUid;
                 link.NetName = intent.OrgLinkNetName;

@@ -161,7 +161,7 @@ namespace CynoVik.Client
                 // net id, but with an empty channel name and the default transmit colour.
                 if (activeNet != null)
                 {
-                    transmitChannel = activeNet.IsGlobalAlert ? L("GlobalAlert") : activeNet.Name;
+                    transmitChannel = activeNet.IsGlobalAlert ? L("GlobalAlert") : activeNet.Name ?? "";
                     transmitColor = activeNet.IsGlobalAlert ? danger : OverlayTransmitColorForNet(GuildIdForNet(activeNet), activeNet.Id);
                 }
             }

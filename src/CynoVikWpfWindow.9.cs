@@ -210,10 +210,7 @@ namespace CynoVik.Client
                     StarWebSocket capturedSocket = callbackSocket;
                     capturedSocket.TextReceived += delegate(string message) { OnOrgLinkSocketText(capturedSocket, generation, message); };
                     capturedSocket.Closed += delegate(string reason) { OnOrgLinkSocketClosed(capturedSocket, reason); };
-                    // This reads the orgLinkControlEndpoint field rather than the local endpoint,
-                    // so a later call that changes the field before this line runs changes the
-                    // target.
-                    ConnectStarSocket(capturedSocket, orgLinkControlEndpoint, sessionToken);
+                    ConnectStarSocket(capturedSocket, endpoint, sessionToken);
                     StarWebSocket readySocket = capturedSocket;
                     callbackSocket = null;
                     PostToUi(delegate

@@ -60,7 +60,9 @@ namespace CynoVik.Client
             public IntPtr wParam;
         }
 
-        [StructLayout(LayoutKind.Sequential)]
+        // Sized as the native struct, whose union's largest arm is the keyboard's six DWORDs (32
+        // bytes in all); GetRawInputDeviceInfo refuses a smaller cbSize.
+        [StructLayout(LayoutKind.Sequential, Size = 32)]
         private struct RID_DEVICE_INFO
         {
             public uint cbSize;
