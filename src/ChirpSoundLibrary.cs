@@ -263,7 +263,9 @@ namespace CynoVik.Client
                         // duplicate copies.
                         if (new FileInfo(destination).Length == new FileInfo(source).Length)
                             continue;
-                        destination = UniqueMigratedPath(fileName, folderName);
+                        destination = UniqueMigratedPath(fileName, folderName, new FileInfo(source).Length);
+                        if (destination == null)
+                            continue;
                     }
                     // Copy rather than move; the legacy folder is left in place.
                     File.Copy(source, destination, false);
@@ -275,7 +277,10 @@ namespace CynoVik.Client
             }
         }
 
-        private static string UniqueMigratedPath(string fileName, string folderName)
+        /// <summary>
+        /// Null when an earlier run's suffixed copy of the same size is already there.
+        /// </summary>
+        private static string UniqueMigratedPath(string fileName, string folderName, long length)
         {
             string name = Path.GetFileNameWithoutExtension(fileName);
             string extension = Path.GetExtension(fileName);
@@ -287,6 +292,8 @@ namespace CynoVik.Client
                 string path = Path.Combine(DirectoryPath, name + "_" + suffix + extension);
                 if (!File.Exists(path))
                     return path;
+                if (new FileInfo(path).Length == length)
+                    return null;
             }
             // When all 999 names are taken, a GUID suffix makes a unique name without further
             // probing.

@@ -195,7 +195,7 @@ namespace CynoVik.Client
                 else if (key == "RadioStaticEnabled") config.RadioStaticEnabled = SafeBool(value, false);
                 else if (key == "RadioStaticVolume") config.RadioStaticVolume = Clamp(SafeInt(value, 35), 0, DefaultMicGainPercent);
                 else if (key == "RadioStaticSound") config.RadioStaticSound = StaticSoundLibrary.NormalizeSoundId(value);
-                else if (key == "UseUdpVoiceTransport") config.UseUdpVoiceTransport = SafeBool(value, false);
+                else if (key == "UseUdpVoiceTransport") config.UseUdpVoiceTransport = SafeBool(value, true);
                 else if (key == "GenerateRuntimeLogs") config.GenerateRuntimeLogs = SafeBool(value, true);
                 else if (key == "PttReleaseDelayEnabled") config.PttReleaseDelayEnabled = SafeBool(value, false);
                 else if (key == "PttReleaseDelayMs") config.PttReleaseDelayMs = ClampPttReleaseDelay(SafeInt(value, 250));
@@ -528,6 +528,8 @@ namespace CynoVik.Client
             changed = MoveChannelKeys(ChannelVolumes, legacyBase, uidBase) || changed;
             changed = MoveChannelKeys(ChannelOutputModes, legacyBase, uidBase) || changed;
             changed = MoveChannelKeys(ChannelInboundCueSounds, legacyBase, uidBase) || changed;
+            changed = MoveChannelKeys(ChannelReceiveOverlayColors, legacyBase, uidBase) || changed;
+            changed = MoveChannelKeys(ChannelTransmitOverlayColors, legacyBase, uidBase) || changed;
             return changed;
         }
 

@@ -383,9 +383,17 @@ namespace CynoVik.Client
             // ContentLength is the UTF-8 byte count, not the character count; "é" counts as 2. It
             // has to be set before GetRequestStream.
             request.ContentLength = bytes.Length;
-            using (Stream stream = request.GetRequestStream())
+            try
             {
-                stream.Write(bytes, 0, bytes.Length);
+                using (Stream stream = request.GetRequestStream())
+                {
+                    stream.Write(bytes, 0, bytes.Length);
+                }
+            }
+            catch (WebException ex)
+            {
+                // No response exists yet, so the failure reads as the network message alone.
+                throw new CynoVikApiException(FriendlyNetworkMessage(ex), null, ex);
             }
             return ReadResponse(request);
         }

@@ -166,9 +166,11 @@ namespace CynoVik.Client
         public void Dispose()
         {
             // Setting the flag first makes any timer tick still queued return before it touches
-            // devices that are being disposed.
+            // devices that are being disposed. A tick already past that check is waited for, and
+            // the polling flag is kept set so no later tick runs.
             disposed = true;
             if (pollTimer != null) pollTimer.Dispose();
+            while (Interlocked.CompareExchange(ref polling, 1, 0) != 0) Thread.Sleep(1);
             lock (sync)
             {
                 foreach (DeviceState device in devices.Values)
@@ -274,9 +276,10 @@ namespace CynoVik.Client
                     // disappeared are disposed in the loop below.
                     if (devices.ContainsKey(instance.InstanceGuid)) continue;
 
+                    SharpDX.DirectInput.Joystick joystick = null;
                     try
                     {
-                        SharpDX.DirectInput.Joystick joystick = new SharpDX.DirectInput.Joystick(directInput, instance.InstanceGuid);
+                        joystick = new SharpDX.DirectInput.Joystick(directInput, instance.InstanceGuid);
                         // With no window handle the cooperative level is left at the library
                         // default.
                         if (target != IntPtr.Zero)
@@ -301,6 +304,9 @@ namespace CynoVik.Client
                     }
                     catch (Exception ex)
                     {
+                        // A device that could not be set up or acquired is released; the next
+                        // rescan opens it afresh.
+                        if (joystick != null) joystick.Dispose();
                         CrashLog.Write(ex);
                     }
                 }
@@ -640,6 +646,10 @@ namespace CynoVik.Client
                             catch
                             {
                                 // Sessions may disappear while being enumerated.
+                            }
+                            finally
+                            {
+                                if (session != null) session.Dispose();
                             }
                         }
                     }

@@ -99,7 +99,8 @@ namespace CynoVik.Client
                 await SendRequestAsync(ws, "GetInputSettings", new Dictionary<string, object> { { "inputName", sourceName } }, token).ConfigureAwait(false);
                 return true;
             }
-            catch { return false; }
+            // Only OBS's "no such input" answer (code 600) means absent; any other failure stands.
+            catch (InvalidOperationException ex) when (ex.Data["code"] as int? == 600) { return false; }
         }
 
         private static async Task<Dictionary<string, object>> SendRequestAsync(System.Net.WebSockets.ClientWebSocket ws, string requestType, Dictionary<string, object> requestData, System.Threading.CancellationToken token)
@@ -132,7 +133,9 @@ namespace CynoVik.Client
                 {
                     string comment = JsonUtil.GetString(status, "comment");
                     if (comment.Length == 0) comment = "OBS request failed: " + requestType;
-                    throw new InvalidOperationException(comment);
+                    InvalidOperationException failed = new InvalidOperationException(comment);
+                    failed.Data["code"] = JsonUtil.GetInt(status, "code");
+                    throw failed;
                 }
                 return data;
             }

@@ -54,6 +54,10 @@ namespace CynoVik.Tests
             CynoVikApiException expired = Assert.Throws<CynoVikApiException>(() => new CynoVikApi(host.Url, "not-a-session").GetGuilds());
             Assert.Equal(HttpStatusCode.Unauthorized, expired.StatusCode);
             Assert.Equal("Your CynoVik session is missing or has expired. Sign in again.", expired.Message);
+            // A POST that cannot reach the server fails the same way, with the network message.
+            CynoVikApiException down = Assert.Throws<CynoVikApiException>(() => new CynoVikApi("http://127.0.0.1:" + TestHome.FreePort(), null).CreateDemoSession());
+            Assert.Null(down.StatusCode);
+            Assert.StartsWith("Could not reach the CynoVik server.", down.Message);
         }
 
         internal sealed class Peer : IDisposable

@@ -254,6 +254,10 @@ namespace CynoVik.Tests
             form.Click("settingsTabButton");
             form.WaitFor(() => form.Visible("settingsContent"));
             using (WaveFileWriter wav = new WaveFileWriter(Path.Combine(ChirpSoundLibrary.OutboundDirectory, "TEST_ROGER.wav"), new WaveFormat(48000, 16, 1))) wav.Write(new byte[960], 0, 960);
+            // A legacy Inbound sound of that name but another size is copied beside it once, however
+            // often the folder is scanned.
+            string legacy = Directory.CreateDirectory(Path.Combine(ChirpSoundLibrary.RootDirectory, "Inbound")).FullName;
+            using (WaveFileWriter wav = new WaveFileWriter(Path.Combine(legacy, "TEST_ROGER.wav"), new WaveFormat(48000, 16, 1))) wav.Write(new byte[480], 0, 480);
             form.Ui(() =>
             {
                 form.Field<TrackBar>("chirpVolumeSlider").Value = 35;
@@ -266,6 +270,7 @@ namespace CynoVik.Tests
                 positions.SelectedIndex = positions.FindStringExact("Bottom left");
                 form.Field<TrackBar>("overlayScaleSlider").Value = 120;
             });
+            Assert.Equal(new[] { "TEST_ROGER_Inbound.wav" }, Directory.GetFiles(ChirpSoundLibrary.DirectoryPath, "TEST_ROGER_*.wav").Select(Path.GetFileName));
             Assert.Equal("Inbound radio click volume  35%|Outbound PTT chirp volume  60%|Overlay size  120%", form.Ui(() =>
                 form.Field<Label>("chirpVolumeLabel").Text + "|" + form.Field<Label>("outboundChirpVolumeLabel").Text + "|" + form.Field<Label>("overlaySizeLabel").Text));
             string display = form.Ui(() => form.Field<ComboBox>("overlayDisplayCombo").Text);
