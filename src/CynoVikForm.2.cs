@@ -168,7 +168,7 @@ namespace CynoVik.Client
                         // Errors from a superseded attempt are logged but not shown, so they do
                         // not overwrite the status of the newer connection.
                         bool currentAttempt = Interlocked.CompareExchange(ref networkConnectGeneration, 0, 0) == generation;
-                        if (currentAttempt && createdSocket != null) createdSocket.Dispose();
+                        if (createdSocket != null) createdSocket.Dispose();
                         if (currentAttempt)
                         {
                             PostToUi(delegate()
@@ -671,10 +671,14 @@ namespace CynoVik.Client
                 // audioStarting is cleared only if this worker is still current. A stale failure
                 // must not clear the flag of a newer start.
                 lock (audioLifecycleLock) { if (generation == audioGeneration) audioStarting = false; }
-                PostToUi(delegate() { StopAudio(); SetNetworkStatus("Audio failed: " + ex.Message, danger); });
+                // Only a current start's failure stops audio; a newer start keeps its session.
+                PostToUi(delegate() { if (!IsAudioGenerationCurrent(generation)) return; StopAudio(); SetNetworkStatus("Audio failed: " + ex.Message, danger); });
             }
             finally
             {
+                // A start that gave up (its voice socket closed) clears the flag too, so the
+                // watchdog can start audio again.
+                lock (audioLifecycleLock) { if (generation == audioGeneration) audioStarting = false; }
                 // Whatever is still held here was built by a failed or abandoned start and is
                 // disposed off this thread.
                 if (createdCapture != null || createdMixer != null || createdOutput != null || createdVoice != null)
@@ -975,11 +979,20 @@ namespace CynoVik.Client
             createdVoiceSocket.TextReceived += OnVoiceSocketText;
             createdVoiceSocket.BinaryReceived += OnSocketBinary;
             createdVoiceSocket.Closed += delegate(string message) { OnVoiceSocketClosed(createdVoiceSocket, message); };
-            createdVoiceSocket.Connect(config.BackendUrl, config.SessionToken);
-            createdVoiceSocket.SendTextBlocking(PcmAudioPacket.HandshakeJson());
-            // The voice socket joins the same guild in "voice" mode after the same handshake as
-            // the control socket.
-            createdVoiceSocket.SendTextBlocking("{\"type\":\"join\",\"guildId\":\"" + EscapeJson(guildId) + "\",\"displayName\":\"" + EscapeJson(displayName) + "\",\"mode\":\"voice\"}");
+            try
+            {
+                createdVoiceSocket.Connect(config.BackendUrl, config.SessionToken);
+                createdVoiceSocket.SendTextBlocking(PcmAudioPacket.HandshakeJson());
+                // The voice socket joins the same guild in "voice" mode after the same handshake as
+                // the control socket.
+                createdVoiceSocket.SendTextBlocking("{\"type\":\"join\",\"guildId\":\"" + EscapeJson(guildId) + "\",\"displayName\":\"" + EscapeJson(displayName) + "\",\"mode\":\"voice\"}");
+            }
+            catch
+            {
+                // A socket that failed to connect or join is never handed back, so it goes here.
+                createdVoiceSocket.Dispose();
+                throw;
+            }
             return createdVoiceSocket;
         }
 

@@ -15,6 +15,8 @@ namespace CynoVik.Client
                 SetNetworkStatus("That channel is not assigned to you.", warn);
                 return;
             }
+            // A transmission under way is stopped as a release is, so the server hears it end.
+            if (activeNetId > 0) StopPttForInputs(activeNetId, "set key");
             // Clearing the held inputs and the active net drops any current transmission state so
             // that recording starts clean. Net ids must be positive, because -1 and 0 mean "not
             // recording".

@@ -462,9 +462,8 @@ namespace CynoVik.Client {
         }
 
         private void AdminListDragEnter(object sender, DragEventArgs e) {
-            // Channel lists report Copy for both kinds of data, even though a roster drag starts
-            // with only Move allowed.
-            e.Effect = e.Data.GetDataPresent(typeof(AdminUser)) || e.Data.GetDataPresent(typeof(AdminChannelAssignment)) ? DragDropEffects.Copy : DragDropEffects.None;
+            // A roster drag (only Move allowed) moves the user; an operator drag copies it.
+            e.Effect = e.Data.GetDataPresent(typeof(AdminChannelAssignment)) ? DragDropEffects.Move : e.Data.GetDataPresent(typeof(AdminUser)) ? DragDropEffects.Copy : DragDropEffects.None;
         }
 
         private void ConnectedUsersDragEnter(object sender, DragEventArgs e) {

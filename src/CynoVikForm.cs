@@ -856,10 +856,12 @@ namespace CynoVik.Client
 				}
 				catch (Exception exception)
 				{
-					// Unlike the success path, the failure path has no generation check. Any
-					// failed account load clears the stored token and returns to login.
+					// As on the success path, a failure is ignored once a newer load started or
+					// the backend URL or token changed; otherwise it clears the stored token and
+					// returns to login.
 					BeginInvoke((MethodInvoker)delegate
 					{
+						if (generation != accountLoadGeneration || backendUrl != config.BackendUrl || sessionToken != config.SessionToken) return;
 						if (linkButton != null) linkButton.Enabled = true;
 						if (demoButton != null) demoButton.Enabled = true;
 						SetLoginStatus(exception.Message, danger);

@@ -145,6 +145,13 @@ namespace CynoVik.Client {
             for (int id = 0; id < deviceCount; id++) {
                 JoystickReading reading;
                 if (!TryRead(id, out reading)) {
+                    JoystickState gone;
+                    // An unplugged device releases what it held, so no input stays pressed.
+                    if (states.TryGetValue(id, out gone)) {
+                        for (int button = 0; button < gone.ButtonCount && button < MaxButtons; button++)
+                            if ((gone.Buttons & (1u << button)) != 0) RaiseReleased(ButtonToken(id, button + 1));
+                        foreach (string direction in PovTokens(id, gone.Pov)) RaiseReleased(direction);
+                    }
                     states.Remove(id);
                     names.Remove(id);
                     continue;

@@ -20,6 +20,8 @@ namespace CynoVik.Client {
             g.SmoothingMode = SmoothingMode.AntiAlias;
 
             Rectangle r = ClientRectangle;
+            // A gradient needs a non-empty rectangle; a collapsed panel has nothing to fill.
+            if (r.Width > 0 && r.Height > 0)
             using (LinearGradientBrush bg = new LinearGradientBrush(r, Color.FromArgb(17, 22, 30), Color.FromArgb(25, 38, 53), 35)) {
                 g.FillRectangle(bg, r);
             }

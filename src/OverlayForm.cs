@@ -155,26 +155,31 @@ namespace CynoVik.Client {
             tagLabel.Top = Scale(12);
             tagLabel.Width = Scale(170);
             tagLabel.Height = Scale(18);
-            // Every call creates new Font objects. The old ones are not disposed here.
-            tagLabel.Font = new Font("Consolas", Math.Max(7, 8 * scalePercent / 100f), FontStyle.Bold);
+            // Every call creates new Font objects; ReplaceFont disposes the ones they replace.
+            ReplaceFont(tagLabel, new Font("Consolas", Math.Max(7, 8 * scalePercent / 100f), FontStyle.Bold));
             modeLabel.Left = Scale(18);
             modeLabel.Top = Scale(30);
             modeLabel.Width = Width - Scale(42);
             modeLabel.Height = Scale(32);
-            modeLabel.Font = new Font("Bahnschrift SemiBold", Math.Max(12, 16 * scalePercent / 100f), FontStyle.Bold);
+            ReplaceFont(modeLabel, new Font("Bahnschrift SemiBold", Math.Max(12, 16 * scalePercent / 100f), FontStyle.Bold));
             detailLabel.Left = Scale(20);
             detailLabel.Top = Scale(64);
             detailLabel.Width = Width - Scale(44);
             detailLabel.Height = Scale(22);
-            detailLabel.Font = new Font("Segoe UI", Math.Max(8, 10 * scalePercent / 100f), FontStyle.Bold);
+            ReplaceFont(detailLabel, new Font("Segoe UI", Math.Max(8, 10 * scalePercent / 100f), FontStyle.Bold));
             receiveFlow.Left = Scale(12);
             receiveFlow.Top = Scale(96);
             receiveFlow.Width = Width - Scale(24);
             receiveFlow.Height = Math.Max(0, Height - receiveFlow.Top - Scale(10));
             receiveFlow.SuspendLayout();
             // The rows are rebuilt from scratch on every render, with SuspendLayout keeping
-            // FlowLayoutPanel from reflowing after each add.
-            receiveFlow.Controls.Clear();
+            // FlowLayoutPanel from reflowing after each add. The old rows are disposed with their
+            // labels' fonts.
+            while (receiveFlow.Controls.Count > 0) {
+                Control row = receiveFlow.Controls[0];
+                foreach (Control label in row.Controls) label.Font.Dispose();
+                row.Dispose();
+            }
             if (transmitting) {
                 modeLabel.Text = "TRANSMITTING";
                 modeLabel.ForeColor = accent;
@@ -230,6 +235,13 @@ namespace CynoVik.Client {
                 row.Controls.Add(text);
                 receiveFlow.Controls.Add(row);
             }
+        }
+
+        private void ReplaceFont(Label label, Font font) {
+            // Before the first render a label shows the form's own font, which stays.
+            Font old = label.Font;
+            label.Font = font;
+            if (!ReferenceEquals(old, Font)) old.Dispose();
         }
 
         private void Reposition() {

@@ -51,6 +51,14 @@ namespace CynoVik.Tests
                 form.WaitFor(() => form.Visible("loginPanel"));
                 // Signed out of the demo account, both ways to sign in again are open.
                 Assert.True(form.Ui(() => form.Field<Button>("demoButton").Enabled && form.Field<Button>("linkButton").Enabled));
+                // The header still paints once collapsed to no width.
+                form.Ui(() =>
+                {
+                    LogoPanel logo = FormHost.Find<LogoPanel>(form.Window, l => true);
+                    logo.Dock = DockStyle.None;
+                    logo.Width = 0;
+                    using (System.Drawing.Bitmap page = new System.Drawing.Bitmap(1, 1)) logo.DrawToBitmap(page, new System.Drawing.Rectangle(0, 0, 1, 1));
+                });
             }
             Assert.Equal("", ClientConfig.Load().SessionToken);
         }

@@ -181,6 +181,13 @@ namespace CynoVik.Tests
                     Bind("K:F9", "");
                     Key(true, Keys.F9);
                     AssertPtt(demo.Next("ptt.state"), true);
+                    // Demo keys as well: a receive row under the transmission, disposed when Demo
+                    // lets go.
+                    demo.Socket.SendText("{\"type\":\"ptt.state\",\"netId\":1,\"active\":true}");
+                    form.WaitFor(() => ReceiveRows().Count == 1);
+                    Control row = form.Ui(() => ReceiveRows()[0]);
+                    demo.Socket.SendText("{\"type\":\"ptt.state\",\"netId\":1,\"active\":false}");
+                    form.WaitFor(() => ReceiveRows().Count == 0 && row.IsDisposed);
                     byte[] frame = VoicePathTests.Sine(1, 300, 8000);
                     form.Call("OnAudioCaptured", frame);
                     byte[] envelope;
@@ -216,7 +223,10 @@ namespace CynoVik.Tests
                 form.Ui(() => form.Call("ChannelListDragDrop", RosterList(2), onto));
                 Assert.True(VoicePathTests.WaitFor(() => DemoNets(demo.Token) == "1,2"));
                 form.WaitFor(() => Roster(2) == "Falcon,Demo");
-                form.Ui(() => form.Call("ChannelListDragDrop", RosterList(3), Drop(new AdminChannelAssignment { User = Operator("Demo"), NetId = 2 })));
+                // A roster drag allows only Move, and another net's roster takes it.
+                DragEventArgs across = new DragEventArgs(new DataObject(new AdminChannelAssignment { User = Operator("Demo"), NetId = 2 }), 0, 0, 0, DragDropEffects.Move, DragDropEffects.None);
+                Assert.Equal(DragDropEffects.Move, form.Ui(() => { form.Call("AdminListDragEnter", RosterList(3), across); return across.Effect; }));
+                form.Ui(() => form.Call("ChannelListDragDrop", RosterList(3), across));
                 Assert.True(VoicePathTests.WaitFor(() => DemoNets(demo.Token) == "1,3"));
                 DragEventArgs back = Drop(new AdminChannelAssignment { User = Operator("Demo"), NetId = 3 });
                 Assert.Equal("Move,None", form.Ui(() =>
@@ -362,6 +372,11 @@ namespace CynoVik.Tests
                 Func<string, string> label = name => ((Label)typeof(OverlayForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(overlay)).Text;
                 return label("modeLabel") + "|" + label("detailLabel") + "|" + overlay.Visible;
             });
+        }
+
+        private Control.ControlCollection ReceiveRows()
+        {
+            return ((FlowLayoutPanel)typeof(OverlayForm).GetField("receiveFlow", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form.Field<OverlayForm>("overlayForm"))).Controls;
         }
 
         // No device opens here, so the objects the audio start worker publishes are put in place
