@@ -75,7 +75,7 @@ namespace CynoVik.Client
         {
             string normalized = NormalizeBackendUrl(endpoint, false);
             CrashLog.Info("Shard route retry scheduled. Guild=" + guildId + " Endpoint=" + normalized + " Attempt=" + attempt + " Reason=" + reason);
-            new Thread(new dh { xt = this, guildId = guildId, normalized = normalized, attempt = attempt }.WaitAndContinue) { IsBackground = true, Name = "CynoVik WPF Shard Route Retry" }.Start();
+            new Thread(new ShardRouteRetryContext { window = this, guildId = guildId, normalized = normalized, attempt = attempt }.WaitAndContinue) { IsBackground = true, Name = "CynoVik WPF Shard Route Retry" }.Start();
         }
         private void RefreshRouteAfterControlClose(string guildId, string failedEndpoint, string reason)
         {

@@ -829,22 +829,22 @@ namespace CynoVik.Client
             }
         }
 
-        private sealed class dh
+        private sealed class ShardRouteRetryContext
         {
             public string normalized;
-            public CynoVikWpfWindow xt;
+            public CynoVikWpfWindow window;
             public string guildId;
             public int attempt;
 
             public void WaitAndContinue()
             {
                 Thread.Sleep(1000);
-                xt.PostToUi(xv);
+                window.PostToUi(Retry);
             }
 
-            private void xv()
+            private void Retry()
             {
-                xt.RetryDedicatedShardRoute(guildId, normalized, attempt);
+                window.RetryDedicatedShardRoute(guildId, normalized, attempt);
             }
         }
     }
