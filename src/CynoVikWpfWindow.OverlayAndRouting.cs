@@ -24,9 +24,7 @@ using System.Windows.Media.Effects;
 using Forms = System.Windows.Forms;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
-using NetMemberInfo = CynoVik.Client.ChannelMember;
 using SharpDX.DirectInput;
-using Windows = System.Collections.ObjectModel;
 
 namespace CynoVik.Client
 {

@@ -14,18 +14,6 @@ using System.Windows.Input;
 using Concentus;
 using Concentus.Enums;
 using Concentus.Structs;
-using DiWinPoint = System.Windows.Point;
-using DiWinMouseEventArgs = System.Windows.Input.MouseEventArgs;
-using DiWinKeyEventArgs = System.Windows.Input.KeyEventArgs;
-using DiWinVisibility = System.Windows.Visibility;
-using DiWinClipboard = System.Windows.Clipboard;
-using DiWinTextDataFormat = System.Windows.TextDataFormat;
-using DiWinHorizontalAlignment = System.Windows.HorizontalAlignment;
-using DiWinVerticalAlignment = System.Windows.VerticalAlignment;
-using DiWinFontWeights = System.Windows.FontWeights;
-using DiWinFontFamily = System.Windows.Media.FontFamily;
-using DiWinTextAlignment = System.Windows.TextAlignment;
-using DiWinModifierKeys = System.Windows.Input.ModifierKeys;
 
 
 namespace CynoVik.Client
