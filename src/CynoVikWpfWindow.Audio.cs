@@ -212,9 +212,9 @@ namespace CynoVik.Client
             if (!CaptureInputAvailable()) return;
             long capturedTicks = Interlocked.Read(ref lastCaptureTicks);
             int captureAgeMs = AgeMs(capturedTicks, now);
-            // An active transmit uses the shorter probe timeout. When idle, 15 s without a
+            // An active transmit uses the shorter 3 s limit. When idle, 15 s without a
             // captured frame counts as stalled.
-            int maximumCaptureAgeMs = activeNetId > 0 ? ShardRecoveryProbeTimeoutMs : 15000;
+            int maximumCaptureAgeMs = activeNetId > 0 ? 3000 : 15000;
             // A capturedTicks of 0 means no capture timestamp yet, so there is no stall to judge.
             if (capturedTicks > 0L && captureAgeMs > maximumCaptureAgeMs)
             {
@@ -323,7 +323,7 @@ namespace CynoVik.Client
             {
                 // The delay runs on a background thread so the UI thread is never blocked. The
                 // actual restart is posted back to the UI thread.
-                Thread.Sleep(ShardRecoveryStableProbeDelayMs);
+                Thread.Sleep(1000);
                 PostToUi(delegate()
                 {
                     // The flag is cleared before the state checks, so an abandoned recovery still
@@ -630,7 +630,7 @@ namespace CynoVik.Client
             }
             // Capture that is already stale when PTT starts would transmit silence, so recovery is
             // queued straight away.
-            if (captureInputReady && captureAgeAtStartMs > ShardRecoveryProbeTimeoutMs)
+            if (captureInputReady && captureAgeAtStartMs > 3000)
             {
                 QueueCaptureRecovery("PTT started with stale capture age " + captureAgeAtStartMs + "ms netId=" + net.Id);
             }

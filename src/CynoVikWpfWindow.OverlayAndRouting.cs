@@ -125,7 +125,7 @@ namespace CynoVik.Client
             entry.LastSeen = activeSeenAt;
             // An active start holds the line for 10 s. Audio touches extend it in shorter 1.4 s
             // steps, and an explicit stop shortens it to 1.8 s.
-            entry.ExpiresAt = activeSeenAt.AddMilliseconds(10000);
+            entry.ExpiresAt = activeSeenAt.AddMilliseconds(ReceiveOverlayActiveTtlMs);
             if (!overlayClearTimer.IsEnabled) overlayClearTimer.Start();
 
             RefreshOverlayState();
@@ -282,7 +282,7 @@ namespace CynoVik.Client
             DateTime now = DateTime.UtcNow;
             // Entries with no expiry set fall back to the LastSeen age: they expire 10 s after
             // last being seen.
-            DateTime receiveFreshUntil = now.AddMilliseconds(-10000);
+            DateTime receiveFreshUntil = now.AddMilliseconds(-ReceiveOverlayActiveTtlMs);
             List<string> expiredKeys = new List<string>();
             foreach (KeyValuePair<string, ReceiveOverlayEntry> pair in receiveOverlayEntries)
             {
@@ -527,7 +527,7 @@ namespace CynoVik.Client
         /// BackendReconnectFirstMinMs up to 9000 ms. After that the base doubles from 8000 ms and
         /// the shift is capped at 3, so 8000, 16000, 32000, 64000, and then the base is clipped to
         /// BackendReconnectMaxMs. Jitter is up to half the base, but never less than
-        /// ShardRecoveryStableProbeDelayMs, and the sum is clipped again to BackendReconnectMaxMs.
+        /// 1000 ms, and the sum is clipped again to BackendReconnectMaxMs.
         /// </summary>
         int NextBackendReconnectDelayMs()
         {
@@ -541,7 +541,7 @@ namespace CynoVik.Client
             int capped = Math.Min(BackendReconnectMaxMs, 8000 * (1 << Math.Min(attempts - 1, 3)));
             // Random.Next takes an exclusive upper bound, so the jitter is always below that
             // bound. The Math.Max keeps the bound positive even if capped were tiny.
-            int jitter = backendReconnectRandom.Next(0, Math.Max(ShardRecoveryStableProbeDelayMs, capped / 2));
+            int jitter = backendReconnectRandom.Next(0, Math.Max(1000, capped / 2));
             return Math.Min(BackendReconnectMaxMs, capped + jitter);
         }
 
@@ -685,8 +685,8 @@ namespace CynoVik.Client
             // Missing keys default to enabled. Only an explicit false turns the feature off.
             view.ShardFeatures.AcarsEnabled = !featuresObj.ContainsKey("acarsEnabled") || JsonUtil.GetBool(featuresObj, "acarsEnabled");
             int maxNets = JsonUtil.GetInt(featuresObj, "maxNets");
-            // A missing or non-positive maxNets falls back to HtLeft.
-            view.ShardFeatures.MaxNets = maxNets > 0 ? maxNets : HtLeft;
+            // A missing or non-positive maxNets falls back to 10.
+            view.ShardFeatures.MaxNets = maxNets > 0 ? maxNets : 10;
 
             Dictionary<string, object> publicNetObj = JsonUtil.AsObject(JsonUtil.GetValue(featuresObj, "publicNet"));
             view.ShardFeatures.PublicNetEnabled = publicNetObj != null && JsonUtil.GetBool(publicNetObj, "enabled");

@@ -59,7 +59,7 @@ namespace CynoVik.Client
         private void PulseOverlayPreview()
         {
             if (!IsLoaded || overlayWindow == null || !config.OverlayEnabled) return;
-            overlayWindow.ShowPositionPreview(ShardRecoveryProbeTimeoutMs);
+            overlayWindow.ShowPositionPreview(3000);
         }
 
         private void OpenAdvancedOverlayCustomization()

@@ -63,7 +63,7 @@ namespace CynoVik.Client
             request.Accept = "application/json";
             request.ContentType = "application/json";
             request.UserAgent = "CynoVikClient/1.1.13";
-            request.Timeout = ReceiveOverlayActiveTtlMs;
+            request.Timeout = 10000;
             if (!string.IsNullOrEmpty(bearerToken)) request.Headers["Authorization"] = "Bearer " + bearerToken;
             // A null body is sent as an empty JSON object.
             var bytes = Encoding.UTF8.GetBytes(body ?? "{}");
@@ -214,8 +214,8 @@ namespace CynoVik.Client
                 if (right && bottom) { handled = true; return new IntPtr(17); }
                 // The single-edge codes are 10 for left, 11 for right, 12 for top and 15 for
                 // bottom.
-                if (left) { handled = true; return new IntPtr(10); }
-                if (right) { handled = true; return new IntPtr(11); }
+                if (left) { handled = true; return new IntPtr(HtLeft); }
+                if (right) { handled = true; return new IntPtr(HtRight); }
                 if (top) { handled = true; return new IntPtr(12); }
                 if (bottom) { handled = true; return new IntPtr(15); }
                 // Away from the edges, the message is left unhandled so WPF performs its own hit
@@ -323,7 +323,7 @@ namespace CynoVik.Client
             titleText.TextAlignment = TextAlignment.Right;
             titleText.TextTrimming = TextTrimming.CharacterEllipsis;
             titleText.Margin = new Thickness(12, 0, 12, 0);
-            Panel.SetZIndex(titleText, HtLeft);
+            Panel.SetZIndex(titleText, 10);
             Grid.SetColumn(titleText, 2);
             titleGrid.Children.Add(titleText);
             languageCombo = Combo(138);
@@ -350,7 +350,7 @@ namespace CynoVik.Client
                 SaveConfigSoon();
                 ApplyLanguage();
             };
-            Panel.SetZIndex(languageCombo, HtRight);
+            Panel.SetZIndex(languageCombo, 11);
             Grid.SetColumn(languageCombo, 3);
             titleGrid.Children.Add(languageCombo);
             rootGrid.Children.Add(titleBar);
