@@ -34,7 +34,7 @@ namespace CynoVik.Client
             // A message that is not valid JSON or has no type is reported and dropped, so no
             // branch below ever runs on a half-parsed message.
             try { message = JsonUtil.Object(textMessage); type = JsonUtil.GetString(message, "type"); }
-            catch (Exception ex) { PostToUi(new Action(() => CynoVik.Client.ExceptionUi.ShowControlParseFailed(ex))); return; }
+            catch (Exception ex) { PostToUi(() => CynoVik.Client.ExceptionUi.ShowControlParseFailed(ex)); return; }
             ControlMessageContext context = new ControlMessageContext { ui = this, type = type, message = message };
 
             // Both "joined" and "config" carry a full view. Only "joined" also carries the user
@@ -45,7 +45,7 @@ namespace CynoVik.Client
                 // If the view fails to parse, the whole message is abandoned, including the user
                 // id on a join, so the old view and user id stay together.
                 try { nextView = ParseGuildView(JsonUtil.AsObject(JsonUtil.GetValue(message, "view"))); }
-                catch (Exception ex) { PostToUi(new Action(() => CynoVik.Client.ExceptionUi.ShowServerViewParseFailed(ex, type))); return; }
+                catch (Exception ex) { PostToUi(() => CynoVik.Client.ExceptionUi.ShowServerViewParseFailed(ex, type)); return; }
                 if (type == "joined")
                 {
                     Dictionary<string, object> user = JsonUtil.AsObject(JsonUtil.GetValue(message, "user"));
@@ -97,8 +97,7 @@ namespace CynoVik.Client
             }
             else if (type == "acars.alert")
             {
-                Dictionary<string, object> acarsMessage = message;
-                PostToUi(() => ShowAcarsAlert(acarsMessage));
+                PostToUi(() => ShowAcarsAlert(message));
             }
             else if (type == "admin.error" || type == "warning")
             {
@@ -146,14 +145,14 @@ namespace CynoVik.Client
                 message = JsonUtil.Object(textMessage);
                 type = JsonUtil.GetString(message, "type");
             }
-            catch (Exception ex) { PostToUi(new Action(() => CrashLog.Write(ex))); return; }
+            catch (Exception ex) { PostToUi(() => CrashLog.Write(ex)); return; }
             OrgLinkMessageContext context = new OrgLinkMessageContext { window = this, sourceSocket = sourceSocket, generation = generation, type = type };
 
             if (type == "joined" || type == "config")
             {
                 CynoVik.Client.GuildView nextView;
                 try { nextView = ParseGuildView(JsonUtil.AsObject(JsonUtil.GetValue(message, "view"))); }
-                catch (Exception ex) { PostToUi(new Action(() => CrashLog.Write(ex))); return; }
+                catch (Exception ex) { PostToUi(() => CrashLog.Write(ex)); return; }
                 // Unlike the primary socket, the user id is taken from "config" messages as well
                 // as from "joined".
                 Dictionary<string, object> user = JsonUtil.AsObject(JsonUtil.GetValue(message, "user"));
@@ -175,8 +174,7 @@ namespace CynoVik.Client
             }
             else if (type == "acars.alert")
             {
-                Dictionary<string, object> acarsMessage = message;
-                PostToUi(new OrgLinkAcarsContext { context = context, acarsMessage = acarsMessage }.ShowAlert);
+                PostToUi(new OrgLinkAcarsContext { context = context, acarsMessage = message }.ShowAlert);
             }
             else if (type == "disconnect" || type == "error")
             {
@@ -400,7 +398,7 @@ namespace CynoVik.Client
                     string reason = type == "error" ? JsonUtil.GetString(message, "message") : JsonUtil.GetString(message, "reason");
                     if (reason.Length == 0) reason = "Org Link voice link closed by server.";
                     CrashLog.Info("Org Link voice message received. Type=" + type + " Reason=" + reason);
-                    PostToUi(new Action(() =>
+                    PostToUi(() =>
                     {
                         if (orgLinkStatusText != null)
                         {
@@ -408,7 +406,7 @@ namespace CynoVik.Client
                             orgLinkStatusText.Foreground = ToBrush(warn);
                         }
                         LeaveOrgLink(reason);
-                    }));
+                    });
                 }
             }
             catch (Exception ex) { CrashLog.Write(ex); }
@@ -420,7 +418,7 @@ namespace CynoVik.Client
         /// </summary>
         private void OnOrgLinkUdpVoiceTransportClosed(CynoVik.Client.UdpVoiceTransport closedTransport, string reason)
         {
-            PostToUi(new Action(() =>
+            PostToUi(() =>
             {
                 if (closing) return;
                 // Close events from a transport that has already been replaced are ignored, so an
@@ -438,23 +436,23 @@ namespace CynoVik.Client
                     }
                     UpdateOrgLinkPanel();
                 }
-            }));
+            });
         }
 
         private void OnOrgLinkSocketClosed(CynoVik.Client.StarWebSocket closedSocket, string reason)
         {
-            PostToUi(new Action(() =>
+            PostToUi(() =>
             {
                 if (closing) return;
                 if (!ReferenceEquals(orgLinkSocket, closedSocket)) return;
                 CrashLog.Info("Org Link websocket closed. Reason=" + reason);
                 new OrgLinkClosedContext { window = this, closedSocket = closedSocket, reason = reason }.HandleClosed();
-            }));
+            });
         }
 
         private void OnOrgLinkVoiceSocketClosed(CynoVik.Client.StarWebSocket closedSocket, int generation, string reason)
         {
-            PostToUi(new Action(() =>
+            PostToUi(() =>
             {
                 if (closing) return;
                 if (generation != orgLinkConnectGeneration) return;
@@ -462,7 +460,7 @@ namespace CynoVik.Client
                 Interlocked.Exchange(ref orgLinkVoiceReady, 0);
                 CrashLog.Info("Org Link voice websocket closed. Reason=" + reason);
                 if (orgLinkSocket != null && orgLinkSocket.IsOpen) StartOrgLinkVoiceIfNeeded("websocket closed");
-            }));
+            });
         }
 
         /// <summary>
