@@ -34,18 +34,18 @@ namespace CynoVik.Client
             // A message that is not valid JSON or has no type is reported and dropped, so no
             // branch below ever runs on a half-parsed message.
             try { message = JsonUtil.Object(textMessage); type = JsonUtil.GetString(message, "type"); }
-            catch (Exception ex) { PostToUi(() => CynoVik.Client.ExceptionUi.ShowControlParseFailed(ex)); return; }
+            catch (Exception ex) { PostToUi(() => ExceptionUi.ShowControlParseFailed(ex)); return; }
             ControlMessageContext context = new ControlMessageContext { ui = this, type = type, message = message };
 
             // Both "joined" and "config" carry a full view. Only "joined" also carries the user
             // record, so currentUserId changes only on join.
             if (type == "joined" || type == "config")
             {
-                CynoVik.Client.GuildView nextView;
+                GuildView nextView;
                 // If the view fails to parse, the whole message is abandoned, including the user
                 // id on a join, so the old view and user id stay together.
                 try { nextView = ParseGuildView(JsonUtil.AsObject(JsonUtil.GetValue(message, "view"))); }
-                catch (Exception ex) { PostToUi(() => CynoVik.Client.ExceptionUi.ShowServerViewParseFailed(ex, type)); return; }
+                catch (Exception ex) { PostToUi(() => ExceptionUi.ShowServerViewParseFailed(ex, type)); return; }
                 if (type == "joined")
                 {
                     Dictionary<string, object> user = JsonUtil.AsObject(JsonUtil.GetValue(message, "user"));
@@ -129,7 +129,7 @@ namespace CynoVik.Client
         /// Handles control text from the Org Link socket. It follows the same pattern as
         /// OnSocketText, but it is limited to the messages a one-net guest session can act on.
         /// </summary>
-        private void OnOrgLinkSocketText(CynoVik.Client.StarWebSocket sourceSocket, int generation, string textMessage)
+        private void OnOrgLinkSocketText(StarWebSocket sourceSocket, int generation, string textMessage)
         {
             // Messages from an older connect attempt, or sent while the window is closing, are
             // ignored. Without this check, a late message from a replaced link could overwrite the
@@ -150,7 +150,7 @@ namespace CynoVik.Client
 
             if (type == "joined" || type == "config")
             {
-                CynoVik.Client.GuildView nextView;
+                GuildView nextView;
                 try { nextView = ParseGuildView(JsonUtil.AsObject(JsonUtil.GetValue(message, "view"))); }
                 catch (Exception ex) { PostToUi(() => CrashLog.Write(ex)); return; }
                 // Unlike the primary socket, the user id is taken from "config" messages as well
@@ -188,7 +188,7 @@ namespace CynoVik.Client
         /// Installs a new Org Link view on the UI thread. Returns true only when the restricted
         /// view's signature differs from the previous one.
         /// </summary>
-        private bool ApplyOrgLinkViewFromServer(CynoVik.Client.GuildView nextView, string type)
+        private bool ApplyOrgLinkViewFromServer(GuildView nextView, string type)
         {
             if (nextView == null) return false;
             // The old signature is taken before RestrictOrgLinkView changes anything, so the
@@ -197,7 +197,7 @@ namespace CynoVik.Client
             // Restriction must happen before the loop below. It cuts Nets down to at most one
             // entry, so only the selected net gets the owner and read-only stamps.
             RestrictOrgLinkView(nextView);
-            foreach (CynoVik.Client.NetInfo net in nextView.Nets)
+            foreach (NetInfo net in nextView.Nets)
             {
                 if (net == null) continue;
                 net.OwnerGuildId = nextView.GuildId;
@@ -241,7 +241,7 @@ namespace CynoVik.Client
         /// Reduces a shard view in place to a single guest net. Admin flags, role options and relay
         /// targets are stripped, so the guest session cannot act on the host's configuration.
         /// </summary>
-        private void RestrictOrgLinkView(CynoVik.Client.GuildView view)
+        private void RestrictOrgLinkView(GuildView view)
         {
             if (view == null) return;
             // The net already chosen in activeOrgLink takes priority over whatever the server view
@@ -254,11 +254,11 @@ namespace CynoVik.Client
                 if (string.IsNullOrEmpty(singleNetUid)) singleNetUid = view.OrgLink.NetUid ?? "";
             }
 
-            CynoVik.Client.NetInfo selected = null;
+            NetInfo selected = null;
             // Net selection order: match by uid (ignoring case), then by numeric id, then the
             // first net flagged OrgLink, then the first assigned net, then the first net of any
             // kind. Null entries are skipped at every step.
-            foreach (CynoVik.Client.NetInfo net in view.Nets)
+            foreach (NetInfo net in view.Nets)
             {
                 if (net == null) continue;
                 if (!string.IsNullOrEmpty(singleNetUid) && string.Equals(net.Uid ?? "", singleNetUid, StringComparison.OrdinalIgnoreCase))
@@ -269,7 +269,7 @@ namespace CynoVik.Client
             }
             if (selected == null && singleNetId > 0)
             {
-                foreach (CynoVik.Client.NetInfo net in view.Nets)
+                foreach (NetInfo net in view.Nets)
                 {
                     if (net != null && net.Id == singleNetId)
                     {
@@ -280,7 +280,7 @@ namespace CynoVik.Client
             }
             if (selected == null)
             {
-                foreach (CynoVik.Client.NetInfo net in view.Nets)
+                foreach (NetInfo net in view.Nets)
                 {
                     if (net != null && net.OrgLink)
                     {
@@ -291,7 +291,7 @@ namespace CynoVik.Client
             }
             if (selected == null)
             {
-                foreach (CynoVik.Client.NetInfo net in view.Nets)
+                foreach (NetInfo net in view.Nets)
                 {
                     if (net != null && net.Assigned)
                     {
@@ -311,7 +311,7 @@ namespace CynoVik.Client
             view.RoleOptions.Clear();
             // OrgLink session info is created if absent, so later code can rely on view.OrgLink
             // being non-null after restriction.
-            if (view.OrgLink == null) view.OrgLink = new CynoVik.Client.OrgLinkSessionInfo();
+            if (view.OrgLink == null) view.OrgLink = new OrgLinkSessionInfo();
             view.OrgLink.Active = true;
             view.OrgLink.HostGuildId = view.GuildId;
             view.OrgLink.Restricted = true;
@@ -368,7 +368,7 @@ namespace CynoVik.Client
         /// Text on the voice link only signals readiness or closure. Audio travels separately as
         /// binary packets.
         /// </summary>
-        private void OnOrgLinkVoiceSocketText(CynoVik.Client.StarWebSocket sourceSocket, int generation, string guildId, string textMessage)
+        private void OnOrgLinkVoiceSocketText(StarWebSocket sourceSocket, int generation, string guildId, string textMessage)
         {
             // Same stale filter as the control socket, plus a guild check, so a voice link opened
             // for an earlier guild cannot mark the current one as ready.
@@ -416,7 +416,7 @@ namespace CynoVik.Client
         /// A closed UDP transport triggers a reconnect while the Org Link control socket is still
         /// open. Otherwise it only reports the voice link as inactive.
         /// </summary>
-        private void OnOrgLinkUdpVoiceTransportClosed(CynoVik.Client.UdpVoiceTransport closedTransport, string reason)
+        private void OnOrgLinkUdpVoiceTransportClosed(UdpVoiceTransport closedTransport, string reason)
         {
             PostToUi(() =>
             {
@@ -439,7 +439,7 @@ namespace CynoVik.Client
             });
         }
 
-        private void OnOrgLinkSocketClosed(CynoVik.Client.StarWebSocket closedSocket, string reason)
+        private void OnOrgLinkSocketClosed(StarWebSocket closedSocket, string reason)
         {
             PostToUi(() =>
             {
@@ -450,7 +450,7 @@ namespace CynoVik.Client
             });
         }
 
-        private void OnOrgLinkVoiceSocketClosed(CynoVik.Client.StarWebSocket closedSocket, int generation, string reason)
+        private void OnOrgLinkVoiceSocketClosed(StarWebSocket closedSocket, int generation, string reason)
         {
             PostToUi(() =>
             {
@@ -467,12 +467,12 @@ namespace CynoVik.Client
         /// Installs a new primary view on the UI thread. The return value is true if the view
         /// content, admin rights or theme access changed, or if the theme had to be reapplied.
         /// </summary>
-        private bool ApplyNetworkViewFromServer(CynoVik.Client.GuildView nextView, string type)
+        private bool ApplyNetworkViewFromServer(GuildView nextView, string type)
         {
             if (nextView == null) return false;
             // The previous view is captured before currentView is replaced. PreserveShardMetadata
             // needs it, and so do the signature and flag comparisons.
-            CynoVik.Client.GuildView previousView = currentView;
+            GuildView previousView = currentView;
             // Shard-plane metadata (shards list + endpoint-bearing assignment)
             // only rides on per-user views; the websocket broadcast view is the
             // same for every member. Carry it forward instead of wiping it on
@@ -511,7 +511,7 @@ namespace CynoVik.Client
             if (isJoinedView)
             {
                 orgLinkDiscoveryAttempted = false;
-                availableOrgLinks = new List<CynoVik.Client.OrgLinkInfo>();
+                availableOrgLinks = new List<OrgLinkInfo>();
                 PopulateOrgLinkCombo();
                 UpdateOrgLinkPanel();
             }
@@ -526,7 +526,7 @@ namespace CynoVik.Client
         {
             try
             {
-                CynoVik.Client.UdpVoiceTransport transport = udpVoiceTransport;
+                UdpVoiceTransport transport = udpVoiceTransport;
                 if (transport != null && transport.IsOpen) transport.SendNetSync(AssignedNetIdsForUdpJoin());
             }
             catch (Exception ex) { CrashLog.Write(ex); }
@@ -537,7 +537,7 @@ namespace CynoVik.Client
         /// the previous endpoint is kept. For example, a later broadcast view with no endpoint
         /// keeps the endpoint from the last per-user view.
         /// </summary>
-        private string ResolveUdpVoiceEndpoint(CynoVik.Client.GuildView nextView, string previousEndpoint, string reason)
+        private string ResolveUdpVoiceEndpoint(GuildView nextView, string previousEndpoint, string reason)
         {
             string normalized = NormalizeUdpVoiceEndpoint(nextView);
             string oldEndpoint = NormalizeBackendUrl(previousEndpoint, false);
@@ -554,32 +554,32 @@ namespace CynoVik.Client
         /// state. Nets, relay ids and members are sorted first, so the same content in a different
         /// order gives the same signature.
         /// </summary>
-        private static string GuildViewSignature(CynoVik.Client.GuildView view)
+        private static string GuildViewSignature(GuildView view)
         {
             if (view == null) return "";
             StringBuilder sb = new StringBuilder();
             sb.Append(view.GuildId ?? "").Append('|').Append(view.GuildName ?? "").Append('|').Append(view.VoiceEndpoint ?? "").Append('|').Append(view.UdpVoiceEndpoint ?? "").Append('|').Append(view.ShardName ?? "").Append('|').Append(view.ShardHostingMode ?? "").Append('|').Append(ShardCapabilityEnabled(view, "ownerApiKeys") ? "1" : "0").Append('|').Append(ShardCapabilityEnabled(view, "serviceListeners") ? "1" : "0").Append('|').Append(ShardCapabilityEnabled(view, "uriLinks") ? "1" : "0").Append('|').Append(view.ShardActive ? "1" : "0").Append('|').Append(view.OperationOpen ? "1" : "0").Append('|').Append(view.IsAdmin ? "1" : "0").Append('|').Append(view.IsFullAdmin ? "1" : "0").Append('|').Append(view.CanCustomizeTheme ? "1" : "0");
-            List<CynoVik.Client.NetInfo> nets = new List<CynoVik.Client.NetInfo>(view.Nets ?? new List<CynoVik.Client.NetInfo>());
-            nets.Sort(delegate(CynoVik.Client.NetInfo left, CynoVik.Client.NetInfo right)
+            List<NetInfo> nets = new List<NetInfo>(view.Nets ?? new List<NetInfo>());
+            nets.Sort(delegate(NetInfo left, NetInfo right)
             {
                 // Null nets sort as id 0 and are then skipped below.
                 return (left == null ? 0 : left.Id).CompareTo(right == null ? 0 : right.Id);
             });
-            foreach (CynoVik.Client.NetInfo net in nets)
+            foreach (NetInfo net in nets)
             {
                 if (net == null) continue;
                 sb.Append("\nN:").Append(net.Id).Append('|').Append(net.Name ?? "").Append('|').Append(net.Assigned ? "1" : "0").Append('|').Append(net.CanTransmit ? "1" : "0").Append('|').Append(net.CanReceive ? "1" : "0").Append('|').Append(net.IsPublicNet ? "1" : "0").Append('|').Append(net.IsGlobalAlert ? "1" : "0").Append('|').Append(net.ShardOnly ? "1" : "0").Append('|');
                 List<int> relays = new List<int>(net.RelayTargetNetIds ?? new List<int>());
                 relays.Sort();
                 foreach (int relayId in relays) sb.Append(relayId).Append(',');
-                List<CynoVik.Client.ChannelMember> mems = new List<CynoVik.Client.ChannelMember>(net.Members ?? new List<CynoVik.Client.ChannelMember>());
-                mems.Sort(delegate(CynoVik.Client.ChannelMember left, CynoVik.Client.ChannelMember right)
+                List<ChannelMember> mems = new List<ChannelMember>(net.Members ?? new List<ChannelMember>());
+                mems.Sort(delegate(ChannelMember left, ChannelMember right)
                 {
                     // Members sort by "userId|name" using ordinal comparison, so the order does
                     // not depend on culture.
                     return string.Compare((left == null ? "" : left.UserId) + "|" + (left == null ? "" : left.Name), (right == null ? "" : right.UserId) + "|" + (right == null ? "" : right.Name), StringComparison.Ordinal);
                 });
-                foreach (CynoVik.Client.ChannelMember mem in mems)
+                foreach (ChannelMember mem in mems)
                 {
                     if (mem == null) continue;
                     sb.Append("\nM:").Append(net.Id).Append('|').Append(mem.UserId ?? "").Append('|').Append(mem.Name ?? "");
@@ -615,15 +615,15 @@ namespace CynoVik.Client
         /// Mixes one incoming audio packet into the stream for its guild, net and sender. Failures
         /// are logged per packet so one bad packet does not stop the receive path.
         /// </summary>
-        private void OnSocketBinaryForGuild(string guildId, byte[] packet, CynoVik.Client.StarWebSocket ackSocket)
+        private void OnSocketBinaryForGuild(string guildId, byte[] packet, StarWebSocket ackSocket)
         {
             try
             {
                 // Output and mixer are copied once, so a concurrent teardown cannot null them
                 // between the check and their use.
-                CynoVik.Client.WaveOutPlayer localOutput = output;
-                CynoVik.Client.ReceiveAudioMixer localMixer = receiveMixer;
-                if (!CynoVik.Client.OpusAudioPacket.IsServerEnvelope(packet) || localOutput == null || localMixer == null) return;
+                WaveOutPlayer localOutput = output;
+                ReceiveAudioMixer localMixer = receiveMixer;
+                if (!OpusAudioPacket.IsServerEnvelope(packet) || localOutput == null || localMixer == null) return;
                 long receivedSoFar = System.Threading.Interlocked.Increment(ref receivedAudioPackets);
                 System.Threading.Interlocked.Exchange(ref lastReceiveTicks, DateTime.UtcNow.Ticks);
                 // The net id comes from the first byte of the packet, so it is always between 0
@@ -659,11 +659,11 @@ namespace CynoVik.Client
             SendAudioReceiveAck(voiceSocket, netId, senderId, received, queued);
         }
 
-        private void SendAudioReceiveAck(CynoVik.Client.StarWebSocket ackSocket, int netId, string senderId, long received, bool queued)
+        private void SendAudioReceiveAck(StarWebSocket ackSocket, int netId, string senderId, long received, bool queued)
         {
             try
             {
-                CynoVik.Client.StarWebSocket localSocket = ackSocket;
+                StarWebSocket localSocket = ackSocket;
                 if (localSocket == null || !localSocket.IsOpen) return;
                 // The JSON is built by hand. The sender id is escaped because it is the only
                 // free-text value; the others are numbers.
@@ -682,7 +682,7 @@ namespace CynoVik.Client
         /// </summary>
         private void MaybePlayReceiveCue(string guildId, int netId, string senderId)
         {
-            CynoVik.Client.WaveOutPlayer localOutput = output;
+            WaveOutPlayer localOutput = output;
             if (localOutput == null || netId <= 0 || string.IsNullOrEmpty(senderId)) return;
             if (config.RadioCueVolume <= 0) return;
             string streamGuild = string.IsNullOrEmpty(guildId) ? currentGuildId : guildId;
@@ -728,9 +728,9 @@ namespace CynoVik.Client
             return Math.Max(0, Math.Min(200, netVolume * userVolume / 100));
         }
 
-        private void PlayOutboundCue(CynoVik.Client.NetInfo net)
+        private void PlayOutboundCue(NetInfo net)
         {
-            CynoVik.Client.WaveOutPlayer localOutput = output;
+            WaveOutPlayer localOutput = output;
             if (localOutput == null || net == null || net.Id <= 0) return;
             if (config.OutboundRadioCueVolume <= 0) return;
             string guildId = GuildIdForNet(net);
