@@ -443,8 +443,8 @@ namespace CynoVik.Client
         /// </summary>
         private void ApplySavedWindowBounds()
         {
-            Width = Math.Max(MinWidth, (double)config.WindowWidth);
-            Height = Math.Max(MinHeight, (double)config.WindowHeight);
+            Width = Math.Max(MinWidth, config.WindowWidth);
+            Height = Math.Max(MinHeight, config.WindowHeight);
             if (config.WindowLeft == int.MinValue || config.WindowTop == int.MinValue)
             {
                 WindowStartupLocation = WindowStartupLocation.CenterScreen;
