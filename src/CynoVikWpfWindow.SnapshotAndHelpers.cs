@@ -261,13 +261,13 @@ namespace CynoVik.Client
                     netNamesById[id] = JsonUtil.GetString(channelObject, "name");
                     foreach (object value in JsonUtil.GetArray(channelObject, "userIds"))
                     {
-                        string adminState = Convert.ToString(value);
+                        string assignedUserId = Convert.ToString(value);
                         // A user shown on the channel by the server is left out when the client
                         // has already unassigned them locally.
-                        if (IsOptimisticallyUnassigned(adminState, id)) continue;
-                        if (!string.IsNullOrEmpty(adminState))
+                        if (IsOptimisticallyUnassigned(assignedUserId, id)) continue;
+                        if (!string.IsNullOrEmpty(assignedUserId))
                         {
-                            AddMobileAdminAssignment(assignmentsByNet, id, adminState);
+                            AddMobileAdminAssignment(assignmentsByNet, id, assignedUserId);
                         }
                     }
                 }
