@@ -300,15 +300,15 @@ namespace CynoVik.Client
             titleBar.Child = titleGrid;
 
             var headerControls = new StackPanel() { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(22, 0, 0, 0) };
-            headerControls.Children.Add(WindowDotButton(System.Drawing.Color.FromArgb(255, 98, 108), delegate(object param0, RoutedEventArgs param1)
+            headerControls.Children.Add(WindowDotButton(System.Drawing.Color.FromArgb(255, 98, 108), delegate(object sender, RoutedEventArgs e)
             {
                 Close();
             }, "Close"));
-            headerControls.Children.Add(WindowDotButton(System.Drawing.Color.FromArgb(255, 208, 109), delegate(object param0, RoutedEventArgs param1)
+            headerControls.Children.Add(WindowDotButton(System.Drawing.Color.FromArgb(255, 208, 109), delegate(object sender, RoutedEventArgs e)
             {
                 WindowState = WindowState.Minimized;
             }, "Minimize"));
-            headerControls.Children.Add(WindowDotButton(System.Drawing.Color.FromArgb(64, 208, 163), delegate(object param0, RoutedEventArgs param1)
+            headerControls.Children.Add(WindowDotButton(System.Drawing.Color.FromArgb(64, 208, 163), delegate(object sender, RoutedEventArgs e)
             {
                 WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
             }, "Maximize"));
@@ -335,7 +335,7 @@ namespace CynoVik.Client
             languageCombo.VerticalAlignment = VerticalAlignment.Center;
             languageCombo.ToolTip = L("Language");
             PopulateLanguageCombo();
-            languageCombo.SelectionChanged += delegate(object param0, SelectionChangedEventArgs param1)
+            languageCombo.SelectionChanged += delegate(object sender, SelectionChangedEventArgs e)
             {
                 var option = languageCombo.SelectedItem as LanguageOption;
                 if (option == null) return;
@@ -359,7 +359,7 @@ namespace CynoVik.Client
             Grid.SetRow(contentHost, 1);
             rootGrid.Children.Add(contentHost);
             themeEffectCanvas = new Canvas() { IsHitTestVisible = false, ClipToBounds = true, Visibility = Visibility.Collapsed };
-            themeEffectCanvas.SizeChanged += delegate(object param0, SizeChangedEventArgs param1) { EnsureThemeEffectPetals(); };
+            themeEffectCanvas.SizeChanged += delegate(object sender, SizeChangedEventArgs e) { EnsureThemeEffectPetals(); };
             Grid.SetRow(themeEffectCanvas, 1);
             // The effects canvas shares the content row, above the panels in z-order. Hit testing
             // is off so clicks still reach the controls underneath.
@@ -426,17 +426,17 @@ namespace CynoVik.Client
             stack.Children.Add(loginTitleText);
             stack.Children.Add(ParagraphL("LoginDescription"));
             linkButton = UiButtonL("LinkDiscord", true);
-            linkButton.Click += delegate(object param0, RoutedEventArgs param1)
+            linkButton.Click += delegate(object sender, RoutedEventArgs e)
             {
                 StartDiscordLink();
             };
             loginCheckUpdatesButton = UiButtonL("CheckUpdates", false);
-            loginCheckUpdatesButton.Click += delegate(object param0, RoutedEventArgs param1)
+            loginCheckUpdatesButton.Click += delegate(object sender, RoutedEventArgs e)
             {
                 BeginClientUpdateCheck(false);
             };
             demoButton = UiButtonL("DemoAccount", false);
-            demoButton.Click += delegate(object param0, RoutedEventArgs param1)
+            demoButton.Click += delegate(object sender, RoutedEventArgs e)
             {
                 StartDemoSession();
             };
@@ -472,7 +472,7 @@ namespace CynoVik.Client
             guildCombo = Combo(408);
             guildCombo.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             guildCombo.Margin = new Thickness(0, 0, 10, 8);
-            guildCombo.SelectionChanged += delegate(object param0, SelectionChangedEventArgs param1)
+            guildCombo.SelectionChanged += delegate(object sender, SelectionChangedEventArgs e)
             {
                 RefreshOrgFlairOptions();
                 UpdateFavoriteGuildStar();
@@ -486,7 +486,7 @@ namespace CynoVik.Client
             favoriteGuildButton.Padding = new Thickness(0);
             favoriteGuildButton.FontSize = 18;
             favoriteGuildButton.ToolTip = L("FavoriteSelectedNetwork");
-            favoriteGuildButton.Click += delegate(object param0, RoutedEventArgs param1)
+            favoriteGuildButton.Click += delegate(object sender, RoutedEventArgs e)
             {
                 ToggleFavoriteGuild();
             };
@@ -501,15 +501,15 @@ namespace CynoVik.Client
             refreshGuildsButton = UiButtonL("Refresh", false);
             serverCheckUpdatesButton = UiButtonL("CheckUpdates", false);
             var serverActionRow = EqualButtonRow(460, new Button[] { refreshGuildsButton, serverCheckUpdatesButton });
-            refreshGuildsButton.Click += delegate(object param0, RoutedEventArgs param1)
+            refreshGuildsButton.Click += delegate(object sender, RoutedEventArgs e)
             {
                 LoadGuilds();
             };
-            enterServerButton.Click += delegate(object param0, RoutedEventArgs param1)
+            enterServerButton.Click += delegate(object sender, RoutedEventArgs e)
             {
                 EnterSelectedServer();
             };
-            serverCheckUpdatesButton.Click += delegate(object param0, RoutedEventArgs param1)
+            serverCheckUpdatesButton.Click += delegate(object sender, RoutedEventArgs e)
             {
                 BeginClientUpdateCheck(true);
             };
@@ -519,7 +519,7 @@ namespace CynoVik.Client
             orgFlairCombo = Combo(460);
             orgFlairCombo.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             orgFlairCombo.Margin = new Thickness(0, 0, 0, 8);
-            orgFlairCombo.SelectionChanged += delegate(object param0, SelectionChangedEventArgs param1)
+            orgFlairCombo.SelectionChanged += delegate(object sender, SelectionChangedEventArgs e)
             {
                 // This flag lets code repopulate the flair list without saving or previewing a
                 // selection the user never made.
@@ -531,11 +531,11 @@ namespace CynoVik.Client
             beerButton = UiButtonL("BuyBeer", false);
             premiumButton = UiButtonL("PremiumFeatures", false);
             var supportRow = EqualButtonRow(460, new Button[] { beerButton, premiumButton });
-            beerButton.Click += delegate(object param0, RoutedEventArgs param1)
+            beerButton.Click += delegate(object sender, RoutedEventArgs e)
             {
                 OpenExternal(PayPalDonateUrl);
             };
-            premiumButton.Click += delegate(object param0, RoutedEventArgs param1)
+            premiumButton.Click += delegate(object sender, RoutedEventArgs e)
             {
                 OpenExternal(PatreonSupportUrl);
             };
@@ -545,14 +545,14 @@ namespace CynoVik.Client
             serverStatusText.Margin = new Thickness(0, 12, 0, 0);
             stack.Children.Add(serverStatusText);
             relinkDiscordButton = UiButtonL("RelinkDiscord", false);
-            relinkDiscordButton.Click += delegate(object param0, RoutedEventArgs param1)
+            relinkDiscordButton.Click += delegate(object sender, RoutedEventArgs e)
             {
                 // Relinking clears the stored session and returns to the login panel.
                 ClearSessionAndShowLogin("Discord session cleared. Link again when ready.");
             };
             stack.Children.Add(CenteredButtonHost(relinkDiscordButton, 460, new Thickness(0, 12, 0, 0)));
             discordSupportButton = UiButtonL("DiscordSupport", false);
-            discordSupportButton.Click += delegate(object param0, RoutedEventArgs param1)
+            discordSupportButton.Click += delegate(object sender, RoutedEventArgs e)
             {
                 OpenExternal(DiscordSupportUrl);
             };
@@ -572,19 +572,19 @@ namespace CynoVik.Client
             shardControlsTabButton = TabButtonL("ShardControls");
             shardControlsTabButton.Width = 240;
             settingsTabButton = TabButtonL("Settings");
-            radioTabButton.Click += delegate(object param0, RoutedEventArgs param1)
+            radioTabButton.Click += delegate(object sender, RoutedEventArgs e)
             {
                 ShowRadioTab();
             };
-            adminTabButton.Click += delegate(object param0, RoutedEventArgs param1)
+            adminTabButton.Click += delegate(object sender, RoutedEventArgs e)
             {
                 ShowAdminTab();
             };
-            shardControlsTabButton.Click += delegate(object param0, RoutedEventArgs param1)
+            shardControlsTabButton.Click += delegate(object sender, RoutedEventArgs e)
             {
                 ShowShardControlsTab();
             };
-            settingsTabButton.Click += delegate(object param0, RoutedEventArgs param1)
+            settingsTabButton.Click += delegate(object sender, RoutedEventArgs e)
             {
                 ShowSettingsTab();
             };
