@@ -187,12 +187,12 @@ namespace CynoVik.Client
                 return;
             System.Windows.Point parent = e.GetPosition((UIElement)Content);
             double left = parent.X - dragOffset.X;
-            double topPx = parent.Y - dragOffset.Y;
+            double top = parent.Y - dragOffset.Y;
             // The clamp keeps the whole box inside the window. If the box is wider than the
             // window, Clamp centers it instead.
             left = Clamp(left, 0, ActualWidth - SampleWidth());
-            topPx = Clamp(topPx, 0, ActualHeight - SampleHeight());
-            sample.Margin = new Thickness(left, topPx, 0, 0);
+            top = Clamp(top, 0, ActualHeight - SampleHeight());
+            sample.Margin = new Thickness(left, top, 0, 0);
         }
 
         private void SampleMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
