@@ -83,7 +83,7 @@ namespace CynoVik.Client
             // current at close time, even if config changes while it runs.
             string centralUrl = config.BackendUrl;
             string sessionToken = config.SessionToken;
-            new Thread(delegate() { RefreshRouteAfterControlClose(centralUrl, sessionToken, guildId, failedEndpoint, reason); }) { IsBackground = true, Name = "CynoVik WPF Control Route Refresh" }.Start();
+            new Thread(delegate() { RunRouteRefreshAfterControlClose(centralUrl, sessionToken, guildId, failedEndpoint, reason); }) { IsBackground = true, Name = "CynoVik WPF Control Route Refresh" }.Start();
         }
         private void RefreshRouteAfterShardFailure(string guildId, string failedEndpoint, string reason)
         {

@@ -18,7 +18,7 @@ namespace CynoVik.Client {
             ConnectNetworkSocket(true);
         }
 
-        private void RefreshRouteAfterControlClose(string centralUrl, string sessionToken, string guildId, string failedEndpoint, string reason) {
+        private void RunRouteRefreshAfterControlClose(string centralUrl, string sessionToken, string guildId, string failedEndpoint, string reason) {
             GuildView next = null;
             Exception error = null;
             try {
