@@ -87,10 +87,9 @@ namespace CynoVik.Client
         public string OverlayScreenDeviceName = "";
         public string OverlayPosition = "TopRight";
         /// <summary>
-        /// The overlay scale defaults to 100 percent, which reuses the 100 value of
-        /// DefaultMicGainPercent.
+        /// The overlay scale defaults to 100 percent.
         /// </summary>
-        public int OverlayScalePercent = DefaultMicGainPercent;
+        public int OverlayScalePercent = 100;
         /// <summary>
         /// int.MinValue means no custom position is stored; the same sentinel is used for the
         /// window position.
@@ -185,15 +184,15 @@ namespace CynoVik.Client
                 else if (key == "OverlayEnabled") config.OverlayEnabled = SafeBool(value, true);
                 else if (key == "OverlayScreenDeviceName") config.OverlayScreenDeviceName = value;
                 else if (key == "OverlayPosition") config.OverlayPosition = value;
-                else if (key == "OverlayScalePercent") config.OverlayScalePercent = ClampOverlayScale(SafeInt(value, DefaultMicGainPercent));
+                else if (key == "OverlayScalePercent") config.OverlayScalePercent = ClampOverlayScale(SafeInt(value, 100));
                 else if (key == "OverlayCustomLeft") config.OverlayCustomLeft = SafeInt(value, int.MinValue);
                 else if (key == "OverlayCustomTop") config.OverlayCustomTop = SafeInt(value, int.MinValue);
-                else if (key == "RadioCueVolume") config.RadioCueVolume = Clamp(SafeInt(value, 70), 0, DefaultMicGainPercent);
+                else if (key == "RadioCueVolume") config.RadioCueVolume = Clamp(SafeInt(value, 70), 0, 100);
                 else if (key == "InboundRadioCueSound") config.InboundRadioCueSound = ChirpSoundLibrary.NormalizeSoundId(value);
-                else if (key == "OutboundRadioCueVolume") config.OutboundRadioCueVolume = Clamp(SafeInt(value, 70), 0, DefaultMicGainPercent);
+                else if (key == "OutboundRadioCueVolume") config.OutboundRadioCueVolume = Clamp(SafeInt(value, 70), 0, 100);
                 else if (key == "OutboundRadioCueSound") config.OutboundRadioCueSound = ChirpSoundLibrary.NormalizeSoundId(value);
                 else if (key == "RadioStaticEnabled") config.RadioStaticEnabled = SafeBool(value, false);
-                else if (key == "RadioStaticVolume") config.RadioStaticVolume = Clamp(SafeInt(value, 35), 0, DefaultMicGainPercent);
+                else if (key == "RadioStaticVolume") config.RadioStaticVolume = Clamp(SafeInt(value, 35), 0, 100);
                 else if (key == "RadioStaticSound") config.RadioStaticSound = StaticSoundLibrary.NormalizeSoundId(value);
                 else if (key == "UseUdpVoiceTransport") config.UseUdpVoiceTransport = SafeBool(value, true);
                 else if (key == "GenerateRuntimeLogs") config.GenerateRuntimeLogs = SafeBool(value, true);
@@ -231,7 +230,7 @@ namespace CynoVik.Client
                 {
                     // Channel volumes cap at 100, while per-user volumes go up to
                     // MaxUserVolumePercent (200).
-                    config.ChannelVolumes[key.Substring("Volume.".Length)] = Clamp(SafeInt(value, DefaultMicGainPercent), 0, DefaultMicGainPercent);
+                    config.ChannelVolumes[key.Substring("Volume.".Length)] = Clamp(SafeInt(value, 100), 0, 100);
                 }
                 else if (key.StartsWith("OutputMode."))
                 {
@@ -247,7 +246,7 @@ namespace CynoVik.Client
                     string userTarget = CleanUserVolumeKey(key.Substring("UserVolume.".Length));
                     if (userTarget.Length > 0)
                     {
-                        config.UserVolumes[userTarget] = Clamp(SafeInt(value, DefaultMicGainPercent), 0, MaxUserVolumePercent);
+                        config.UserVolumes[userTarget] = Clamp(SafeInt(value, 100), 0, MaxUserVolumePercent);
                     }
                 }
                 else if (key.StartsWith("UserMute."))
@@ -325,12 +324,12 @@ namespace CynoVik.Client
                 lines.Add("OverlayScalePercent=" + ClampOverlayScale(OverlayScalePercent));
                 lines.Add("OverlayCustomLeft=" + OverlayCustomLeft);
                 lines.Add("OverlayCustomTop=" + OverlayCustomTop);
-                lines.Add("RadioCueVolume=" + Clamp(RadioCueVolume, 0, DefaultMicGainPercent));
+                lines.Add("RadioCueVolume=" + Clamp(RadioCueVolume, 0, 100));
                 lines.Add("InboundRadioCueSound=" + ChirpSoundLibrary.NormalizeSoundId(InboundRadioCueSound));
-                lines.Add("OutboundRadioCueVolume=" + Clamp(OutboundRadioCueVolume, 0, DefaultMicGainPercent));
+                lines.Add("OutboundRadioCueVolume=" + Clamp(OutboundRadioCueVolume, 0, 100));
                 lines.Add("OutboundRadioCueSound=" + ChirpSoundLibrary.NormalizeSoundId(OutboundRadioCueSound));
                 lines.Add("RadioStaticEnabled=" + RadioStaticEnabled);
-                lines.Add("RadioStaticVolume=" + Clamp(RadioStaticVolume, 0, DefaultMicGainPercent));
+                lines.Add("RadioStaticVolume=" + Clamp(RadioStaticVolume, 0, 100));
                 lines.Add("RadioStaticSound=" + StaticSoundLibrary.NormalizeSoundId(RadioStaticSound));
                 lines.Add("UseUdpVoiceTransport=" + UseUdpVoiceTransport);
                 lines.Add("GenerateRuntimeLogs=" + GenerateRuntimeLogs);
@@ -364,7 +363,7 @@ namespace CynoVik.Client
                 }
                 foreach (KeyValuePair<string, int> kv in ChannelVolumes)
                 {
-                    lines.Add("Volume." + kv.Key + "=" + Clamp(kv.Value, 0, DefaultMicGainPercent));
+                    lines.Add("Volume." + kv.Key + "=" + Clamp(kv.Value, 0, 100));
                 }
                 foreach (KeyValuePair<string, ChannelOutputMode> kv in ChannelOutputModes)
                 {
@@ -383,7 +382,7 @@ namespace CynoVik.Client
                     int normalizedValue = Clamp(kv.Value, 0, MaxUserVolumePercent);
                     // A user volume of exactly 100 is the default and is omitted, matching
                     // SetVolumeForUser, which removes it.
-                    if (normalizedKey.Length > 0 && normalizedValue != DefaultMicGainPercent)
+                    if (normalizedKey.Length > 0 && normalizedValue != 100)
                     {
                         lines.Add("UserVolume." + normalizedKey + "=" + normalizedValue);
                     }
@@ -649,7 +648,7 @@ namespace CynoVik.Client
                 int v;
                 // Stored values are clamped again on read because the dictionary is public and may
                 // hold anything.
-                return ChannelVolumes.TryGetValue(KeyForNet(guildId, netId), out v) ? Clamp(v, 0, DefaultMicGainPercent) : DefaultMicGainPercent;
+                return ChannelVolumes.TryGetValue(KeyForNet(guildId, netId), out v) ? Clamp(v, 0, 100) : 100;
             }
         }
 
@@ -657,7 +656,7 @@ namespace CynoVik.Client
         {
             lock (sync)
             {
-                ChannelVolumes[KeyForNet(guildId, netId)] = Clamp(volume, 0, DefaultMicGainPercent);
+                ChannelVolumes[KeyForNet(guildId, netId)] = Clamp(volume, 0, 100);
             }
         }
 
@@ -706,7 +705,7 @@ namespace CynoVik.Client
             {
                 string key = KeyForUser(guildId, userId);
                 int value;
-                return UserVolumes.TryGetValue(key, out value) ? Clamp(value, 0, MaxUserVolumePercent) : DefaultMicGainPercent;
+                return UserVolumes.TryGetValue(key, out value) ? Clamp(value, 0, MaxUserVolumePercent) : 100;
             }
         }
 
@@ -719,7 +718,7 @@ namespace CynoVik.Client
                 int normalized = Clamp(volume, 0, MaxUserVolumePercent);
                 // Setting the default removes the entry, so the file only keeps deviations from
                 // 100.
-                if (normalized == DefaultMicGainPercent) UserVolumes.Remove(key);
+                if (normalized == 100) UserVolumes.Remove(key);
                 else UserVolumes[key] = normalized;
             }
         }
@@ -913,12 +912,12 @@ namespace CynoVik.Client
 
         public static int ClampPriorityAttenuation(int value)
         {
-            return Clamp(value, 0, DefaultMicGainPercent);
+            return Clamp(value, 0, 100);
         }
 
         public static int ClampDiscordAttenuation(int value)
         {
-            return Clamp(value, 0, DefaultMicGainPercent);
+            return Clamp(value, 0, 100);
         }
 
         public static int ClampPttReleaseDelay(int value)
