@@ -367,8 +367,7 @@ namespace CynoVik.Client
             byte[] result = new byte[divisor.Length];
             foreach (byte value in data)
             {
-                byte factor = value;
-                byte lead = (byte)(factor ^ result[0]);
+                byte lead = (byte)(value ^ result[0]);
                 Array.Copy(result, 1, result, 0, result.Length - 1);
                 result[result.Length - 1] = 0;
                 for (int i = 0; i < result.Length; i++)
