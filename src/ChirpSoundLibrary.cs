@@ -154,10 +154,10 @@ namespace CynoVik.Client
             EnsureFiles();
             List<ChirpSoundOption> options = new List<ChirpSoundOption>();
             options.Add(new ChirpSoundOption(DefaultSoundId, defaultLabel, "", true));
-            HashSet<string> builtInNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            HashSet<string> listedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Reserving the default ID keeps a user file with that name from appearing as a second
             // default.
-            builtInNames.Add(DefaultSoundId);
+            listedNames.Add(DefaultSoundId);
             for (int i = 0; i < BuiltIns.Length; i++)
             {
                 string path = Path.Combine(DirectoryPath, BuiltIns[i].FileName);
@@ -168,7 +168,7 @@ namespace CynoVik.Client
                     BuiltIns[i].Label,
                     path,
                     false));
-                builtInNames.Add(BuiltIns[i].FileName);
+                listedNames.Add(BuiltIns[i].FileName);
             }
             try
             {
@@ -182,14 +182,14 @@ namespace CynoVik.Client
                     string fileName = Path.GetFileName(path);
                     // Files already listed as built-ins, or already added, are skipped so each
                     // file name appears once.
-                    if (builtInNames.Contains(fileName))
+                    if (listedNames.Contains(fileName))
                         continue;
                     options.Add(new ChirpSoundOption(
                         fileName,
                         Path.GetFileNameWithoutExtension(path),
                         path,
                         false));
-                    builtInNames.Add(fileName);
+                    listedNames.Add(fileName);
                 }
             }
             catch (Exception ex)
