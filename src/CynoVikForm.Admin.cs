@@ -32,16 +32,16 @@ namespace CynoVik.Client {
                 NetInfo activeNet = FindNetById(activeNetId);
                 if (activeNet != null) transmitChannel = activeNet.Name;
             }
-            List<string> missionLines = new List<string>();
-            foreach (KeyValuePair<string, ReceiveOverlayEntry> pair2 in receiveOverlayEntries) {
-                ReceiveOverlayEntry entry = pair2.Value;
+            List<string> receiveLines = new List<string>();
+            foreach (KeyValuePair<string, ReceiveOverlayEntry> pair in receiveOverlayEntries) {
+                ReceiveOverlayEntry entry = pair.Value;
                 string displayName = string.IsNullOrEmpty(entry.Name) ? "Unknown" : entry.Name;
-                missionLines.Add(displayName + " / " + entry.Channel);
+                receiveLines.Add(displayName + " / " + entry.Channel);
             }
-            overlayForm.SetStatus(transmitChannel, missionLines);
+            overlayForm.SetStatus(transmitChannel, receiveLines);
             // The clear timer runs only while there is something to show. The timer is not
             // restarted if it is already running, so its interval is not reset on every refresh.
-            if (transmitChannel.Length == 0 && missionLines.Count == 0) overlayClearTimer.Stop();
+            if (transmitChannel.Length == 0 && receiveLines.Count == 0) overlayClearTimer.Stop();
             else if (!overlayClearTimer.Enabled) overlayClearTimer.Start();
         }
 
