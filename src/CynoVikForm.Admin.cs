@@ -657,13 +657,13 @@ namespace CynoVik.Client {
             foreach (AudioDevice device in AudioDevices.Outputs()) outputCombo.Items.Add(device);
             SelectDevice(inputCombo, config.InputDeviceId);
             SelectDevice(outputCombo, config.OutputDeviceId);
-            inputCombo.SelectedIndexChanged += delegate(object param0, EventArgs param1) {
+            inputCombo.SelectedIndexChanged += delegate(object sender, EventArgs e) {
                 if (inputCombo.SelectedItem is AudioDevice) {
                     config.InputDeviceId = ((AudioDevice)inputCombo.SelectedItem).Id;
                     SaveConfigSoon();
                 }
             };
-            outputCombo.SelectedIndexChanged += delegate(object param0, EventArgs param1) {
+            outputCombo.SelectedIndexChanged += delegate(object sender, EventArgs e) {
                 if (outputCombo.SelectedItem is AudioDevice) {
                     config.OutputDeviceId = ((AudioDevice)outputCombo.SelectedItem).Id;
                     SaveConfigSoon();
