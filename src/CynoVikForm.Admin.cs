@@ -218,8 +218,8 @@ namespace CynoVik.Client {
                     // changes, the cast yields null and the Items.Add below throws.
                     ListBox roster = box.Controls[1] as ListBox;
                     HashSet<string> seenRosterIds = new HashSet<string>();
-                    object[] roleUserIds = JsonUtil.GetArray(channel, "userIds");
-                    foreach (object userIdObj in roleUserIds) {
+                    object[] rosterUserIds = JsonUtil.GetArray(channel, "userIds");
+                    foreach (object userIdObj in rosterUserIds) {
                         string userId = Convert.ToString(userIdObj);
                         if (string.IsNullOrEmpty(userId) || !seenRosterIds.Add(userId)) continue;
                         AdminUser user;
