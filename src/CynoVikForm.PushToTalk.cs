@@ -760,12 +760,12 @@ namespace CynoVik.Client
                 string senderId = SenderIdFromPacket(packet);
                 // Receive streams are keyed "netId.senderId", the same form used by the overlay
                 // and receive cues, so one sender on two nets plays as two streams.
-                string outputPath = netId + "." + senderId;
+                string streamKey = netId + "." + senderId;
                 if (received == 1 || received % 500 == 0)
                 {
                     CrashLog.Info("Audio packet received. Received=" + received + " NetId=" + netId + " Sender=" + senderId + " PacketBytes=" + packet.Length);
                 }
-                bool queued = currentReceiveMixer.EnqueuePacket(outputPath, packet, config.VolumeForNet(currentGuildId, netId), config.OutputModeForNet(currentGuildId, netId));
+                bool queued = currentReceiveMixer.EnqueuePacket(streamKey, packet, config.VolumeForNet(currentGuildId, netId), config.OutputModeForNet(currentGuildId, netId));
                 // An acknowledgement is sent only on the first queued packet and then every 250th,
                 // and only when the mixer accepted it. A dropped packet on one of those counts
                 // skips that ack rather than sending a "0".
