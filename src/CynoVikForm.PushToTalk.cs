@@ -78,10 +78,10 @@ namespace CynoVik.Client
                 return;
             }
             string label = pendingInputCombo.Count == 0 ? "Press keys..." : HumanCombo(pendingInputCombo);
-            Control[] keyLabels = assignedChannelFlow.Controls.Find("key_button_" + waitingForKeyNetId, true);
-            if (keyLabels.Length > 0)
+            Control[] keyButtons = assignedChannelFlow.Controls.Find("key_button_" + waitingForKeyNetId, true);
+            if (keyButtons.Length > 0)
             {
-                keyLabels[0].Text = label;
+                keyButtons[0].Text = label;
             }
             Control[] labels = assignedChannelFlow.Controls.Find("key_label_" + waitingForKeyNetId, true);
             if (labels.Length > 0)
