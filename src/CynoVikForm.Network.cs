@@ -569,7 +569,7 @@ namespace CynoVik.Client
             int outputDevice = SelectedOutputDevice();
             string guildId = currentGuildId;
             string displayName = ClientConfig.CleanDisplayName(config.DisplayName, "Operator");
-            bool alreadyStarting;
+            bool partialAudio;
             int generation;
 
             lock (audioLifecycleLock)
@@ -579,9 +579,9 @@ namespace CynoVik.Client
                 if (audioStarting || output != null && capture != null) return;
                 // A partial set, for example a voice socket without capture, is treated as broken.
                 // It is stopped while the radio state is kept, and then started fresh.
-                alreadyStarting = output != null || capture != null || receiveMixer != null || voiceSocket != null;
+                partialAudio = output != null || capture != null || receiveMixer != null || voiceSocket != null;
             }
-            if (alreadyStarting) StopAudio(true, false);
+            if (partialAudio) StopAudio(true, false);
 
             lock (audioLifecycleLock)
             {
