@@ -265,8 +265,7 @@ namespace CynoVik.Client
             // Cards follow the flow width minus 28 pixels for the scrollbar and margin, never
             // narrower than 560. For example, a 700-pixel flow gives 672 and a 500-pixel flow
             // gives 560.
-            int cardWidth = assignedChannelFlow == null ? 600 : Math.Max(560, assignedChannelFlow.ClientSize.Width - 28);
-            card.Width = cardWidth;
+            card.Width = assignedChannelFlow == null ? 600 : Math.Max(560, assignedChannelFlow.ClientSize.Width - 28);
             card.Height = 190;
             card.Margin = new Padding(0, 0, 0, 12);
             card.Padding = new Padding(16, 12, 16, 12);
