@@ -758,11 +758,10 @@ namespace CynoVik.Client
 						// already reset it, this result is dropped so a late response cannot act
 						// twice.
 						if (Interlocked.Exchange(ref linkPollActive, 0) != 1) return;
-						string activeLink = linkId;
 						// A new link attempt or a finished login replaces or empties linkId. A
 						// response for the older pollLinkId is ignored rather than applied to the
 						// wrong attempt.
-						if (activeLink != pollLinkId) return;
+						if (linkId != pollLinkId) return;
 						// Any status other than "complete" or "error" leaves linkId set, so the next
 						// poll asks again. The buttons stay disabled while the browser
 						// authorization is still pending.
@@ -801,8 +800,7 @@ namespace CynoVik.Client
 						// the buttons are re-enabled, so the user has to start the link again
 						// rather than the poll retrying.
 						if (Interlocked.Exchange(ref linkPollActive, 0) != 1) return;
-						string activeLink = linkId;
-						if (activeLink != pollLinkId) return;
+						if (linkId != pollLinkId) return;
 						linkId = "";
 						if (linkButton != null) linkButton.Enabled = true;
 						if (demoButton != null) demoButton.Enabled = true;
