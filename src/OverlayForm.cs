@@ -127,7 +127,7 @@ namespace CynoVik.Client {
             // sent during startup or shutdown are lost.
             if (action == null || IsDisposed || Disposing || !IsHandleCreated) return;
             try {
-                BeginInvoke((Delegate)(MethodInvoker)delegate {
+                BeginInvoke((MethodInvoker)delegate {
                     // Checked again inside the posted delegate because the form can be disposed
                     // between the post and its execution.
                     if (IsDisposed || Disposing) return;
