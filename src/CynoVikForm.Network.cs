@@ -265,8 +265,7 @@ namespace CynoVik.Client
             // Cards follow the flow width minus 28 pixels for the scrollbar and margin, never
             // narrower than 560. For example, a 700-pixel flow gives 672 and a 500-pixel flow
             // gives 560.
-            int cardWidth = assignedChannelFlow == null ? 600 : Math.Max(560, assignedChannelFlow.ClientSize.Width - 28);
-            card.Width = cardWidth;
+            card.Width = assignedChannelFlow == null ? 600 : Math.Max(560, assignedChannelFlow.ClientSize.Width - 28);
             card.Height = 190;
             card.Margin = new Padding(0, 0, 0, 12);
             card.Padding = new Padding(16, 12, 16, 12);
@@ -569,7 +568,7 @@ namespace CynoVik.Client
             int outputDevice = SelectedOutputDevice();
             string guildId = currentGuildId;
             string displayName = ClientConfig.CleanDisplayName(config.DisplayName, "Operator");
-            bool alreadyStarting;
+            bool partialAudio;
             int generation;
 
             lock (audioLifecycleLock)
@@ -579,9 +578,9 @@ namespace CynoVik.Client
                 if (audioStarting || output != null && capture != null) return;
                 // A partial set, for example a voice socket without capture, is treated as broken.
                 // It is stopped while the radio state is kept, and then started fresh.
-                alreadyStarting = output != null || capture != null || receiveMixer != null || voiceSocket != null;
+                partialAudio = output != null || capture != null || receiveMixer != null || voiceSocket != null;
             }
-            if (alreadyStarting) StopAudio(true, false);
+            if (partialAudio) StopAudio(true, false);
 
             lock (audioLifecycleLock)
             {

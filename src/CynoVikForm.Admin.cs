@@ -32,16 +32,16 @@ namespace CynoVik.Client {
                 NetInfo activeNet = FindNetById(activeNetId);
                 if (activeNet != null) transmitChannel = activeNet.Name;
             }
-            List<string> missionLines = new List<string>();
-            foreach (KeyValuePair<string, ReceiveOverlayEntry> pair2 in receiveOverlayEntries) {
-                ReceiveOverlayEntry entry = pair2.Value;
+            List<string> receiveLines = new List<string>();
+            foreach (KeyValuePair<string, ReceiveOverlayEntry> pair in receiveOverlayEntries) {
+                ReceiveOverlayEntry entry = pair.Value;
                 string displayName = string.IsNullOrEmpty(entry.Name) ? "Unknown" : entry.Name;
-                missionLines.Add(displayName + " / " + entry.Channel);
+                receiveLines.Add(displayName + " / " + entry.Channel);
             }
-            overlayForm.SetStatus(transmitChannel, missionLines);
+            overlayForm.SetStatus(transmitChannel, receiveLines);
             // The clear timer runs only while there is something to show. The timer is not
             // restarted if it is already running, so its interval is not reset on every refresh.
-            if (transmitChannel.Length == 0 && missionLines.Count == 0) overlayClearTimer.Stop();
+            if (transmitChannel.Length == 0 && receiveLines.Count == 0) overlayClearTimer.Stop();
             else if (!overlayClearTimer.Enabled) overlayClearTimer.Start();
         }
 
@@ -218,8 +218,8 @@ namespace CynoVik.Client {
                     // changes, the cast yields null and the Items.Add below throws.
                     ListBox roster = box.Controls[1] as ListBox;
                     HashSet<string> seenRosterIds = new HashSet<string>();
-                    object[] roleUserIds = JsonUtil.GetArray(channel, "userIds");
-                    foreach (object userIdObj in roleUserIds) {
+                    object[] rosterUserIds = JsonUtil.GetArray(channel, "userIds");
+                    foreach (object userIdObj in rosterUserIds) {
                         string userId = Convert.ToString(userIdObj);
                         if (string.IsNullOrEmpty(userId) || !seenRosterIds.Add(userId)) continue;
                         AdminUser user;
@@ -657,13 +657,13 @@ namespace CynoVik.Client {
             foreach (AudioDevice device in AudioDevices.Outputs()) outputCombo.Items.Add(device);
             SelectDevice(inputCombo, config.InputDeviceId);
             SelectDevice(outputCombo, config.OutputDeviceId);
-            inputCombo.SelectedIndexChanged += delegate(object param0, EventArgs param1) {
+            inputCombo.SelectedIndexChanged += delegate(object sender, EventArgs e) {
                 if (inputCombo.SelectedItem is AudioDevice) {
                     config.InputDeviceId = ((AudioDevice)inputCombo.SelectedItem).Id;
                     SaveConfigSoon();
                 }
             };
-            outputCombo.SelectedIndexChanged += delegate(object param0, EventArgs param1) {
+            outputCombo.SelectedIndexChanged += delegate(object sender, EventArgs e) {
                 if (outputCombo.SelectedItem is AudioDevice) {
                     config.OutputDeviceId = ((AudioDevice)outputCombo.SelectedItem).Id;
                     SaveConfigSoon();
