@@ -17,7 +17,6 @@ namespace CynoVik.Client
         private const int HtLeft = 10;
         private const int HtRight = 11;
         private const int ReceiveOverlayActiveTtlMs = 10000;
-        private const int ShardRecoveryProbeTimeoutMs = 3000;
         private const int ShardRecoveryStableProbeDelayMs = 1000;
         private const int BackendReconnectFirstMinMs = 5000;
         private const int BackendReconnectMaxMs = 60000;
