@@ -348,9 +348,6 @@ namespace CynoVik.Client
         private sealed class WindowHandleHolder
         {
             public nint windowHandle;
-            public WindowHandleHolder()
-            {
-            }
             public nint ReadHandle()
             {
                 return windowHandle;
@@ -365,9 +362,6 @@ namespace CynoVik.Client
         {
             public StackPanel navStack;
             public CynoVikWpfWindow window;
-            public ShardControlsSectionBuilder()
-            {
-            }
             public void AddSection(string sectionId, string titleKey, StackPanel stack)
             {
                 Border panelBorder = window.PanelBox();
@@ -404,9 +398,6 @@ namespace CynoVik.Client
             public Action<int> selectSection;
             public CynoVikWpfWindow window;
             public int selectedIndex;
-            public SettingsSectionBuilder()
-            {
-            }
             public void SelectSection(int selectedIndex)
             {
                 this.selectedIndex = selectedIndex;
@@ -449,9 +440,6 @@ namespace CynoVik.Client
             public string backendUrl;
             public string sessionToken;
             public CynoVikWpfWindow window;
-            public DesktopLinkRequest()
-            {
-            }
             public void Run()
             {
                 Dictionary<string, object> link = null;
@@ -486,9 +474,6 @@ namespace CynoVik.Client
             public string backendUrl;
             public string sessionToken;
             public CynoVikWpfWindow window;
-            public DemoSessionRequest()
-            {
-            }
             public void Run()
             {
                 Dictionary<string, object> demo = null;
@@ -521,9 +506,6 @@ namespace CynoVik.Client
             public string backendUrl;
             public string sessionToken;
             public CynoVikWpfWindow window;
-            public DesktopLinkPoll()
-            {
-            }
             public void Run()
             {
                 Dictionary<string, object> link = null;
